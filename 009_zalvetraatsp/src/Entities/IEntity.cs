@@ -1,0 +1,24 @@
+using Microsoft.SharePoint;
+
+namespace zalvetra.at.sp.Entities {
+  /// <summary>
+  /// Common contract for list-backed entities; the bool overloads choose whether event receivers
+  /// fire on save or delete.
+  /// </summary>
+  public interface IEntity {
+    int ID { get; set; }
+    SPContentTypeId ContentTypeId { get; set; }
+    string Title { get; set; }
+
+    SPList List { get; }
+    SPListItem ListItem { get; }
+
+    void Update();
+    void Update(bool enableEvents);
+    void SystemUpdate();
+    void SystemUpdate(bool enableEvents);
+    void SystemUpdate(bool enableEvents, bool incrementListItemVersion);
+    void Delete();
+    void Delete(bool enableEvents);
+  }
+}

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using Microsoft.SharePoint;
+
+namespace zalvetra.at.sp.Tools
+{
+    public class LookupComparer : IEqualityComparer<SPFieldLookupValue>
+    {
+        public LookupComparer()
+        {
+        }
+
+        /// <summary>
+        /// Only LookupId is compared; values with the same ID but different display text count as
+        /// equal, for example in Distinct.
+        /// </summary>
+        public bool Equals(SPFieldLookupValue Value1, SPFieldLookupValue Value2)
+        {
+            return (Value1.LookupId == Value2.LookupId);
+        }
+
+        public int GetHashCode(SPFieldLookupValue Value)
+        {
+            // Hashes the same key Equals uses, so set and dictionary behaviour stays consistent.
+            return Value.LookupId.GetHashCode();
+        }
+    }
+}
