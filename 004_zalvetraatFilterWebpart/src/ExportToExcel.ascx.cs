@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using zalvetra.at.FilterWebpart;
 using Microsoft.SharePoint;
-using zalvetra.at.sp.Tools;
+using Zalvetra.at.SharePoint.Utils;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using System.Web.UI.WebControls;

@@ -260,10 +260,10 @@ namespace zalvetra.at.FilterWebpart
             if (List == null)
                 throw new ArgumentException("List cannot be null.", "List");
 
-            List<zalvetra.at.sp.Tools.IQueryBuilderExpression> expressions = new List<zalvetra.at.sp.Tools.IQueryBuilderExpression>();
+            List<Zalvetra.at.SharePoint.Utils.IQueryBuilderExpression> expressions = new List<Zalvetra.at.SharePoint.Utils.IQueryBuilderExpression>();
             foreach (FilterField f in FilterFields)
             {
-                zalvetra.at.sp.Tools.IQueryBuilderExpression expr = f.GetQuery();
+                Zalvetra.at.SharePoint.Utils.IQueryBuilderExpression expr = f.GetQuery();
                 if (expr != null)
                     expressions.Add(expr);
             }
@@ -272,9 +272,9 @@ namespace zalvetra.at.FilterWebpart
                 return new SPQuery(View);
 
             if (expressions.Count == 1)
-                return zalvetra.at.sp.Tools.QueryBuilder.Where(new SPQuery(View), expressions.First(), true);
+                return Zalvetra.at.SharePoint.Utils.QueryBuilder.Where(new SPQuery(View), expressions.First(), true);
 
-            return zalvetra.at.sp.Tools.QueryBuilder.Where(new SPQuery(View), zalvetra.at.sp.Tools.QueryBuilder.And(expressions.ToArray()), true);
+            return Zalvetra.at.SharePoint.Utils.QueryBuilder.Where(new SPQuery(View), Zalvetra.at.SharePoint.Utils.QueryBuilder.And(expressions.ToArray()), true);
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ using System.Web;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using zalvetra.at.sp.Security;
-using zalvetra.at.sp.Tools;
+using Zalvetra.at.SharePoint.Utils;
 using zalvetra.at.sp.Controls;
 
 namespace zalvetra.at.FilterWebpart

@@ -307,6 +307,7 @@ namespace zalvetra.at.FilterWebpart
 										if (fields == "*")
 										{
 											t.SearchAllFields = true;
+											t.ExcludeFields = new string[0];
 										}
 										else if (fields.Contains(";"))
 										{
@@ -335,7 +336,7 @@ namespace zalvetra.at.FilterWebpart
 												t.Title = sPField.Title;
 											}
 										}
-										else if (t.SearchFields.Count<string>() > 0)
+										else if (t.SearchFields != null && t.SearchFields.Count<string>() > 0)
 										{
 											t.Title = t.SearchFields.First<string>();
 										}
@@ -463,6 +464,7 @@ namespace zalvetra.at.FilterWebpart
 				else
 				{
 					Controls.Add(hfQuery);
+					Controls.Add(htmlGenericControl);
 					Controls.Add(lvwp);
 				}
 			}
@@ -498,7 +500,7 @@ namespace zalvetra.at.FilterWebpart
 					Page.ClientScript.RegisterForEventValidation(lbHiddenPBReset.UniqueID, filterField.ControlID);
 				}
 				Page.ClientScript.RegisterForEventValidation(lbHiddenPBReset.UniqueID, "ResetClick");
-				Page.ClientScript.RegisterForEventValidation(lbHiddenPBReset.UniqueID, "SearchClick");
+				Page.ClientScript.RegisterForEventValidation(lbHiddenPBSearch.UniqueID, "SearchClick");
 			}
 		}
 

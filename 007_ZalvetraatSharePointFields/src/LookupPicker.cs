@@ -158,7 +158,7 @@ namespace Zalvetra.at.SharePoint.Fields {
         }
 
 
-        protected SPListItemCollection SearchListItems(string text) {
+        protected internal SPListItemCollection SearchListItems(string text) {
             SPQuery q = new SPQuery();
 
             q = QueryBuilder.Where(q, GetCaml(text));

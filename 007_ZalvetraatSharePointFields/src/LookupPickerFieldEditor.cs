@@ -44,7 +44,7 @@ namespace Zalvetra.at.SharePoint.Fields {
             // and the index-changed handlers refill the dependent lists.
             if (this.Page.IsPostBack) { }
             else {
-                FillWebDropDown();
+                LookupEditorDataCollector.FillWebsList(WebField);
                 ListItem selectedWeb = null;
                 if (_lookupPickerField != null && _lookupPickerField.LookupWebId != null)
                     selectedWeb = WebField.Items.FindByValue(_lookupPickerField.LookupWebId.ToString());
@@ -54,7 +54,7 @@ namespace Zalvetra.at.SharePoint.Fields {
                     selectedWeb = WebField.Items.FindByValue(SPContext.Current.Web.ID.ToString());
                 selectedWeb.Selected = true;
                 // The list dropdown must be filled before the stored list can be looked up in it.
-                FillListDropDown(selectedWeb.Value);
+                LookupEditorDataCollector.FillListsList(ListField, selectedWeb.Value);
 
                 ListItem selectedList = null;
                 if (_lookupPickerField != null && _lookupPickerField.LookupListId != null)
@@ -71,11 +71,7 @@ namespace Zalvetra.at.SharePoint.Fields {
                     using (SPWeb web = SPContext.Current.Site.OpenWeb(webID)) {
                         SPList list = web.Lists[listID];
 
-                        FillMainDisplayColumnList(list);
-
-                        FillAdditionalDisplayColumnsList(list);
-
-                        FillContentTypes(list);
+                        LookupEditorDataCollector.FillWithList(MainDisplayColumnField, AdditionalSearchColumnsField, AdditionalDisplayColumnsField, ContentTypes, list);
 
                         string mainDisplayField = _lookupPickerField.LookupField;
                         string[] additionalSearchColumnsFields = _lookupPickerField.AdditionalSearchFields;
@@ -119,9 +115,7 @@ namespace Zalvetra.at.SharePoint.Fields {
                         AllowMultiValue.Checked = _lookupPickerField != null ? _lookupPickerField.AllowMultipleValues : false;
                         AllowShowAll.Checked = _lookupPickerField != null ? _lookupPickerField.AllowShowAll : false;
 
-                        // The stored scope is looked up here, but OnPreRender later clears and
-                        // refills SearchScope, so this selection does not survive into the
-                        // rendered page.
+                        // The scope items were filled in OnInit, so the stored scope can be selected.
                         ListItem selectedScope = SearchScope.Items.FindByValue(_lookupPickerField.SearchScope);
                         if (selectedScope != null)
                             selectedScope.Selected = true;
@@ -138,8 +132,16 @@ namespace Zalvetra.at.SharePoint.Fields {
         }
 
         /// <summary>
-        /// Labels and scope items are set on every request, after InitializeWithField and the
-        /// postback handlers have run.
+        /// The scope items are filled once, before InitializeWithField selects the stored scope.
+        /// </summary>
+        protected override void OnInit(EventArgs e) {
+            base.OnInit(e);
+            LookupEditorDataCollector.FillSearchScope(SearchScope);
+        }
+
+        /// <summary>
+        /// Labels are set on every request, after InitializeWithField and the postback handlers
+        /// have run.
         /// </summary>
         protected override void OnPreRender(EventArgs e) {
             base.OnPreRender(e);
@@ -149,15 +151,6 @@ namespace Zalvetra.at.SharePoint.Fields {
             IFC_AdditioanlDisplayFields.LabelText = Resources.Zalvetra_at_SharePoint_LookupPicker.AdditionalDisplayFields;
             IFC_LimitContentTypes.LabelText = Resources.Zalvetra_at_SharePoint_LookupPicker.LimitContentTypes;
             IFC_Scope.LabelText = Resources.Zalvetra_at_SharePoint_LookupPicker.SearchScope;
-            // Clearing and re-adding the scope items drops any selection made earlier in the
-            // request, including the one from InitializeWithField.
-            SearchScope.Items.Clear();
-            SearchScope.Items.Add(new ListItem(Resources.Zalvetra_at_SharePoint_LookupPicker.ScopeRecursiveAll, "RecursiveAll"));
-            SearchScope.Items.Add(new ListItem(Resources.Zalvetra_at_SharePoint_LookupPicker.ScopeNoFolders, "Recursive"));
-            // An empty value means root-level items; LookupPicker sets no Scope view attribute for
-            // it.
-            SearchScope.Items.Add(new ListItem(Resources.Zalvetra_at_SharePoint_LookupPicker.ScopeRootLevelItems, ""));
-            SearchScope.Items.Add(new ListItem(Resources.Zalvetra_at_SharePoint_LookupPicker.ScopeFilesOnly, "FilesOnly"));
         }
 
         public void OnSaveChange(SPField field, bool isNewField) {
@@ -199,7 +192,7 @@ namespace Zalvetra.at.SharePoint.Fields {
             // The blank first entry has an empty value; parsing it as a Guid would throw, so it
             // just leaves the list empty.
             if (!string.IsNullOrEmpty(selectedValue)) {
-                FillListDropDown(selectedValue);
+                LookupEditorDataCollector.FillListsList(ListField, selectedValue);
             }
 
             Page.SetFocus(ListField);
@@ -223,106 +216,10 @@ namespace Zalvetra.at.SharePoint.Fields {
 
                 using (SPWeb web = SPContext.Current.Site.OpenWeb(webID)) {
                     SPList list = web.Lists[listID];
-                    FillMainDisplayColumnList(list);
-
-                    FillAdditionalDisplayColumnsList(list);
-
-                    FillContentTypes(list);
+                    LookupEditorDataCollector.FillWithList(MainDisplayColumnField, AdditionalSearchColumnsField, AdditionalDisplayColumnsField, ContentTypes, list);
                 }
             }
             Page.SetFocus(MainDisplayColumnField);
-        }
-
-        private void FillWebDropDown() {
-            // Blank first entry forces an explicit choice and gives the site-change handler an
-            // empty value to skip.
-            WebField.Items.Add("");
-            SPSite site = SPContext.Current.Site;
-            foreach (SPWeb w in site.AllWebs) {
-                // Every SPWeb from AllWebs is opened for this loop and disposed right after its
-                // title and id are read.
-                using (w) {
-                    ListItem li = new ListItem();
-                    li.Text = w.Title;
-                    li.Value = w.ID.ToString();
-                    WebField.Items.Add(li);
-                }
-            }
-        }
-
-        private void FillListDropDown(string webIDString) {
-            // Blank first entry, as for the site dropdown; ListField_SelectedIndexChanged skips
-            // it.
-            ListField.Items.Add("");
-            Guid webID = new Guid(webIDString);
-
-            using (SPWeb web = SPContext.Current.Site.OpenWeb(webID)) {
-                foreach (SPList l in web.Lists) {
-                    // Hidden lists are left out, so a stored hidden list is not found and its
-                    // settings are not loaded.
-                    if (l.Hidden) continue;
-                    ListItem li = new ListItem();
-                    li.Text = l.Title;
-                    li.Value = l.ID.ToString();
-                    ListField.Items.Add(li);
-                }
-            }
-        }
-
-        private void FillMainDisplayColumnList(SPList list) {
-            FillColumnList(list, MainDisplayColumnField.Items);
-        }
-
-        /// <summary>
-        /// Search and display choices both take the same columns from GetDisplayColumns.
-        /// </summary>
-        private void FillAdditionalDisplayColumnsList(SPList list) {
-            FillColumnList(list, AdditionalSearchColumnsField.Items);
-            FillColumnList(list, AdditionalDisplayColumnsField.Items);
-        }
-
-        private void FillContentTypes(SPList list) {
-            foreach (SPContentType ct in list.ContentTypes) {
-                ContentTypes.Items.Add(new ListItem(ct.Name, ct.Id.ToString()));
-            }
-        }
-
-        private void FillColumnList(SPList spList, ListItemCollection list) {
-            foreach (var field in GetDisplayColumns(spList)) {
-                // AuthoringInfo is appended to help tell apart columns that share a title; the
-                // stored value is the internal name.
-                var displayText = field.Title + " " + field.AuthoringInfo;
-                var li = new ListItem(displayText);
-                li.Value = field.InternalName;
-                list.Add(li);
-            }
-        }
-        /// <summary>
-        /// Offers only columns with a text-like value: text, counter, calculated columns that
-        /// output text and computed columns with EnableLookup; hidden fields are skipped.
-        /// </summary>
-        private IEnumerable<SPField> GetDisplayColumns(SPList list) {
-            foreach (SPField field in list.Fields) {
-                if (field.Hidden) continue;
-                switch (field.Type) {
-                    case SPFieldType.Calculated:
-                        var calculatedField = ((SPFieldCalculated)field);
-                        if (calculatedField.OutputType == SPFieldType.Text) {
-                            yield return field;
-                        }
-                        break;
-                    case SPFieldType.Computed:
-                        var computedField = ((SPFieldComputed)field);
-                        if (computedField.EnableLookup) {
-                            yield return field;
-                        }
-                        break;
-                    case SPFieldType.Text:
-                    case SPFieldType.Counter:
-                        yield return field;
-                        break;
-                }
-            }
         }
     }
 }

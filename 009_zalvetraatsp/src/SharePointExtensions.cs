@@ -11,7 +11,7 @@ using System.Collections;
 
 namespace zalvetra.at.sp
 {
-    public static class SharePointExtensions
+    public static partial class SharePointExtensions
     {
         public static T Get<T>(this SPListItem listItem, string fieldName)
         {
@@ -96,11 +96,6 @@ namespace zalvetra.at.sp
             var val = listItem[fieldName];
 
             return Conversion.SafeCast<TField>(val);
-        }
-
-        public static bool IsCheckedOut(this SPListItem listItem)
-        {
-            return listItem != null && listItem.File != null && listItem.File.CheckedOutBy != null;
         }
 
         /// <summary>

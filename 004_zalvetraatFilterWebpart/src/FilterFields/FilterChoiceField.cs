@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web.UI.WebControls;
 using System.Web.UI;
 using Microsoft.SharePoint;
+using Zalvetra.at.SharePoint.Utils;
 
 
 namespace zalvetra.at.FilterWebpart.FilterFields
@@ -92,6 +93,21 @@ namespace zalvetra.at.FilterWebpart.FilterFields
         }
 
         public override Control FilterControl { get { return dd; } }
+
+        /// <summary>
+        /// Compares the field with the chosen option's value: lookup ids for lookups and users,
+        /// True/False for booleans, the shown text otherwise (as AddListItems fills them).
+        /// </summary>
+        protected override IQueryBuilderExpression GetQuery(SPField field)
+        {
+            if (string.IsNullOrEmpty(TypedValue))
+                return null;
+            if (field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User || field.TypeAsString == "LookupPicker")
+                return QueryBuilder.EqLookup(field.InternalName, GetTypedValue<int>());
+            if (field.Type == SPFieldType.Boolean)
+                return QueryBuilder.Eq<bool>(field.InternalName, GetTypedValue<bool>());
+            return QueryBuilder.Eq<string>(field.InternalName, TypedValue);
+        }
 
         protected override void OnInit(EventArgs e)
         {

@@ -1,7 +1,7 @@
 using System;
 using System.Web.UI;
 
-using zalvetra.at.sp.Tools;
+using Zalvetra.at.SharePoint.Utils;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
@@ -82,9 +82,9 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 					if (!string.IsNullOrEmpty(s))
 						return Convert.ToDateTime(s);
 				}
-				// DateTime.Now is treated as "nothing selected" and falls back to the earliest
+				// An empty picker (whose SelectedDate reads as now) falls back to the earliest
 				// allowed date.
-				return dtMin.SelectedDate > DefaultMinValue && dtMin.SelectedDate != DateTime.Now ? dtMin.SelectedDate : DefaultMinValue;
+				return dtMin.SelectedDate > DefaultMinValue && !dtMin.IsDateEmpty ? dtMin.SelectedDate : DefaultMinValue;
 			}
 		}
 
@@ -103,7 +103,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 						return Convert.ToDateTime(s);
 				}
 				// Same rule as MinValue, with the latest allowed date as the fallback.
-				return dtMax.SelectedDate < DefaultMaxValue && dtMax.SelectedDate != DateTime.Now ? dtMax.SelectedDate : DefaultMaxValue;
+				return dtMax.SelectedDate < DefaultMaxValue && !dtMax.IsDateEmpty ? dtMax.SelectedDate : DefaultMaxValue;
 			}
 		}
 
@@ -117,7 +117,11 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 			set
 			{
 				EnsureChildControls();
-				dtMin.SelectedDate = Convert.ToDateTime(value);
+				// FilterControl's Query setter first clears every field with "", which is no date.
+				if (string.IsNullOrEmpty(Convert.ToString(value)))
+					dtMin.ClearSelection();
+				else
+					dtMin.SelectedDate = Convert.ToDateTime(value);
 			}
 		}
 
@@ -136,9 +140,9 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 				SPFieldType fieldType = field.Type;
 				if (fieldType == SPFieldType.DateTime)
 				{
-					// Returns no filter when both pickers still hold DateTime.Now; in every other
-					// case both bounds are applied, defaulting to the control limits.
-					if (dtMin.SelectedDate != DateTime.Now || dtMax.SelectedDate != DateTime.Now)
+					// Returns no filter when both pickers are empty; in every other case both
+					// bounds are applied, defaulting to the control limits.
+					if (!dtMin.IsDateEmpty || !dtMax.IsDateEmpty)
 					{
 						return QueryBuilder.And(new IQueryBuilderExpression[]
 						{

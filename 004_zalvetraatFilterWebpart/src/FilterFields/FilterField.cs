@@ -6,7 +6,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using zalvetra.at.FilterWebpart.FilterFields;
-using zalvetra.at.sp.Tools;
+using Zalvetra.at.SharePoint.Utils;
 using Microsoft.SharePoint;
 
 namespace zalvetra.at.FilterWebpart.FilterFields
@@ -34,7 +34,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
         /// </summary>
         /// <param name="field">the field, from which on he query should be based</param>
         /// <returns></returns>
-        protected abstract zalvetra.at.sp.Tools.IQueryBuilderExpression GetQuery(SPField field);
+        protected abstract Zalvetra.at.SharePoint.Utils.IQueryBuilderExpression GetQuery(SPField field);
 
         /// <summary>
         /// Returns an ID, for this filterfield
@@ -58,7 +58,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
         /// <returns></returns>
         public T GetTypedValue<T>()
         {
-            return Value.SafeCast<T>();
+            return Conversion.SafeCast<T>(Value);
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
             return false;
         }
 
-        public zalvetra.at.sp.Tools.IQueryBuilderExpression GetQuery()
+        public Zalvetra.at.SharePoint.Utils.IQueryBuilderExpression GetQuery()
         {
             this.EnsureChildControls();
             // Returns no expression when the value is empty or equals DefaultValue as a string, so
@@ -150,7 +150,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
                 : null;
         }
 
-        public zalvetra.at.sp.Tools.IQueryBuilderExpression GetQuery(string value)
+        public Zalvetra.at.SharePoint.Utils.IQueryBuilderExpression GetQuery(string value)
         {
             // Same default check as the parameterless overload, but it tests the value passed in
             // rather than the control's own value.
@@ -159,7 +159,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
                 : null;
         }
 
-        private zalvetra.at.sp.Tools.IQueryBuilderExpression GetQuery(List<SPField> fields, string value = "")
+        private Zalvetra.at.SharePoint.Utils.IQueryBuilderExpression GetQuery(List<SPField> fields, string value = "")
         {
             IQueryBuilderExpression result = null;
             List<IQueryBuilderExpression> exps = new List<IQueryBuilderExpression>();
@@ -186,7 +186,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
         /// <param name="field"></param>
         /// <param name="value"></param>
         /// <returns></returns>
-        public virtual zalvetra.at.sp.Tools.IQueryBuilderExpression GetQuery(SPField field, string value)
+        public virtual Zalvetra.at.SharePoint.Utils.IQueryBuilderExpression GetQuery(SPField field, string value)
         {
             // Returns null unless overridden, so filters that don't support an explicit value add
             // no condition.

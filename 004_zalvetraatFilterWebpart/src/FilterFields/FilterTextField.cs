@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.UI.WebControls;
-using zalvetra.at.sp.Tools;
+using Zalvetra.at.SharePoint.Utils;
 using Microsoft.SharePoint;
-using zalvetra.at.FilterWebpart.FilterControl;
 using System.Web.UI;
 
 namespace zalvetra.at.FilterWebpart.FilterFields

@@ -18,7 +18,7 @@ namespace Zalvetra.at.SharePoint.Controls
         {
             // Internal field names take precedence over ordinary control IDs; only names that are
             // not fields reach the base lookup.
-            var f = Fields.GetFieldByInternalName(id);
+            var f = Fields.Cast<SPField>().FirstOrDefault(fd => fd.InternalName == id);
             if (f != null)
             {
                 return f.FieldRenderingControl;

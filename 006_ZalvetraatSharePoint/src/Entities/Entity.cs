@@ -337,7 +337,7 @@ namespace Zalvetra.at.SharePoint.Entities
 			}
 			// Fetches the item by the ID given to the constructor; this requires a positive ID and
 			// throws if the item is gone.
-			LazyLoad(_list.GetItemById(Id));
+			LazyLoad(_list.GetItemById(_id));
 		}
 
 		protected virtual void LazyLoad(SPListItem listItem)
@@ -386,10 +386,10 @@ namespace Zalvetra.at.SharePoint.Entities
 				LazyLoad();
 			}
 
-			// A cached value is returned even if it was cached as another type, so reading one
-			// field with two different types fails on the cast.
+			// A cached value is converted like a read value, so a field set as one type (e.g. a
+			// date written as ISO string) can be read back as another.
 			if (_fieldsCache.ContainsKey(fieldName))
-				return (T) _fieldsCache[fieldName];
+				return Zalvetra.at.SharePoint.Utils.Conversion.SafeCast<T>(_fieldsCache[fieldName]);
 
 			Object value = null;
 			// In a synchronous event, pending AfterProperties values win over the stored item, and
@@ -771,8 +771,9 @@ namespace Zalvetra.at.SharePoint.Entities
 
 		public virtual void SystemUpdate(bool enableEvents, bool incrementListItemVersion)
 		{
-			// Skipped in any synchronous event, including deleting, unlike Update.
-			if (IsSynchronous) return;
+			// Skipped in any synchronous event, including deleting, unlike Update, and after a
+			// delete, when no item is left to save.
+			if (IsSynchronous || ListItem == null) return;
 			try
 			{
 				EventReceiverTool.SetEventFiring(enableEvents);

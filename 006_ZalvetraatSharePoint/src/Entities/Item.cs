@@ -2,7 +2,6 @@ using System;
 
 using Microsoft.SharePoint;
 
-using Zalvetra.at.SharePoint.Entities.Base;
 
 namespace Zalvetra.at.SharePoint.Entities
 {

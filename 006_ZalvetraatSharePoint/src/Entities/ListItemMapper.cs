@@ -97,9 +97,9 @@ namespace Zalvetra.at.SharePoint.Entities
           type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList().ForEach((ca) => contentTypesEntitiesMapping.Add((ca as ContentTypeAttribute).Id, type));
         }
 
-        // Built-in entities from this library are merged into every assembly's map, so an entity
-        // assembly cannot reuse their IDs.
-        var defaultEntityTypes = Assembly.GetAssembly(typeof(Entity)).GetTypes();
+        // Built-in entities from this library are merged into every other assembly's map, so an
+        // entity assembly cannot reuse their IDs.
+        var defaultEntityTypes = Assembly == Assembly.GetAssembly(typeof(Entity)) ? new Type[0] : Assembly.GetAssembly(typeof(Entity)).GetTypes();
         foreach (var type in defaultEntityTypes)
         {
           type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList().ForEach((ca) => contentTypesEntitiesMapping.Add((ca as ContentTypeAttribute).Id, type));

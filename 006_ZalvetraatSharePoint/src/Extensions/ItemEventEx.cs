@@ -1,4 +1,6 @@
+using System.Reflection;
 using Microsoft.SharePoint;
+using Zalvetra.at.SharePoint.Entities;
 
 namespace Zalvetra.at.SharePoint.Extensions
 {
@@ -16,6 +18,19 @@ namespace Zalvetra.at.SharePoint.Extensions
 			return eventProperties.EventType == SPEventReceiverType.ItemAdding ||
 			       eventProperties.EventType == SPEventReceiverType.ItemUpdating ||
 			       eventProperties.EventType == SPEventReceiverType.ItemDeleting;
+		}
+
+		/// <summary>
+		/// The entity of the event's item, its class picked from entityAssembly by content type.
+		/// </summary>
+		public static IEntity GetEntity(this SPItemEventProperties eventProperties, SPWeb web, Assembly entityAssembly)
+		{
+			return ListItemMapper.GetEntity(eventProperties, web, entityAssembly);
+		}
+
+		public static IEntity GetEntity(this SPItemEventProperties eventProperties, SPListItem listItem, SPWeb web, Assembly entityAssembly)
+		{
+			return ListItemMapper.GetEntity(eventProperties, listItem, web, entityAssembly);
 		}
 	}
 }

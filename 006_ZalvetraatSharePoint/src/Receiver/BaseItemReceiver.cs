@@ -119,7 +119,10 @@ namespace Zalvetra.at.SharePoint.Receiver
                         ct = !string.IsNullOrEmpty(contentType) ? privilegedWeb.Lists[properties.ListId].ContentTypes[contentType] : privilegedWeb.Lists[properties.ListId].ContentTypes[0];
 
                         if (ct != null)
+                        {
                             properties.AfterProperties["ContentTypeId"] = ct.Id.ToString();
+                            contentTypeId = ct.Id;
+                        }
                     }
                 }
 
@@ -513,6 +516,14 @@ namespace Zalvetra.at.SharePoint.Receiver
             {
                 ProcessEvent(properties);
             }
+        }
+
+        public override void ItemDeleted(SPItemEventProperties properties)
+        {
+            // Overriden in order to respond to executions after the event; the item is gone then.
+            base.ItemDeleted(properties);
+
+            ProcessEvent(properties);
         }
 
         public override void ItemUpdated(SPItemEventProperties properties)

@@ -7,7 +7,7 @@ namespace Zalvetra.at.SharePoint.Receiver
     /// <summary>
     /// May be applied several times to one class; each use adds its own list of content type IDs.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple=true, Inherited=false)]
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple=true, Inherited=true)]
     public class LimitToContentTypeAttribute : Attribute
     {
         public List<SPContentTypeId> ContentTypeIds;

@@ -69,6 +69,11 @@ namespace Zalvetra.at.SharePoint.Utils
                     return (T)(object)new SPFieldLookupValue(Convert.ToString(value));
                 }
 
+                if (typeof(T) == typeof(SPFieldLookupValueCollection))
+                {
+                    return (T)(object)new SPFieldLookupValueCollection(Convert.ToString(value));
+                }
+
                 // Non-convertible objects go through their string form; null stays null.
                 if (!(value is IConvertible))
                 {

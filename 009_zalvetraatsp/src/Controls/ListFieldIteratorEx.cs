@@ -18,10 +18,9 @@ namespace zalvetra.at.sp.Controls
         /// </summary>
         public override Control FindControl(string id)
         {
-            var field = this.Fields.GetFieldByInternalName(id);
-            if (field != null)
-                return field.FieldRenderingControl;
-            return base.FindControl(id);
+            // The rendered field control is returned (FieldRenderingControl would build a new,
+            // detached one); ids that are no field name go to the normal lookup.
+            return GetFieldControl(id) ?? base.FindControl(id);
         }
 
         /// <summary>

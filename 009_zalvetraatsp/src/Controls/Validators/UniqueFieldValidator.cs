@@ -16,6 +16,10 @@ namespace zalvetra.at.sp.Controls.Validators
         {
             
         }
+
+        /// <summary>Internal name of the field whose value must be unique in the list.</summary>
+        public string FieldName { get; set; }
+
         /// <summary>
         /// Rejects the value when any item in the current list already holds it in the queried
         /// field; otherwise falls back to the base custom validation. The value is XML-escaped
@@ -25,7 +29,7 @@ namespace zalvetra.at.sp.Controls.Validators
         {
             var query = new SPQuery()
             {
-                Query = string.Format("<Where><Eq><FieldRef Name='{0}' /><Value Type='Text'>{1}</Value></Eq></Where>", "bla", System.Security.SecurityElement.Escape(value))
+                Query = string.Format("<Where><Eq><FieldRef Name='{0}' /><Value Type='Text'>{1}</Value></Eq></Where>", FieldName, System.Security.SecurityElement.Escape(value))
             };
             // Runs against the list of the current SharePoint context, so it only works on pages
             // that have one.

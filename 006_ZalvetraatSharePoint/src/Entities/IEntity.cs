@@ -1,15 +1,16 @@
 using Microsoft.SharePoint;
 
-namespace zalvetra.at.sp.Entities {
+namespace Zalvetra.at.SharePoint.Entities {
   /// <summary>
   /// Common contract for list-backed entities; the bool overloads choose whether event receivers
   /// fire on save or delete.
   /// </summary>
   public interface IEntity {
-    int ID { get; set; }
+    int Id { get; }
     SPContentTypeId ContentTypeId { get; set; }
     string Title { get; set; }
 
+    SPWeb Web { get; }
     SPList List { get; }
     SPListItem ListItem { get; }
 

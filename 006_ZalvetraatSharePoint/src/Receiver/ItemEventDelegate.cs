@@ -1,4 +1,4 @@
-namespace zalvetra.at.sp.ItemReceiver {
+namespace Zalvetra.at.SharePoint.Receiver {
   /// <summary>
   /// Callback that receives item event data as an ItemEventArgs.
   /// </summary>

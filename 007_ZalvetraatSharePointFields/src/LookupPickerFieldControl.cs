@@ -1,10 +1,9 @@
 using System.Text;
 using Microsoft.SharePoint.WebControls;
-using zalvetra.at.sp.Fields;
 using Microsoft.SharePoint;
 using System.Collections;
 
-namespace zalvetra.at.sp.Controls {
+namespace Zalvetra.at.SharePoint.Fields {
   /// <summary>
   /// Field control that shows a LookupPicker only in Edit and New mode; in display mode no picker
   /// exists and Value returns null.
@@ -31,21 +30,9 @@ namespace zalvetra.at.sp.Controls {
             , f.AllowShowAll
             , f.ContentTypes
             , f.SearchScope
-            , f.NewLinkText
-            , f.ShowNewLink
         );
 
         Controls.Add(LookupPicker);
-
-        if (f.ShowNewLink) {
-          SPLinkButton btn = new SPLinkButton();
-          // Resolves the lookup list from the current web, not from LookupWebId, and opens its
-          // default view in a new window.
-          btn.NavigateUrl = Web.Lists[f.LookupListId].DefaultViewUrl;
-          btn.Attributes.Add("Target", "_blank");
-          btn.Text = string.IsNullOrEmpty(f.NewLinkText) ? "Neues Element" : f.NewLinkText;
-          Controls.Add(btn);
-        }
       }
     }
 

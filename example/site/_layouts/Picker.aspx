@@ -1,0 +1,2 @@
+<%@ Page Language="C#" MasterPageFile="~/_host/host.master" Inherits="Zalvetra.Example.Pages.PickerPage" %>
+<asp:Content ContentPlaceHolderID="Main" runat="server"><asp:PlaceHolder ID="Body" runat="server" /></asp:Content>

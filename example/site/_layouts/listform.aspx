@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Zalvetra.Example.Pages.ListFormRedirectPage" %>

@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# The README's test command: starts the local SMTP server the mail tests send to (if none listens), then builds and runs all tests.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+mkdir -p /tmp/zalvetra-mail
+if ! (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null; then
+  nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox /tmp/zalvetra-mail >/tmp/zalvetra-smtp.log 2>&1 &
+  sleep 2
+fi
+dotnet test Zalvetra.sln
