@@ -42,6 +42,8 @@ namespace Zalvetra.at.SharePoint.Fields {
             listField.Items.Clear();
             // Blank first entry, as for the site dropdown; the list-change handlers skip it.
             listField.Items.Add("");
+            // No web chosen yet (blank site entry, unconfigured part): only the blank entry.
+            if (string.IsNullOrEmpty(webIDString)) return;
             Guid webID = new Guid(webIDString);
 
             using (SPWeb web = SPContext.Current.Site.OpenWeb(webID)) {

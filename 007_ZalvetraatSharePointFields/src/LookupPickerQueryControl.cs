@@ -1,13 +1,15 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 
 namespace Zalvetra.at.SharePoint.Fields {
     /// <summary>
     /// Query control of the LookupPicker dialog: searches the lookup list of the dialog's picker
-    /// with the picker's own search (LookupPicker.SearchListItems) and shows the display columns.
+    /// with the picker's own search (LookupPicker.SearchListItems), limited to the column chosen in
+    /// the column drop-down, and shows the display columns.
     /// </summary>
     public class LookupPickerQueryControl : SimpleQueryControl {
 
@@ -16,8 +18,23 @@ namespace Zalvetra.at.SharePoint.Fields {
         }
 
         /// <summary>
+        /// Offers the search columns in the column drop-down: the lookup field first, then the
+        /// additional search fields (kept in view state over postbacks).
+        /// </summary>
+        protected override void OnLoad(EventArgs e) {
+            base.OnLoad(e);
+            if (ColumnList.Items.Count == 0) {
+                SPList list = ((LookupPickerDialog)PickerDialog).List;
+                foreach (string column in LookupPicker.PickerData.AllSearchFields.Distinct()) {
+                    ColumnList.Items.Add(new ListItem(list.Fields.GetField(column).Title, column));
+                }
+            }
+        }
+
+        /// <summary>
         /// Fills the dialog's results with one row per matching item: the display columns plus
-        /// "ID". An empty search lists all items only when the picker allows show all.
+        /// "ID". An empty search lists all items only when the picker allows show all; otherwise
+        /// only items whose chosen column (groupName) holds the text are shown.
         /// </summary>
         protected override int IssueQuery(string search, string groupName, int pageIndex, int pageSize) {
             LookupPickerData pickerData = LookupPicker.PickerData;
@@ -31,6 +48,8 @@ namespace Zalvetra.at.SharePoint.Fields {
                 table.Columns.Add(column);
             }
             foreach (SPListItem item in LookupPicker.SearchListItems(search)) {
+                if (!string.IsNullOrEmpty(search) && !string.IsNullOrEmpty(groupName)
+                    && Convert.ToString(item[groupName]).IndexOf(search, StringComparison.OrdinalIgnoreCase) < 0) continue;
                 DataRow row = table.NewRow();
                 foreach (DataColumn column in table.Columns) {
                     row[column] = Convert.ToString(item[column.ColumnName]).Replace("string;#", "");

@@ -17,14 +17,15 @@ namespace Zalvetra.Example
 		static readonly XNamespace Ns = "http://schemas.microsoft.com/sharepoint/";
 		static readonly List<Guid> featureIds = new List<Guid>();
 
-		/// <summary>Activates every feature found in the definition folders (Feature.xml) at its scope on the farm, web application, root site or root web.</summary>
+		/// <summary>Activates every feature found in the definition folders (Feature.xml) at its scope on the farm, web application, root site or root web;
+		/// hidden features are left to what activates them (stapling).</summary>
 		public static void ActivateAll(SPSite site, IEnumerable<string> definitionFolders)
 		{
 			foreach (var file in definitionFolders.SelectMany(d => Directory.GetFiles(d, "*.xml", SearchOption.AllDirectories))
 				.Where(f => Path.GetFileName(f).Equals("Feature.xml", StringComparison.OrdinalIgnoreCase) && !f.Contains("/bin/") && !f.Contains("/obj/")))
 			{
 				var x = XDocument.Load(file).Root;
-				if (x.Name != Ns + "Feature") continue;
+				if (x.Name != Ns + "Feature" || string.Equals((string)x.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase)) continue;
 				var id = new Guid((string)x.Attribute("Id"));
 				switch (((string)x.Attribute("Scope") ?? "Web").ToLowerInvariant())
 				{

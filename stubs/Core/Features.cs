@@ -282,6 +282,17 @@ namespace Microsoft.SharePoint
 			provider.Provision(new SPWebProvisioningProperties(web, t.ProvisionData));
 		}
 
+		/// <summary>Activates on the web the features stapled to its template: FeatureSiteTemplateAssociation elements of the active farm, web application and site features.</summary>
+		internal static void ActivateStapledFeatures(SPWeb web, string template)
+		{
+			var active = SPWebService.ContentService.Features.Cast<SPFeature>().Concat(web.Site.WebApplication.Features.Cast<SPFeature>()).Concat(web.Site.Features.Cast<SPFeature>());
+			foreach (var el in active.SelectMany(f => f.Definition.GetElementDefinitions(CultureInfo.InvariantCulture)).Where(e => e.ElementType == "FeatureSiteTemplateAssociation").Select(e => (XmlElement)e.XmlDefinition).ToList())
+			{
+				var id = new Guid(el.GetAttribute("Id"));
+				if (string.Equals(el.GetAttribute("TemplateName"), template, StringComparison.OrdinalIgnoreCase) && web.Features[id] == null) web.Features.Add(id);
+			}
+		}
+
 		/// <summary>Provisions the element kinds the project's feature files use: Field, ContentType, ListInstance, Receivers (CustomAction and Control are read by the host from GetElementDefinitions).</summary>
 		internal static void ProvisionElements(SPFeature feature)
 		{

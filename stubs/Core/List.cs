@@ -270,9 +270,15 @@ namespace Microsoft.SharePoint
 		public string Name { get { return item.Name; } }
 		public string Url { get { return item.Url; } }
 		public string ServerRelativeUrl { get { return item.FileRef; } }
-		/// <summary>Nobody checks files out in this stand-in.</summary>
-		public SPUser CheckedOutByUser { get { return null; } }
-		public SPUser CheckedOutBy { get { return null; } }
+		/// <summary>The user the file is checked out to (login kept in the stored row as CheckoutUser), or null.</summary>
+		public SPUser CheckedOutByUser { get { object v; return item.Values.TryGetValue("CheckoutUser", out v) && v != null ? item.Web.SiteUsers[(string)v] : null; } }
+		public SPUser CheckedOutBy { get { return CheckedOutByUser; } }
+		/// <summary>Checks the file out to the current user, at once (no Update needed).</summary>
+		public void CheckOut()
+		{
+			item.Values["CheckoutUser"] = item.Web.CurrentUser.LoginName;
+			if (item.Row != null) item.Row["CheckoutUser"] = item.Values["CheckoutUser"];
+		}
 	}
 
 	public partial class SPView

@@ -229,7 +229,7 @@ namespace Microsoft.SharePoint
 			return Uri.UnescapeDataString(path.TrimEnd('/'));
 		}
 
-		/// <summary>Applies a web template (name "NAME#configuration") to this web: records it and runs the template's provisioning.</summary>
+		/// <summary>Applies a web template (name "NAME#configuration") to this web: records it, runs the template's provisioning and activates the features stapled to it.</summary>
 		public void ApplyWebTemplate(string strWebTemplate)
 		{
 			var name = strWebTemplate;
@@ -239,6 +239,7 @@ namespace Microsoft.SharePoint
 			S.WebTemplate = name;
 			S.Configuration = config;
 			SPDefinitions.ProvisionWeb(this, name, config);
+			SPDefinitions.ActivateStapledFeatures(this, name + "#" + config);
 		}
 
 		public void Update() { }

@@ -90,10 +90,17 @@ namespace Microsoft.SharePoint.WebControls
 		public bool IsValid { get { return isValid; } set { isValid = value; } }
 		public string ErrorMessage { get; set; }
 
-		/// <summary>The value stored in the item for this field.</summary>
+		/// <summary>The value stored in the item for this field, typed as the field's values (stored text through Field.GetFieldValue).</summary>
 		public object ItemFieldValue
 		{
-			get { var item = ListItem; return item == null || FieldName == null ? null : item[FieldName]; }
+			get
+			{
+				var item = ListItem;
+				if (item == null || FieldName == null) return null;
+				var value = item[FieldName];
+				var field = Field;
+				return value is string && field != null ? field.GetFieldValue((string)value) : value;
+			}
 			set { ListItem[FieldName] = value; }
 		}
 

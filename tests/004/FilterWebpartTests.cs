@@ -132,7 +132,7 @@ namespace Zalvetra.Tests.FilterWebpart
 					((IHttpHandler)new WebPartPage { Part = Part }).ProcessRequest(http);
 					http.Response.Flush();
 				}
-				finally { HttpContext.Current = null; }
+				finally { HttpContext.Current = null; SPContext.SetCurrentUserLogin(null); }
 				Headers = request.Headers;
 				return Html = Encoding.UTF8.GetString(request.Out.ToArray());
 			}

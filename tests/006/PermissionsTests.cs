@@ -8,7 +8,7 @@ namespace Zalvetra.Tests.SharePoint
 	[Collection("006 entities")]
 	public class PermissionsTests
 	{
-		/// <summary>Job 6: the callback gets an elevated web and the item or entity loaded again through it.</summary>
+		/// <summary>Job 6: the callback gets an elevated web and the item or entity loaded again through it; null for a checked-out file.</summary>
 		[Fact]
 		public void Elevated_code_gets_a_reloaded_item_and_entity()
 		{
@@ -23,6 +23,12 @@ namespace Zalvetra.Tests.SharePoint
 			Assert.NotSame(item, reloaded);
 			Assert.Equal("secret", reloaded.Title);
 			Permissions.RunWithElevatedPrivileges(web, (w, i) => reloaded = i);
+			Assert.Null(reloaded);
+			var doc = web.NewList("Docs", SPListTemplateType.DocumentLibrary).AddItem("draft");
+			Permissions.RunWithElevatedPrivileges(doc, (w, i) => reloaded = i);
+			Assert.Equal(doc.ID, reloaded.ID);
+			doc.File.CheckOut();
+			Permissions.RunWithElevatedPrivileges(doc, (w, i) => reloaded = i);
 			Assert.Null(reloaded);
 
 			var entity = new Item(item);

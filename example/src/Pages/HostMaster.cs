@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.UI;
@@ -13,6 +14,7 @@ namespace Zalvetra.Example.Pages
 	/// The host's master page: top navigation, the AdditionalPageHead delegate controls of the active features, and a plain
 	/// ribbon row with the custom actions (CommandUI.Ribbon...) that apply to the page. A ribbon button asks the page's
 	/// ribbon controller functions (emitted by the project's RibbonScriptLoader) whether it handles the command and runs it.
+	/// Buttons whose id the page's code trimmed on the master's SPRibbon (SPRibbon.TrimById) are not shown.
 	/// </summary>
 	public class HostMaster : MasterPage
 	{
@@ -39,6 +41,7 @@ namespace Zalvetra.Example.Pages
 			}
 
 			// ribbon buttons of the custom actions for this page
+			var buttons = new Dictionary<Control, string>();
 			var location = ctx.FormContext == null ? (ctx.List != null ? "CommandUI.Ribbon.ListView" : "CommandUI.Ribbon")
 				: ctx.FormContext.FormMode == SPControlMode.Display ? "CommandUI.Ribbon.DisplayForm"
 				: ctx.FormContext.FormMode == SPControlMode.Edit ? "CommandUI.Ribbon.EditForm" : "CommandUI.Ribbon.NewForm";
@@ -50,10 +53,18 @@ namespace Zalvetra.Example.Pages
 				foreach (XmlElement button in action.GetElementsByTagName("Button"))
 				{
 					var command = button.GetAttribute("Command");
-					Ribbon.Controls.Add(new LiteralControl("<input type=\"button\" disabled=\"disabled\" data-command=\"" + H(command) + "\" value=\"" + H(button.GetAttribute("LabelText")) + "\" onclick=\"hostRibbonCommand('"
-						+ HttpUtility.JavaScriptStringEncode(command) + "')\" />"));
+					var literal = new LiteralControl("<input type=\"button\" disabled=\"disabled\" data-command=\"" + H(command) + "\" value=\"" + H(button.GetAttribute("LabelText")) + "\" onclick=\"hostRibbonCommand('"
+						+ HttpUtility.JavaScriptStringEncode(command) + "')\" />");
+					Ribbon.Controls.Add(literal);
+					buttons[literal] = button.GetAttribute("Id");
 				}
 			}
+			// trimming happens in the controls' PreRender (RibbonScriptLoader), so the buttons are hidden after it
+			Page.PreRenderComplete += (s, a) =>
+			{
+				var ribbon = SPRibbon.GetCurrent(Page);
+				foreach (var b in buttons) b.Key.Visible = ribbon == null || !ribbon.IsTrimmed(b.Value);
+			};
 			Page.ClientScript.RegisterStartupScript(typeof(HostMaster), "ribbon", @"
 function hostRibbonCommand(cmd) { if (typeof ribbonControllerCanHandleCommand == 'function' && ribbonControllerCanHandleCommand(cmd)) ribbonControllerHandleCommand(cmd); }
 (function () {
