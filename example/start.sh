@@ -8,7 +8,7 @@ OUT=example/bin/${ZBUILD:+$ZBUILD/}Debug/net48
 if [ "${ZALVETRA_NO_BUILD:-}" != "1" ]; then
   dotnet build example/Example.csproj -nologo -v q -clp:NoSummary >&2
 fi
-CFG=example/run/etc
+CFG=example/run/${ZBUILD:+$ZBUILD/}etc
 rm -rf "$CFG" && mkdir -p "$CFG"
 cp -r /etc/mono "$CFG/"
 sed -i '/System.Web.Entity/d' "$CFG/mono/4.5/web.config"

@@ -8,7 +8,7 @@ using System.Web.Hosting;
 
 namespace Zalvetra.Example
 {
-	/// <summary>Console start: lays out the ASP.NET application folder example/run/app (the host's pages, the project's
+	/// <summary>Console start: lays out the ASP.NET application folder example/run/[ZBUILD/]app (the host's pages, the project's
 	/// _layouts and _controltemplates files, bin), creates the ASP.NET app domain and starts the host inside it.</summary>
 	public static class Program
 	{
@@ -18,7 +18,8 @@ namespace Zalvetra.Example
 			var exeDir = AppDomain.CurrentDomain.BaseDirectory;
 			var repo = exeDir;
 			while (!File.Exists(Path.Combine(repo, "Zalvetra.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
-			var appDir = Path.Combine(repo, "example", "run", "app");
+			// one application folder per build folder (ZBUILD), so hosts started from different builds don't share it
+			var appDir = Path.Combine(repo, "example", "run", Environment.GetEnvironmentVariable("ZBUILD") ?? "", "app");
 			if (Directory.Exists(appDir)) Directory.Delete(appDir, true);
 			Copy(Path.Combine(repo, "example", "site"), appDir);
 

@@ -343,7 +343,11 @@ namespace Microsoft.SharePoint.WebControls
 
 		protected virtual void RenderFieldForInput(HtmlTextWriter output)
 		{
+			// no indent: a multi-line text box writes its text after a new line, and indent tabs would become part of the value
+			var indent = output.Indent;
+			output.Indent = 0;
 			RenderChildren(output);
+			output.Indent = indent;
 		}
 
 		protected virtual void RenderValidationMessage(HtmlTextWriter output)

@@ -222,6 +222,8 @@ namespace Microsoft.SharePoint.WebControls
 		{
 			box = new TextBox { ID = (ID ?? "DateTimeField") + "Date", Columns = DateOnly ? 10 : 16 };
 			Controls.Add(box);
+			// Created late, the box misses ASP.NET's post data pass: the posted text wins over view state.
+			if (Page != null && Page.IsPostBack && Page.Request.Form[box.UniqueID] != null) box.Text = Page.Request.Form[box.UniqueID];
 		}
 
 		protected override void OnPreRender(EventArgs e)

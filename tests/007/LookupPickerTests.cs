@@ -177,6 +177,17 @@ namespace Zalvetra.Tests.Fields
 			query.ExecuteQuery();
 			Assert.Equal(0, dialog.Results.Rows.Count);
 			Assert.Equal("Keine Übereinstimmung gefunden", dialog.ErrorMessage);
+
+			// The column drop-down offers the search columns; the chosen one limits the search.
+			typeof(Control).GetMethod("OnLoad", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(query, new object[] { EventArgs.Empty });
+			var columns = (DropDownList)query.FindControl("ColumnList");
+			Assert.Equal(new[] { "Title", "City" }, columns.Items.Cast<ListItem>().Select(i => i.Value).ToArray());
+			((TextBox)query.FindControl("QueryText")).Text = "Linz";
+			query.ExecuteQuery();
+			Assert.Equal(0, dialog.Results.Rows.Count);
+			columns.SelectedValue = "City";
+			query.ExecuteQuery();
+			Assert.Equal("Gamma", (string)dialog.Results.Rows.Cast<System.Data.DataRow>().Single()["Title"]);
 		}
 
 		/// <summary>The search: typed text in the lookup or an extra search column, limited to the chosen content types.</summary>
@@ -212,7 +223,14 @@ namespace Zalvetra.Tests.Fields
 			var part = new LookupFilter { ID = "filter", WebID = web.ID, ListID = customers.ID, LookupField = "Title", AdditionalSearchFields = new[] { "City" }, AdditionalDisplayFields = new string[0], ContentTypes = new string[0], SearchScope = "Recursive" };
 			var editor = (LookupFilterEditorPart)part.CreateEditorParts()[0];
 			// The tool pane hands the part to its editor parts (Mono's EditorPart keeps it in a private field).
-			typeof(EditorPart).GetField("webPartToEdit", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(editor, part);
+			var webPartToEdit = typeof(EditorPart).GetField("webPartToEdit", BindingFlags.Instance | BindingFlags.NonPublic);
+			// A part not configured yet: no web chosen, so no lists to offer.
+			var blankPart = new LookupFilter { ID = "blank" };
+			var blank = (LookupFilterEditorPart)blankPart.CreateEditorParts()[0];
+			webPartToEdit.SetValue(blank, blankPart);
+			blank.SyncChanges();
+			Assert.Equal(new[] { "" }, Find<DropDownList>(blank.Controls[0], blank.ID + "Lists").Items.Cast<ListItem>().Select(i => i.Value).ToArray());
+			webPartToEdit.SetValue(editor, part);
 			editor.SyncChanges();
 			var panel = editor.Controls[0]; // Mono's Part keeps its children in its own (newslot) Controls
 			var display = Find<CheckBoxList>(panel, editor.ID + "AdditionalDisplayColumns");

@@ -17,6 +17,8 @@ namespace Zalvetra.Example.Pages
 	public class ToolPane : CompositeControl
 	{
 		static readonly FieldInfo webPartToEditField = typeof(EditorPart).GetField("webPartToEdit", BindingFlags.Instance | BindingFlags.NonPublic);
+		// Mono's EditorPart.OnPreRender throws unless its zone is set, which only an EditorZone would do: the tool pane is their zone
+		static readonly FieldInfo editorZoneField = typeof(EditorPart).GetField("zone", BindingFlags.Instance | BindingFlags.NonPublic);
 
 		readonly WebPart part;
 		readonly WebPartPages.PartEntry entry;
@@ -46,6 +48,7 @@ namespace Zalvetra.Example.Pages
 					{
 						MonoParts.ShareControls(ep);
 						webPartToEditField.SetValue(ep, part);
+						editorZoneField.SetValue(ep, this);
 						if (string.IsNullOrEmpty(ep.ID)) ep.ID = "EditorPart" + editorParts.Count;
 						editorParts.Add(ep);
 						Controls.Add(new LiteralControl("<fieldset><legend>" + System.Web.HttpUtility.HtmlEncode(ep.Title) + "</legend>"));
