@@ -1,3 +1,4 @@
+// Example host, a plain stand-in for SharePoint's web front end (not SharePoint, not part of the product).
 using System.Reflection;
 using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;

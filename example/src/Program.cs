@@ -1,3 +1,4 @@
+// Example host, a plain stand-in for SharePoint's web front end (not SharePoint, not part of the product).
 using System;
 using System.Configuration;
 using System.IO;
