@@ -5,6 +5,6 @@ cd "$(dirname "$0")/.."
 mkdir -p /tmp/zalvetra-mail
 if ! (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null; then
   nohup /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox /tmp/zalvetra-mail >/tmp/zalvetra-smtp.log 2>&1 &
-  sleep 2
+  for i in $(seq 1 30); do (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null && break; sleep 1; done
 fi
 dotnet test Zalvetra.sln
