@@ -336,7 +336,7 @@ namespace zalvetra.at.FilterWebpart
 												t.Title = sPField.Title;
 											}
 										}
-										else if (t.SearchFields != null && t.SearchFields.Count<string>() > 0)
+										else if (t.SearchFields.Count<string>() > 0)
 										{
 											t.Title = t.SearchFields.First<string>();
 										}

@@ -186,6 +186,16 @@ namespace Zalvetra.Tests.FilterWebpart
 		}
 
 		[Fact]
+		public void A_text_field_and_two_date_fields_each_keep_their_own_inputs()
+		{
+			var site = new Site { Configure = p => p.FilterFields = "FilterTextField[fields=Status|Title=Status];#FilterDateField[fields=Due|Title=From];#FilterDateField[fields=Due|Title=To]" };
+			site.List.DefaultView.RowLimit = 10;
+			site.Run("", null);
+			site.Post("", "__EVENTTARGET", SearchButton, "__EVENTARGUMENT", "SearchClick", site.Part.Filter.FilterFields[1].FilterControl.UniqueID, "Clos");
+			Assert.Equal(new[] { "Apple tart" }, Rows(site.Html, "Apple pie", "Apple tart", "Banana"));
+		}
+
+		[Fact]
 		public void Export_returns_the_filtered_rows_as_an_excel_download()
 		{
 			var site = new Site();

@@ -15,7 +15,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
     /// Base for one filter input of the filter web part: owns the input control and turns its value
     /// into a query over one or more list fields.
     /// </summary>
-    public abstract class FilterField : WebControl
+    public abstract class FilterField : WebControl, INamingContainer
     {
         private List<SPField> _fields;
         private FilterControl _filtercontainer;
