@@ -34,6 +34,12 @@ namespace Zalvetra.Example
 					if (name == "layouts") Copy(dir, Path.Combine(appDir, "_layouts"));
 					if (name == "controltemplates") Copy(dir, Path.Combine(appDir, "_controltemplates"));
 				}
+			// the stand-in's client files (stubs/Layouts), and the jQuery files the code names, from Debian's libjs-jquery and libjs-jquery-ui
+			Copy(Path.Combine(repo, "stubs", "Layouts"), Path.Combine(appDir, "_layouts"));
+			var scripts = Path.Combine(appDir, "_layouts", "scripts");
+			Directory.CreateDirectory(Path.Combine(scripts, "jquery"));
+			File.Copy("/usr/share/javascript/jquery/jquery.min.js", Path.Combine(scripts, "jquery", "jquery-1.3.2.min.js"), true);
+			File.Copy("/usr/share/javascript/jquery-ui/jquery-ui.min.js", Path.Combine(scripts, "jQuery", "jquery-ui-1.7.3.custom.min.js"), true);
 
 			var bin = Path.Combine(appDir, "bin");
 			Directory.CreateDirectory(bin);
