@@ -41,14 +41,12 @@ namespace Zalvetra.Example
 	}
 
 	/// <summary>
-	/// The project's form view for an item: the content type's form template for the mode (FormTemplates in its
-	/// XmlDocuments, as SharePoint reads it) or a control template named &lt;content type&gt;Form.ascx; the file is looked up
-	/// under /_controltemplates. Null when the project ships none (the plain list form is used).
+	/// The project's form view for an item: the rendering template its content type names for the mode (NewFormTemplateName,
+	/// EditFormTemplateName, DisplayFormTemplateName, from FormTemplates in its XmlDocuments), looked up as &lt;name&gt;.ascx under
+	/// /_controltemplates. Null for SharePoint's own "ListForm" or when no such file exists (the plain list form is used).
 	/// </summary>
 	public static class FormViews
 	{
-		const string FormsNs = "http://schemas.microsoft.com/sharepoint/v3/contenttype/forms";
-
 		public static string Find(SPList list, SPListItem item, SPControlMode mode)
 		{
 			SPContentType ct = null;
@@ -61,15 +59,8 @@ namespace Zalvetra.Example
 			ct = ct ?? list.ContentTypes.Cast<SPContentType>().FirstOrDefault();
 			if (ct == null) return null;
 
-			string name = null;
-			var doc = ct.XmlDocuments[FormsNs];
-			if (doc != null)
-			{
-				var x = System.Xml.Linq.XDocument.Parse(doc).Root;
-				var el = x.Elements().FirstOrDefault(e => e.Name.LocalName == (mode == SPControlMode.New ? "New" : mode == SPControlMode.Edit ? "Edit" : "Display"));
-				if (el != null && el.Value.Trim() != "ListForm") name = el.Value.Trim();
-			}
-			name = name ?? ct.Name + "Form";
+			var name = mode == SPControlMode.New ? ct.NewFormTemplateName : mode == SPControlMode.Edit ? ct.EditFormTemplateName : ct.DisplayFormTemplateName;
+			if (string.IsNullOrEmpty(name) || name == "ListForm") return null;
 			var root = HostingEnvironment.MapPath("~/_controltemplates");
 			if (!Directory.Exists(root)) return null;
 			var file = Directory.GetFiles(root, name + ".ascx", SearchOption.AllDirectories).FirstOrDefault();

@@ -96,6 +96,18 @@ namespace Microsoft.SharePoint
 		public string EditFormUrl { get; set; }
 		public string DisplayFormUrl { get; set; }
 
+		/// <summary>The rendering templates of the content type's forms, as its FormTemplates XML document names them, else "ListForm".</summary>
+		public string NewFormTemplateName { get { return FormTemplateName("New"); } }
+		public string EditFormTemplateName { get { return FormTemplateName("Edit"); } }
+		public string DisplayFormTemplateName { get { return FormTemplateName("Display"); } }
+
+		string FormTemplateName(string form)
+		{
+			var doc = XmlDocuments["http://schemas.microsoft.com/sharepoint/v3/contenttype/forms"];
+			var el = doc == null ? null : XElement.Parse(doc).Elements().FirstOrDefault(e => e.Name.LocalName == form);
+			return el == null || el.Value.Trim().Length == 0 ? "ListForm" : el.Value.Trim();
+		}
+
 		/// <summary>The fields this content type links to (from its list, or else from the web's available fields).</summary>
 		public SPFieldCollection Fields
 		{

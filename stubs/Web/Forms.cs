@@ -463,29 +463,37 @@ namespace Microsoft.SharePoint.WebControls
 	}
 
 	/// <summary>
-	/// Saves the form's item: on click it validates the page, writes every visible field control's value into the item,
-	/// calls SaveItem (Update when the page is valid) and then RedirectAfterSave (to the Source parameter, else the list's default view).
+	/// Saves the form's item through its child button: the button's click bubbles to OnBubbleEvent, which validates the page,
+	/// writes every visible field control's value into the item, calls SaveItem (Update when the page is valid) and, when
+	/// that returns true, redirects (to the Source parameter, else the list's default view).
 	/// An SPException from saving (e.g. a receiver cancelling) is shown next to the button and nothing is saved.
 	/// </summary>
-	public partial class SaveButton : FormComponent, IPostBackEventHandler
+	public partial class SaveButton : FormComponent
 	{
 		string text = "Save";
 		string saveError;
+		Button button;
 
 		public string Text { get { return text; } set { text = value; } }
 
-		/// <summary>The error the last save attempt ended with, or null.</summary>
-		public string ErrorText { get { return saveError; } }
-
-		void IPostBackEventHandler.RaisePostBackEvent(string eventArgument)
+		protected override void CreateChildControls()
 		{
+			button = new Button { ID = "diidIOSaveItem", CommandName = "SaveItem", CssClass = "ms-ButtonHeightWidth" };
+			Controls.Add(button);
+		}
+
+		protected override bool OnBubbleEvent(object source, EventArgs e)
+		{
+			var command = e as CommandEventArgs;
+			if (command == null || command.CommandName != "SaveItem") return false;
 			Page.Validate();
 			UpdateFieldValuesInItem();
-			if (SaveItem()) RedirectAfterSave();
+			if (SaveItem()) Redirect();
+			return true;
 		}
 
 		/// <summary>Writes the values of the form's field controls (not in Display mode, visible, not excluded) into the item.</summary>
-		protected void UpdateFieldValuesInItem()
+		void UpdateFieldValuesInItem()
 		{
 			var ctx = ItemContext;
 			if (ctx == null || ctx.FormContext == null) return;
@@ -512,7 +520,7 @@ namespace Microsoft.SharePoint.WebControls
 			}
 		}
 
-		protected virtual void RedirectAfterSave()
+		void Redirect()
 		{
 			var url = Page.Request.QueryString["Source"];
 			if (string.IsNullOrEmpty(url)) url = List.DefaultViewUrl;
@@ -521,13 +529,9 @@ namespace Microsoft.SharePoint.WebControls
 
 		protected override void Render(HtmlTextWriter output)
 		{
-			output.AddAttribute(HtmlTextWriterAttribute.Type, "submit");
-			output.AddAttribute(HtmlTextWriterAttribute.Name, UniqueID);
-			output.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
-			output.AddAttribute(HtmlTextWriterAttribute.Value, Text ?? "");
-			output.AddAttribute(HtmlTextWriterAttribute.Class, "ms-ButtonHeightWidth");
-			output.RenderBeginTag(HtmlTextWriterTag.Input);
-			output.RenderEndTag();
+			EnsureChildControls();
+			button.Text = Text ?? "";
+			RenderChildren(output);
 			if (saveError != null)
 			{
 				output.AddAttribute(HtmlTextWriterAttribute.Class, "ms-formvalidation");

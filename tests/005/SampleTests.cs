@@ -75,6 +75,14 @@ namespace Zalvetra.Tests.FrameworkSample
 			Assert.Equal(new[] { 0, 0 }, Counts(departments, sales, it));
 		}
 
+		/// <summary>The Employee content type names 005's EmployeeForm template (ControlTemplates) for its forms.</summary>
+		[Fact]
+		public void Employee_content_type_names_its_form_templates()
+		{
+			var ct = SampleWeb().GetList("Lists/Employees").ContentTypes["Employee"];
+			Assert.Equal(new[] { "EmployeeForm", "EmployeeForm", "EmployeeForm" }, new[] { ct.NewFormTemplateName, ct.EditFormTemplateName, ct.DisplayFormTemplateName });
+		}
+
 		[Fact]
 		public void AddEmployee_command_redirects_to_employees_new_form_with_selected_department()
 		{

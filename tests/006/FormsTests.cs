@@ -31,6 +31,7 @@ namespace Zalvetra.Tests.SharePoint
 				Controls.Add(LowerSaveButton = new SaveButtonEx { ID = "LowerSaveButton" });
 			}
 
+			protected override void OnInit(EventArgs e) { AllowRedirection = Request.QueryString["Stay"] == null; base.OnInit(e); }
 			protected override void OnValidSave() { Saved = true; }
 			protected override void OnInvalidSave() { Refused = true; }
 		}
@@ -74,7 +75,7 @@ namespace Zalvetra.Tests.SharePoint
 
 		static string Save(string title)
 		{
-			return "__EVENTTARGET=" + HttpUtility.UrlEncode("Form$UpperSaveButton") + "&" + HttpUtility.UrlEncode("Form$ListFieldIterator$Title$TextField") + "=" + title;
+			return "__EVENTTARGET=&" + HttpUtility.UrlEncode("Form$UpperSaveButton$diidIOSaveItem") + "=Speichern&" + HttpUtility.UrlEncode("Form$ListFieldIterator$Title$TextField") + "=" + title;
 		}
 
 		/// <summary>Job 7: a BaseForm saves a new item, refuses a duplicate in its unique field with the resource text, shows no save button in display mode.</summary>
@@ -128,6 +129,44 @@ namespace Zalvetra.Tests.SharePoint
 
 			Run(web, orders, SPControlMode.New, 0, "Source=" + HttpUtility.UrlEncode(customers.DefaultViewUrl), out page);
 			Assert.Null(page.Item.ListItem["Customer"]);
+		}
+
+		/// <summary>The pre-fill runs only when the form opens, so a refused save keeps the picked item; a Source that is no list is skipped.</summary>
+		[Fact]
+		public void Prefill_only_on_opening_and_only_from_a_list()
+		{
+			var web = LibSite.NewWeb();
+			var customers = web.NewList("Customers", SPListTemplateType.GenericList);
+			var a = customers.AddItem("A");
+			var b = customers.AddItem("B");
+			var orders = web.NewList("Orders", SPListTemplateType.GenericList);
+			orders.Fields.AddLookup("Customer", customers.ID, false);
+			HostPage page;
+			var query = "Source=" + HttpUtility.UrlEncode(customers.DefaultViewUrl + "?SelectedID=" + b.ID) + "&" + HttpUtility.UrlEncode("Form$ListFieldIterator$Customer$LookupField") + "=" + a.ID + "&";
+
+			Assert.Contains("selected=\"selected\" value=\"" + a.ID + "\"", Run(web, orders, SPControlMode.New, 0, query + Save(""), out page));
+			Assert.True(page.Form.Refused);
+			Run(web, orders, SPControlMode.New, 0, query + Save("x"), out page);
+			Assert.Equal(a.ID, new SPFieldLookupValue(Convert.ToString(orders.Items[0]["Customer"])).LookupId);
+
+			foreach (var source in new[] { "/", "/SitePages/LookupFilter.aspx", "?SelectedID=" + b.ID })
+				Assert.Contains("LookupField", Run(web, orders, SPControlMode.New, 0, "Source=" + HttpUtility.UrlEncode(source), out page));
+		}
+
+		/// <summary>"Speichern" saves and returns to the Source; with AllowRedirection off the form stays.</summary>
+		[Fact]
+		public void Save_returns_to_the_Source_unless_redirection_is_off()
+		{
+			var web = LibSite.NewWeb();
+			var list = web.NewList("People", SPListTemplateType.GenericList);
+			HostPage page;
+
+			Run(web, list, SPControlMode.New, 0, "Source=" + HttpUtility.UrlEncode(list.DefaultViewUrl) + "&" + Save("Ann"), out page);
+			Assert.Equal(list.DefaultViewUrl, page.Response.RedirectLocation);
+			Run(web, list, SPControlMode.New, 0, "Stay=1&" + Save("Bob"), out page);
+			Assert.True(page.Form.Saved);
+			Assert.Null(page.Response.RedirectLocation);
+			Assert.Equal(new[] { "Ann", "Bob" }, Titles(list));
 		}
 
 		[Fact]

@@ -52,6 +52,7 @@ namespace Zalvetra.Tests.SharePoint
 		protected TaskOnlyReceiver()
 		{
 			AddItemEventConfig(new ItemEventConfig { EventTypes = new[] { SPEventReceiverType.ItemAdded }, Callback = a => Log.Add(a.Entity.Title) });
+			AddItemEventConfig(new ItemEventConfig { EventTypes = new[] { SPEventReceiverType.ItemDeleted }, Callback = a => Log.Add("deleted") });
 		}
 	}
 
@@ -135,6 +136,16 @@ namespace Zalvetra.Tests.SharePoint
 			list.AddItem("item", "Item");
 			list.AddItem("task", "Task");
 			Assert.Equal(new[] { "task" }, TaskOnlyReceiver.Log);
+		}
+
+		/// <summary>A LimitToContentType receiver runs its ItemDeleted handlers, though the item is gone then.</summary>
+		[Fact]
+		public void Content_type_limited_receiver_runs_ItemDeleted_handlers()
+		{
+			var task = ListWith(typeof(TaskOnlySubReceiver)).AddItem("task", "Task");
+			TaskOnlyReceiver.Log.Clear();
+			task.Delete();
+			Assert.Equal(new[] { "deleted" }, TaskOnlyReceiver.Log);
 		}
 	}
 }

@@ -47,15 +47,8 @@ namespace Zalvetra.at.SharePoint.Controls
             {
                 OnValidSave(this, EventArgs.Empty);
             }
-            return true;
-        }
-
-        protected override void RedirectAfterSave()
-        {
-            if (AllowRedirection)
-            {
-                base.RedirectAfterSave();
-            }
+            // SaveButton's OnBubbleEvent redirects only after SaveItem returned true.
+            return AllowRedirection;
         }
     }
 }

@@ -129,11 +129,13 @@ namespace Zalvetra.at.SharePoint.Forms
     {
       base.OnPreRender(e);
 
-      // On a new item opened from another list, the "Source" URL is used to pick that list's
-      // lookup and preselect the item named by its SelectedID parameter.
-      if (SPContext.Current.FormContext.FormMode == SPControlMode.New && Page.Request.QueryString.AllKeys.Contains("Source"))
+      // When a new item's form opens (not on its postbacks) from another list, the "Source" URL is
+      // used to pick that list's lookup and preselect the item named by its SelectedID parameter.
+      if (!Page.IsPostBack && SPContext.Current.FormContext.FormMode == SPControlMode.New && Page.Request.QueryString.AllKeys.Contains("Source"))
       {
-        var sourceList = SPContext.Current.Web.GetList(Page.Request.QueryString["Source"]);
+        SPList sourceList = null;
+        // A Source that is no list's URL (e.g. "/" or a page) leaves sourceList null.
+        try { sourceList = SPContext.Current.Web.GetList(Page.Request.QueryString["Source"]); } catch (System.IO.FileNotFoundException) { }
         // Skipped when the source is the same list, since a lookup to itself would not be a caller
         // reference.
         if(sourceList != null && sourceList.ID != SPContext.Current.List.ID )

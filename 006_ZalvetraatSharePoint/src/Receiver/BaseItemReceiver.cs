@@ -136,8 +136,9 @@ namespace Zalvetra.at.SharePoint.Receiver
                 var limitToContentTypes = GetType().GetCustomAttributes(typeof (LimitToContentTypeAttribute), true).Cast<LimitToContentTypeAttribute>();
 
                 // With no LimitToContentType attribute every content type is processed. Otherwise,
-                // an item whose type descends from none of the listed ids is skipped entirely.
-                if (limitToContentTypes.Count() > 0 && !limitToContentTypes.Any(l => l.ContentTypeIds.Any(cid => cid.IsParentOf(entity.ContentTypeId))))
+                // an item whose type descends from none of the listed ids is skipped entirely. After a
+                // delete the item is gone and its type unknown, so ItemDeleted is not limited.
+                if (limitToContentTypes.Count() > 0 && properties.EventType != SPEventReceiverType.ItemDeleted && !limitToContentTypes.Any(l => l.ContentTypeIds.Any(cid => cid.IsParentOf(entity.ContentTypeId))))
                 {
                     return;
                 }
