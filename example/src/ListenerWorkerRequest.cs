@@ -17,7 +17,7 @@ namespace Zalvetra.Example
 		readonly MemoryStream output = new MemoryStream();
 		readonly List<KeyValuePair<string, string>> headers = new List<KeyValuePair<string, string>>();
 		int status = 200;
-		string statusText = "OK";
+		string statusText = "OK", charset;
 		bool ended;
 
 		public ListenerWorkerRequest(HttpListenerContext ctx, string appPath, string physicalDir, string path)
@@ -83,7 +83,13 @@ namespace Zalvetra.Example
 		public override int GetTotalEntityBodyLength() { return body.Length; }
 		public override int ReadEntityBody(byte[] buffer, int size) { return 0; }
 
-		public override void SendStatus(int statusCode, string statusDescription) { status = statusCode; statusText = statusDescription; }
+		public override void SendStatus(int statusCode, string statusDescription)
+		{
+			status = statusCode;
+			statusText = statusDescription;
+			// Mono's HttpResponse leaves the charset out of text/html; ASP.NET sends the response's (from ContentEncoding)
+			if (HttpContext.Current != null) charset = HttpContext.Current.Response.Charset;
+		}
 		public override void SendKnownResponseHeader(int index, string value) { headers.Add(new KeyValuePair<string, string>(GetKnownResponseHeaderName(index), value)); }
 		public override void SendUnknownResponseHeader(string name, string value) { headers.Add(new KeyValuePair<string, string>(name, value)); }
 		public override void SendResponseFromMemory(byte[] data, int length) { output.Write(data, 0, length); }
@@ -116,7 +122,7 @@ namespace Zalvetra.Example
 					switch (h.Key.ToLowerInvariant())
 					{
 						case "content-length": case "transfer-encoding": case "connection": case "keep-alive": case "server": case "date": break;
-						case "content-type": res.ContentType = h.Value; break;
+						case "content-type": res.ContentType = h.Value.StartsWith("text/") && !h.Value.Contains("charset=") && !string.IsNullOrEmpty(charset) ? h.Value + "; charset=" + charset : h.Value; break;
 						case "location": res.RedirectLocation = h.Value; break;
 						default: res.Headers.Add(h.Key, h.Value); break;
 					}

@@ -24,7 +24,11 @@ namespace Zalvetra.Example
 			{
 				var http = ((HttpApplication)s).Context;
 				var original = http.Items[OriginalPathKey] as string;
-				if (original != null) http.RewritePath(original, "", http.Request.QueryString.Count > 0 ? http.Request.Url.Query.Substring(1) : "", false);
+				if (original == null) return;
+				http.RewritePath(original, "", http.Request.QueryString.Count > 0 ? http.Request.Url.Query.Substring(1) : "", false);
+				// and the page sits at that url, so its relative links (href="#") stay as they are, not resolved against the host page's folder
+				var page = http.Handler as System.Web.UI.Page;
+				if (page != null) page.AppRelativeVirtualPath = VirtualPathUtility.ToAppRelative(original);
 			};
 		}
 
@@ -47,6 +51,15 @@ namespace Zalvetra.Example
 			if (rest.StartsWith("_layouts/", StringComparison.OrdinalIgnoreCase) || rest.StartsWith("_controltemplates/", StringComparison.OrdinalIgnoreCase) || rest.StartsWith("_host/", StringComparison.OrdinalIgnoreCase))
 			{
 				target = "/" + rest;
+				// SharePoint's own images (gosearch.gif, blank.gif, ...) are not here: a missing one answers a blank image
+				if (rest.StartsWith("_layouts/images/", StringComparison.OrdinalIgnoreCase) && (rest.EndsWith(".gif", StringComparison.OrdinalIgnoreCase) || rest.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
+					&& !System.IO.File.Exists(http.Server.MapPath(target)))
+				{
+					http.Response.ContentType = "image/gif";
+					http.Response.BinaryWrite(Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7"));
+					http.ApplicationInstance.CompleteRequest();
+					return;
+				}
 				var listId = http.Request.QueryString["List"] ?? http.Request.QueryString["ListId"];
 				Guid id;
 				if (listId != null && Guid.TryParse(listId, out id)) ctx.List = web.Lists[id];
