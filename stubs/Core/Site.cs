@@ -266,6 +266,8 @@ namespace Microsoft.SharePoint
 			var parentWeb = parent ?? site.RootWeb;
 			var s = new SPWeb.State { Site = site.S, Parent = parentWeb.S, Title = strTitle, Description = strDescription, Language = (int)nLCID,
 				ServerRelativeUrl = SPUrlUtilityCore.Combine(parentWeb.ServerRelativeUrl, strWebUrl.Trim('/')) };
+			if (site.S.Webs.Any(w => string.Equals(w.ServerRelativeUrl, s.ServerRelativeUrl, StringComparison.OrdinalIgnoreCase)))
+				throw new SPException("The Web site address \"" + s.ServerRelativeUrl + "\" is already in use.");
 			site.S.Webs.Add(s);
 			var web = new SPWeb(site, s);
 			web.InitNewWeb();

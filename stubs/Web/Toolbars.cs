@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using Microsoft.SharePoint.Utilities;
 
 namespace Microsoft.SharePoint.WebControls
 {
@@ -176,7 +177,7 @@ namespace Microsoft.SharePoint.WebControls
 	/// <summary>A link (NavigateUrl, Text, Attributes).</summary>
 	public partial class SPLinkButton : HyperLink { }
 
-	/// <summary>The toolbar above a list view: a link to the list's new form (coming back to this page) and the view's name.</summary>
+	/// <summary>The toolbar above a list view: a link to the list's new form (coming back to this page), the Actions menu and the view's name.</summary>
 	public partial class ViewToolBar : Control
 	{
 		public SPContext RenderContext { get; set; }
@@ -192,6 +193,14 @@ namespace Microsoft.SharePoint.WebControls
 			output.RenderBeginTag(HtmlTextWriterTag.A);
 			output.Write("New Item");
 			output.RenderEndTag();
+			// the Actions menu in SharePoint's markup: a <menu> of <ie:menuitem> items; a click runs the item's onMenuClick
+			var menuId = ClientID + "_ListActionsMenu";
+			var export = "javascript:EnsureSSImporter();javaScript:ExportList('" + SPUrlUtility.CombineUrl(ctx.Web.ServerRelativeUrl, "/_vti_bin/owssvr.dll") + "?CS=65001&Using=_layouts/query.iqy&List="
+				+ HttpUtility.UrlEncode(ctx.List.ID.ToString("B").ToUpperInvariant()) + (ctx.View != null ? "&View=" + HttpUtility.UrlEncode(ctx.View.ID.ToString("B").ToUpperInvariant()) : "")
+				+ "&RootFolder=" + HttpUtility.UrlEncode(ctx.List.RootFolder.ServerRelativeUrl) + "&CacheControl=1')";
+			output.Write(" &nbsp; <a href=\"#\" onclick=\"var m=document.getElementById('" + menuId + "'); m.style.display = m.style.display == 'none' ? 'block' : 'none'; return false;\">Actions &#9660;</a>");
+			output.Write("<menu type=\"ServerMenu\" id=\"" + menuId + "\" style=\"display:none\"><ie:menuitem type=\"option\" style=\"display:block;cursor:pointer\" text=\"Export to Spreadsheet\" onMenuClick=\""
+				+ HttpUtility.HtmlAttributeEncode(export) + "\" onclick=\"eval(this.getAttribute('onMenuClick'))\">Export to Spreadsheet</ie:menuitem></menu>");
 			if (ctx.View != null)
 			{
 				output.Write(" &nbsp; View: ");

@@ -170,6 +170,14 @@ namespace Microsoft.SharePoint.WebPartPages
 			}
 		}
 
+		/// <summary>SharePoint's paging links post the page's form to the other page's url (so a filter on the page stays): SubmitFormPost.</summary>
+		protected override void OnPreRender(EventArgs e)
+		{
+			base.OnPreRender(e);
+			Page.ClientScript.RegisterClientScriptBlock(typeof(ListViewWebPart), "SubmitFormPost",
+				"if (typeof SubmitFormPost == 'undefined') SubmitFormPost = function (url) { var f = document.forms[0]; f.action = url; f.submit(); };", true);
+		}
+
 		protected override void RenderContents(HtmlTextWriter writer)
 		{
 			RenderView(writer);
@@ -182,9 +190,14 @@ namespace Microsoft.SharePoint.WebPartPages
 			var query = new SPQuery();
 			var queryEl = view.Element("Query");
 			if (queryEl != null) query.Query = string.Concat(queryEl.Nodes().Select(n => n.ToString(SaveOptions.DisableFormatting)));
-			uint rowLimit;
+			uint rowLimit = 0;
 			var rowLimitEl = view.Element("RowLimit");
 			if (rowLimitEl != null && uint.TryParse(rowLimitEl.Value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out rowLimit) && rowLimit > 0) query.RowLimit = rowLimit;
+			// a paged view shows RowLimit rows from SharePoint's paging parameter PageFirstRow (1-based) on, with links to the other pages
+			var paged = query.RowLimit > 0 && string.Equals((string)rowLimitEl.Attribute("Paged"), "TRUE", StringComparison.OrdinalIgnoreCase);
+			int first, shown = 0;
+			if (Page == null || !int.TryParse(Page.Request.QueryString["PageFirstRow"], NumberStyles.Integer, CultureInfo.InvariantCulture, out first) || first < 1) first = 1;
+			if (paged) query.RowLimit = 0;
 			var scope = (string)view.Attribute("Scope");
 			if (!string.IsNullOrEmpty(scope)) query.ViewAttributes = "Scope=\"" + scope + "\"";
 			var fieldNames = view.Element("ViewFields") == null ? new string[0] : view.Element("ViewFields").Elements("FieldRef").Select(f => (string)f.Attribute("Name")).ToArray();
@@ -205,6 +218,8 @@ namespace Microsoft.SharePoint.WebPartPages
 			var source = Page != null ? Page.Request.RawUrl : list.DefaultViewUrl;
 			foreach (SPListItem item in items)
 			{
+				if (paged && ++shown < first) continue;
+				if (paged && shown >= first + rowLimit) break;
 				w.RenderBeginTag(HtmlTextWriterTag.Tr);
 				foreach (var name in fieldNames)
 				{
@@ -217,6 +232,26 @@ namespace Microsoft.SharePoint.WebPartPages
 			}
 			w.RenderEndTag();
 			if (items.Count == 0) w.Write("<p class=\"ms-vb\">There are no items to show in this view.</p>");
+			if (paged && (first > 1 || shown >= first + rowLimit))
+			{
+				w.Write("<table class=\"ms-bottompaging\"><tr><td class=\"ms-paging\">");
+				if (first > 1) w.Write(PagingLink(view, Math.Max(1, first - (int)rowLimit), "&lt; Previous") + " ");
+				w.Write(first.ToString(CultureInfo.InvariantCulture) + " - " + Math.Min(shown, first + (int)rowLimit - 1).ToString(CultureInfo.InvariantCulture));
+				if (shown >= first + rowLimit) w.Write(" " + PagingLink(view, first + (int)rowLimit, "Next &gt;"));
+				w.Write("</td></tr></table>");
+			}
+		}
+
+		/// <summary>A link to the view's page that starts at row pageFirstRow: this page's url with Paged=TRUE, PageFirstRow and View.</summary>
+		string PagingLink(XElement view, int pageFirstRow, string text)
+		{
+			var query = HttpUtility.ParseQueryString(Page.Request.Url.Query);
+			query.Remove("Paged");
+			query.Remove("PageFirstRow");
+			query.Remove("View");
+			var url = Page.Request.Path + "?" + (query.Count > 0 ? query + "&" : "") + "Paged=TRUE&PageFirstRow=" + pageFirstRow.ToString(CultureInfo.InvariantCulture)
+				+ "&View=" + HttpUtility.UrlEncode(ViewGuid ?? (string)view.Attribute("Name"));
+			return "<a href=\"" + HttpUtility.HtmlAttributeEncode(url) + "\" onclick=\"SubmitFormPost(" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(url, true)) + "); return false;\">" + text + "</a>";
 		}
 
 		static SPField FieldOf(SPList list, string internalName)
