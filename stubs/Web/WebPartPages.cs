@@ -218,6 +218,7 @@ namespace Microsoft.SharePoint.WebPartPages
 			var source = Page != null ? Page.Request.RawUrl : list.DefaultViewUrl;
 			foreach (SPListItem item in items)
 			{
+				if (!Shows(list, item)) continue;
 				if (paged && ++shown < first) continue;
 				if (paged && shown >= first + rowLimit) break;
 				w.RenderBeginTag(HtmlTextWriterTag.Tr);

@@ -217,6 +217,55 @@ namespace Zalvetra.Tests.Fields
 			Assert.Null(LookupPickerData.Deserialize(""));
 		}
 
+		/// <summary>A page with the web part manager, a LookupFilter on Customers and the Orders list view connected to it by its Customer column.</summary>
+		class FilterPage : Page
+		{
+			public LookupFilter Filter;
+			public Microsoft.SharePoint.WebPartPages.ListViewWebPart View;
+			protected override void OnInit(EventArgs e)
+			{
+				var manager = new Microsoft.SharePoint.WebPartPages.SPWebPartManager { ID = "WebPartManager" };
+				manager.StaticConnections.Add(new Microsoft.SharePoint.WebPartPages.WebPartConnection { ProviderID = Filter.ID, ConsumerID = View.ID,
+					Transformers = { new Microsoft.SharePoint.WebPartPages.TransformableFilterValuesToFilterValuesTransformer { MappedConsumerParameterName = "Customer" } } });
+				Controls.Add(manager);
+				Controls.Add(Filter);
+				Controls.Add(View);
+				base.OnInit(e);
+			}
+			// The test reads the list view (Mono's own WebPart cannot render its tag; the host renders the filter's).
+			protected override void Render(HtmlTextWriter writer) { View.RenderControl(writer); }
+		}
+
+		[Fact]
+		public void Lookup_filter_picks_a_value_and_the_connected_list_view_shows_only_its_rows()
+		{
+			orders.Fields.AddLookup("Customer", customers.ID, false);
+			orders.DefaultView.ViewFields.Add("Customer");
+			foreach (var c in new[] { alpha, beta, gamma })
+			{
+				var order = orders.Items.Add();
+				order["Title"] = "Order " + c.Title;
+				order["Customer"] = c.ID + ";#" + c.Title;
+				order.Update();
+			}
+			var filter = new LookupFilter { ID = "filter", WebID = web.ID, ListID = customers.ID, LookupField = "Title", AdditionalSearchFields = new[] { "City" } };
+			Func<string> run = () =>
+			{
+				var html = new StringWriter();
+				new FilterPage { Filter = filter, View = new Microsoft.SharePoint.WebPartPages.ListViewWebPart { ID = "orders", ListName = orders.ID.ToString("B") } }
+					.ProcessRequest(new System.Web.HttpContext(new System.Web.HttpRequest("", "http://127.0.0.1/SitePages/LookupFilter.aspx", ""), new System.Web.HttpResponse(html)));
+				return string.Join(",", new[] { alpha, beta, gamma }.Where(c => html.ToString().Contains(">Order " + c.Title + "<")).Select(c => c.Title));
+			};
+			Assert.Null(filter.ParameterValues);
+			var picker = (LookupPicker)filter.Controls[0];
+
+			// Typed by its city: the view shows only that customer's order; cleared, all of them.
+			((IPostBackDataHandler)picker).LoadPostData("p", new NameValueCollection { { "p", "Graz" } });
+			Assert.Equal("Beta Ltd", run());
+			((IPostBackDataHandler)picker).LoadPostData("p", new NameValueCollection { { "p", "" } });
+			Assert.Equal("Alpha Ltd,Beta Ltd,Gamma", run());
+		}
+
 		[Fact]
 		public void Lookup_filter_editor_part_shows_the_parts_settings_and_applies_changes()
 		{

@@ -9,6 +9,8 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebPartPages;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 using SPListViewWebPart = Microsoft.SharePoint.WebPartPages.ListViewWebPart;
 
 namespace Zalvetra.Example.Pages
@@ -16,9 +18,9 @@ namespace Zalvetra.Example.Pages
 	/// <summary>
 	/// The web part pages the host keeps in memory (SharePoint keeps them in the content database): per page url the parts
 	/// in its zone with their personalized property values. List view pages start with the list's ListViewWebPart;
-	/// the declared pages under SitePages start with one project part each. In edit mode parts can be added from the
-	/// gallery (the project's web part classes), removed, and edited in the tool pane (the part's editor parts and its
-	/// [WebBrowsable] properties).
+	/// the declared pages under SitePages start with one project part each (LookupFilter.aspx also with the Employees view,
+	/// connected to it). In edit mode parts can be added from the gallery (the project's web part classes), removed, and
+	/// edited in the tool pane (the part's editor parts and its [WebBrowsable] properties).
 	/// </summary>
 	public static class WebPartPages
 	{
@@ -26,6 +28,7 @@ namespace Zalvetra.Example.Pages
 		{
 			public string Id;
 			public string TypeName;
+			public string List;
 			public Dictionary<string, object> Properties = new Dictionary<string, object>();
 		}
 
@@ -41,6 +44,12 @@ namespace Zalvetra.Example.Pages
 		};
 		public static IEnumerable<string> PageNames { get { return Declared.Keys; } }
 
+		/// <summary>Declared pages whose part is connected to a list view (page, list, the list's column the part's value filters).</summary>
+		static readonly Dictionary<string, string[]> Connected = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+		{
+			{ "LookupFilter.aspx", new[] { "Employees", "fLookupDepartment" } },
+		};
+
 		public static List<PartEntry> GetParts(string pageUrl, bool isListView)
 		{
 			lock (pages)
@@ -52,6 +61,8 @@ namespace Zalvetra.Example.Pages
 					string declared;
 					if (isListView) parts.Add(new PartEntry { Id = "WebPartWPQ1", TypeName = ListViewType });
 					else if (Declared.TryGetValue(pageUrl.Split('/').Last(), out declared)) parts.Add(new PartEntry { Id = "WebPartWPQ1", TypeName = declared });
+					string[] connected;
+					if (!isListView && Connected.TryGetValue(pageUrl.Split('/').Last(), out connected)) parts.Add(new PartEntry { Id = "WebPartWPQ2", TypeName = ListViewType, List = connected[0] });
 					pages[pageUrl] = parts;
 				}
 				return parts;
@@ -113,6 +124,10 @@ namespace Zalvetra.Example.Pages
 				zone.Controls.Add(control);
 			}
 			zone.SetRenderMethodDelegate(RenderZone);
+			string[] connection;
+			if (!isListView && Connected.TryGetValue(pageUrl.Split('/').Last(), out connection) && created.Count(c => c.Key.Id == "WebPartWPQ1" || c.Key.Id == "WebPartWPQ2") == 2)
+				WebPartManager.GetCurrentWebPartManager(page).StaticConnections.Add(new WebPartConnection { ProviderID = "WebPartWPQ1", ConsumerID = "WebPartWPQ2",
+					Transformers = { new TransformableFilterValuesToFilterValuesTransformer { MappedConsumerParameterName = connection[1] } } });
 			container.Controls.Add(zone);
 			// the tool pane (parts may set their own ID in OnInit, which ran as the zone joined the page)
 			var edited = created.FirstOrDefault(c => toolPaneFor != null && c.Value is WebPart && (c.Key.Id == toolPaneFor || c.Value.ID == toolPaneFor));
@@ -145,7 +160,9 @@ namespace Zalvetra.Example.Pages
 			if (entry.TypeName == ListViewType)
 			{
 				var ctx = SPContext.Current;
-				control = new SPListViewWebPart { ListName = ctx.List.ID.ToString("B").ToUpper(), ViewGuid = ctx.View.ID.ToString("B").ToUpper(), Title = ctx.List.Title + ": " + ctx.View.Title };
+				var list = entry.List == null ? ctx.List : ctx.Web.Lists[entry.List];
+				var view = entry.List == null ? ctx.View : list.DefaultView;
+				control = new SPListViewWebPart { ListName = list.ID.ToString("B").ToUpper(), ViewGuid = view.ID.ToString("B").ToUpper(), Title = list.Title + ": " + view.Title };
 			}
 			else
 			{
