@@ -140,7 +140,7 @@ namespace Zalvetra.at.SharePoint.Fields {
 
 
         private PickerEntity GetEntity(SPListItem item) {
-            string text = item[PickerData.LookupField].ToString().Replace("string;#", "");
+            string text = Convert.ToString(item[PickerData.LookupField]).Replace("string;#", "");
             PickerEntity entity = new PickerEntity() {
                 DisplayText = text,
                 Key = item.ID.ToString(),

@@ -59,6 +59,7 @@ namespace Zalvetra.at.SharePoint.Fields {
                     // An unresolvable list yields Guid.Empty, so callers must handle an empty ID
                     // rather than expect an exception.
                     if (list == null) {
+                        if (lookupWeb != SPContext.Current.Web) lookupWeb.Dispose();
                         return Guid.Empty;
                     }
 
@@ -66,7 +67,7 @@ namespace Zalvetra.at.SharePoint.Fields {
                     // reading this property can persist the field definition. Later reads then
                     // parse the GUID directly.
                     this.LookupListId = list.ID;
-                    lookupWeb.Dispose();
+                    if (lookupWeb != SPContext.Current.Web) lookupWeb.Dispose();
 
                     return list.ID;
                 }
@@ -119,7 +120,7 @@ namespace Zalvetra.at.SharePoint.Fields {
                     // Update runs on both paths, so this getter also persists the field definition
                     // whenever WebId is not a GUID.
                     this.Update();
-                    web.Dispose();
+                    if (web != SPContext.Current.Web) web.Dispose();
 
                     return base.LookupWebId;
                 }
@@ -403,9 +404,9 @@ namespace Zalvetra.at.SharePoint.Fields {
                     return webAbsoluteUrl;
                 } else {                    
 
-                    // Single values are returned as invariant-culture text without a link.
+                    // Single values are returned as HTML-encoded invariant-culture text without a link.
                     string sValueAsString = ((value is string) ? (string)value : Convert.ToString(value, CultureInfo.InvariantCulture));
-                    return sValueAsString;
+                    return SPHttpUtility.HtmlEncode(sValueAsString);
                 }
             } else {
                 return sValue;

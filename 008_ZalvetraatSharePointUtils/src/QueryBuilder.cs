@@ -126,9 +126,8 @@ namespace Zalvetra.at.SharePoint.Utils {
 		public static SPQuery Scope(this SPQuery query, SPViewScope scope) {
 			// The enum member name is used verbatim, for example Scope="Recursive".
 			string scopeValue = string.Format("Scope=\"{0}\"", Enum.GetName(typeof(SPViewScope), scope));
-			// The greedy .* runs to the last quote in ViewAttributes, so any attributes written
-			// after Scope are replaced along with it.
-			Regex scopeRegex = new Regex(@"Scope="".*""", RegexOptions.IgnoreCase);
+			// Only the quoted Scope value is replaced; attributes written after it are kept.
+			Regex scopeRegex = new Regex(@"Scope=""[^""]*""", RegexOptions.IgnoreCase);
 			if (scopeRegex.IsMatch(query.ViewAttributes ?? "")) {
 				query.ViewAttributes = scopeRegex.Replace(query.ViewAttributes, scopeValue);
 			} else {

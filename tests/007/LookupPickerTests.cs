@@ -144,6 +144,13 @@ namespace Zalvetra.Tests.Fields
 			Assert.True(control.IsValid);
 			control.UpdateFieldValueInItem();
 			Assert.Equal(gamma.ID + ";#Gamma", control.ListItem["Customer"]);
+
+			// Matched by its city alone while its lookup column is empty: still resolves.
+			var untitled = customers.Items.Add();
+			untitled["City"] = "Salzburg";
+			untitled.Update();
+			((IPostBackDataHandler)picker).LoadPostData("p", new NameValueCollection { { "p", "Salzburg" } });
+			Assert.Equal(new object[] { untitled.ID.ToString(), true }, new object[] { ((PickerEntity)picker.Entities[0]).Key, ((PickerEntity)picker.Entities[0]).IsResolved });
 		}
 
 		[Fact]
