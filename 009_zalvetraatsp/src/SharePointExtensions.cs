@@ -19,8 +19,9 @@ namespace zalvetra.at.sp
             if (val == null) 
                 return default(T);
             // Values already of type T are cast directly; anything else goes through
-            // Convert.ChangeType, which throws when no conversion exists.
-            return val is T? (T)val : (T)Convert.ChangeType(val, typeof(T));
+            // Convert.ChangeType (to the underlying type of a nullable T), which throws when no
+            // conversion exists.
+            return val is T? (T)val : (T)Convert.ChangeType(val, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
 		
 		public static IEnumerable<object> GetAll(this SPListItem listItem)
@@ -88,7 +89,10 @@ namespace zalvetra.at.sp
         {
             return (eventProperties.EventType == SPEventReceiverType.ItemAdding) ||
                    (eventProperties.EventType == SPEventReceiverType.ItemUpdating) ||
-                   (eventProperties.EventType == SPEventReceiverType.ItemDeleting);
+                   (eventProperties.EventType == SPEventReceiverType.ItemDeleting) ||
+                   (eventProperties.EventType == SPEventReceiverType.ItemCheckingIn) ||
+                   (eventProperties.EventType == SPEventReceiverType.ItemCheckingOut) ||
+                   (eventProperties.EventType == SPEventReceiverType.ItemUncheckingOut);
         }
 
         public static TField GetFieldValue<TField>(this SPListItem listItem, string fieldName)

@@ -99,7 +99,7 @@ namespace zalvetra.at.sp
                 // "_ctl00_TextField", and the key carries the same suffix so it matches the
                 // TextBox overload's key for that textarea.
                 ScriptManager.RegisterStartupScript(manager.Page, typeof(UpdatePanelHelper), "ConvertToRT" + tb.ClientID + "_ctl00_TextField", "CreateRichEdit(\"" + SPHttpUtility.EcmaScriptStringLiteralEncode(tb.ClientID + "_ctl00_TextField") + "\");", true);
-                ScriptManager.RegisterOnSubmitStatement(manager.Page, typeof(UpdatePanelHelper), "RichTextOnSubmitClientScript" + tb.UniqueID + "$ctl00$TextField", "if (browseris.ie5up && browseris.win32) RTE_TransferIFrameContentsToTextArea('" + SPHttpUtility.EcmaScriptStringLiteralEncode(tb.ClientID) + "');");
+                ScriptManager.RegisterOnSubmitStatement(manager.Page, typeof(UpdatePanelHelper), "RichTextOnSubmitClientScript" + tb.UniqueID + "$ctl00$TextField", "if (browseris.ie5up && browseris.win32) RTE_TransferIFrameContentsToTextArea('" + SPHttpUtility.EcmaScriptStringLiteralEncode(tb.ClientID + "_ctl00_TextField") + "');");
             }
         }
 

@@ -138,13 +138,19 @@ namespace Zalvetra.Tests.Sp
 		{
 			SPWeb web;
 			var list = NewList(out web);
-			Add(list, "Taken & used");
+			var taken = Add(list, "Taken & used");
 			SPContext.SetCurrent(new SPContext(web) { List = list });
 			try
 			{
 				var v = new Validator { FieldName = "Title" };
 				Assert.False(v.Check("Taken & used"));
 				Assert.True(v.Check("Free"));
+
+				// the item being edited keeps its own value; another item may not take it
+				SPContext.SetCurrent(new SPContext(web) { List = list, ItemId = taken.ID });
+				Assert.True(v.Check("Taken & used"));
+				SPContext.SetCurrent(new SPContext(web) { List = list, ItemId = Add(list, "Other").ID });
+				Assert.False(v.Check("Taken & used"));
 			}
 			finally { SPContext.SetCurrent(null); }
 		}

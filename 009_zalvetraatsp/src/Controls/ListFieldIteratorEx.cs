@@ -109,8 +109,9 @@ namespace zalvetra.at.sp.Controls
         {
             var c = GetControl<TControl>(internalName);
             // Sets Enabled by reflection because Control has no Enabled member; TControl must
-            // expose a public settable Enabled property.
-            c.GetType().InvokeMember("Enabled", System.Reflection.BindingFlags.SetProperty, null, c, new object[] { value });
+            // expose a public settable Enabled property. Without such a control nothing is set.
+            if (c != null)
+                c.GetType().InvokeMember("Enabled", System.Reflection.BindingFlags.SetProperty, null, c, new object[] { value });
         }
 
         public void HideFields(bool value, params string[] internalNames)
@@ -118,6 +119,8 @@ namespace zalvetra.at.sp.Controls
             foreach (var fieldName in internalNames)
             {
                 var fieldControl = this.GetFieldControl(fieldName);
+                // A name with no field control on the form is skipped.
+                if (fieldControl == null) continue;
                 // Also hides the parent and grandparent so the field's whole form row disappears,
                 // not just the input.
                 fieldControl.Visible = !value;

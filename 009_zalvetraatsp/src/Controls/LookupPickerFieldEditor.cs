@@ -205,6 +205,7 @@ namespace zalvetra.at.sp.Controls
 			ListField.Items.Clear();
 			MainDisplayColumnField.Items.Clear();
 			AdditionalSearchColumnsField.Items.Clear();
+			AdditionalDisplayColumnsField.Items.Clear();
 			ContentTypes.Items.Clear();
 
 			string selectedWeb = WebField.SelectedValue;
@@ -218,6 +219,7 @@ namespace zalvetra.at.sp.Controls
 		protected void ListField_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			AdditionalSearchColumnsField.Items.Clear();
+			AdditionalDisplayColumnsField.Items.Clear();
 			MainDisplayColumnField.Items.Clear();
 			ContentTypes.Items.Clear();
 

@@ -237,7 +237,7 @@ namespace zalvetra.at.sp.Entities
             // An explicit item takes precedence; the web comes from the argument, then the item,
             // then the event.
             _listItem = listItem ?? eventPropeties.ListItem;
-            _web = web != null ? web : _listItem != null ? _listItem.Web : eventPropeties.OpenWeb();
+            _web = web != null ? web : _listItem != null ? _listItem.Web : eventPropeties.Web;
             _list = GetList();
         }
         #endregion
@@ -830,7 +830,8 @@ namespace zalvetra.at.sp.Entities
             var lookupWeb = field.LookupWebId;
 
             // A lookup target in the current web uses that web directly; any other web is opened
-            // here and disposed after the item is fetched.
+            // here from the entity's own site and not disposed, since the returned item keeps
+            // using it: that site closes it when it is disposed itself.
             if (lookupWeb == _web.ID)
             {
                 return GetLookupItem(_web, field.LookupList, Id);
@@ -839,20 +840,14 @@ namespace zalvetra.at.sp.Entities
             {
                 if (ListItem != null)
                 {
-                    using (var lookupListWeb = ListItem.Web.Site.OpenWeb(lookupWeb))
-                    {
-                        return GetLookupItem(lookupListWeb, field.LookupList, Id);
-                    }
+                    var lookupListWeb = ListItem.Web.Site.OpenWeb(lookupWeb);
+                    return GetLookupItem(lookupListWeb, field.LookupList, Id);
                 }
                 else
                 {
-                    // Without a list item the site is opened from the event's site id, and both
-                    // the site and the web are disposed when done.
-                    using (var webSite = new SPSite(EventProperties.SiteId))
-                    using (var lookupListWeb = webSite.OpenWeb(lookupWeb))
-                    {
-                        return GetLookupItem(lookupListWeb, field.LookupList, Id);
-                    }
+                    // Without a list item the web is opened from the site of the entity's web.
+                    var lookupListWeb = _web.Site.OpenWeb(lookupWeb);
+                    return GetLookupItem(lookupListWeb, field.LookupList, Id);
                 }
             }
         }
@@ -893,22 +888,18 @@ namespace zalvetra.at.sp.Entities
 
             var lookupWeb = field.LookupWebId;
 
-            // The lookup web is always opened here, even when it is the current web, and is
-            // disposed when done.
+            // The lookup web is always opened here, even when it is the current web, from the
+            // entity's own site; it is not disposed, since the entities built from its items keep
+            // using it: that site closes it when it is disposed itself.
             if (ListItem != null)
             {
-                using (var lookupListWeb = ListItem.Web.Site.OpenWeb(lookupWeb))
-                {
-                    return GetLookupItems<TEntity>(lookupListWeb, field.LookupList, Ids);
-                }
+                var lookupListWeb = ListItem.Web.Site.OpenWeb(lookupWeb);
+                return GetLookupItems<TEntity>(lookupListWeb, field.LookupList, Ids);
             }
             else
             {
-                using (var webSite = new SPSite(EventProperties.SiteId))
-                using (var lookupListWeb = webSite.OpenWeb(lookupWeb))
-                {
-                    return GetLookupItems<TEntity>(lookupListWeb, field.LookupList, Ids);
-                }
+                var lookupListWeb = _web.Site.OpenWeb(lookupWeb);
+                return GetLookupItems<TEntity>(lookupListWeb, field.LookupList, Ids);
             }
         }
 
@@ -989,9 +980,9 @@ namespace zalvetra.at.sp.Entities
             SPContentTypeId ctypeid = SPContentTypeId.Empty;
             if (eventProperties.ListItem != null)
             {
+                // The item and its web belong to the platform and stay in use by the entity, so
+                // the web is not disposed here.
                 ctypeid = eventProperties.ListItem.ContentType.Id;
-                // The item's web is disposed once its content type id has been read.
-                eventProperties.ListItem.Web.Dispose();
             }
             else if (eventProperties.AfterProperties[CONTENTTYPEID] != null)
             {
@@ -1025,8 +1016,9 @@ namespace zalvetra.at.sp.Entities
             SPContentTypeId ctypeid = SPContentTypeId.Empty;
             if (listItem != null || eventProperties.ListItem != null)
             {
+                // The item's web is the caller's or the platform's and the entity keeps using it,
+                // so it is not disposed here.
                 ctypeid = (listItem ?? eventProperties.ListItem).ContentType.Id;
-                (listItem ?? eventProperties.ListItem).Web.Dispose();
             }
             else if (eventProperties.AfterProperties[CONTENTTYPEID] != null)
             {
@@ -1059,38 +1051,43 @@ namespace zalvetra.at.sp.Entities
                 return null;
             }
 
-            // An empty map is rebuilt as a new map, dropping nothing of value.
-            if (_contentTypesToEntity == null || _contentTypesToEntity.Count == 0)
+            // Event receivers on several request threads may build the map at once, so it is read
+            // and built under a lock.
+            lock (_contentTypesToEntityLock)
             {
-                _contentTypesToEntity = new Dictionary<Assembly, Dictionary<SPContentTypeId, Type>>();
-            }
-
-            if (!_contentTypesToEntity.ContainsKey(Assembly))
-            {
-                Dictionary<SPContentTypeId, Type> contentTypesEntitiesMapping = new Dictionary<SPContentTypeId, Type>();
-                foreach (Type type in Assembly.GetTypes())
+                // An empty map is rebuilt as a new map, dropping nothing of value.
+                if (_contentTypesToEntity == null || _contentTypesToEntity.Count == 0)
                 {
-                    List<object> t = type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList();
-                    t.ForEach(
-                        ca => {
-                            // Two classes declaring the same content type id make Add throw, and
-                            // the assembly is then not cached.
-                            contentTypesEntitiesMapping.Add((ca as ContentTypeAttribute).ContentTypeId, type); 
-                        }
-                    );
-
+                    _contentTypesToEntity = new Dictionary<Assembly, Dictionary<SPContentTypeId, Type>>();
                 }
 
-                _contentTypesToEntity.Add(Assembly, contentTypesEntitiesMapping);
-            }
-
-            // The first mapped id that is a parent of the given one wins; dictionary order is not
-            // defined, so overlapping ids may map either way.
-            foreach (SPContentTypeId cTypeId in _contentTypesToEntity[Assembly].Keys)
-            {
-                if (cTypeId.IsParentOf(guid))
+                if (!_contentTypesToEntity.ContainsKey(Assembly))
                 {
-                    return _contentTypesToEntity[Assembly][cTypeId];
+                    Dictionary<SPContentTypeId, Type> contentTypesEntitiesMapping = new Dictionary<SPContentTypeId, Type>();
+                    foreach (Type type in Assembly.GetTypes())
+                    {
+                        List<object> t = type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList();
+                        t.ForEach(
+                            ca => {
+                                // Two classes declaring the same content type id make Add throw, and
+                                // the assembly is then not cached.
+                                contentTypesEntitiesMapping.Add((ca as ContentTypeAttribute).ContentTypeId, type); 
+                            }
+                        );
+
+                    }
+
+                    _contentTypesToEntity.Add(Assembly, contentTypesEntitiesMapping);
+                }
+
+                // The first mapped id that is a parent of the given one wins; dictionary order is not
+                // defined, so overlapping ids may map either way.
+                foreach (SPContentTypeId cTypeId in _contentTypesToEntity[Assembly].Keys)
+                {
+                    if (cTypeId.IsParentOf(guid))
+                    {
+                        return _contentTypesToEntity[Assembly][cTypeId];
+                    }
                 }
             }
 
@@ -1099,6 +1096,7 @@ namespace zalvetra.at.sp.Entities
         }
 
         private static Dictionary<Assembly, Dictionary<SPContentTypeId, Type>> _contentTypesToEntity;
+        private static readonly object _contentTypesToEntityLock = new object();
 
         public static SPContentTypeId GetContentTypeId<TEntity>()
         {

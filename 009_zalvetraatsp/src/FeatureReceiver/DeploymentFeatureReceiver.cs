@@ -234,7 +234,7 @@ namespace zalvetra.at.sp.FeatureReceiver
             else
             {
                 string schema = string.Format(@"<Field Type=""{0}"" DisplayName=""{1}"" Name=""{2}"" StaticName=""{2}"" Description=""{3}"" SourceID=""2921FAA9-F8CC-4ff9-A728-1F197A7797DA""> </Field>",
-                    "LookupPicker", displayName, internalName, description);
+                    "LookupPicker", System.Security.SecurityElement.Escape(displayName), internalName, System.Security.SecurityElement.Escape(description));
                 // AddToNoContentType keeps the new field out of every content type, so the loop
                 // below alone decides where it appears. The internal-name hint asks SharePoint to
                 // use Name as the internal name, and the next check enforces that.

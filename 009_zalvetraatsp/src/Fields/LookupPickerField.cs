@@ -135,14 +135,13 @@ namespace zalvetra.at.sp.Fields
             get
             {
                 object value = GetFieldAttribute("ContentTypes");
+                // Names may contain spaces, so a space is no separator here.
                 if (value != null && !String.IsNullOrEmpty(value.ToString()))
-                    return value.ToString().Split(';', ',', ' ');
+                    return value.ToString().Split(';', ',');
                 return new string[0];
             }
             set
             {
-                // Names containing spaces are split apart on read, because space is also a
-                // separator.
                 SetFieldAttribute("ContentTypes", value != null ? String.Join(";", value) : "");
             }
         }

@@ -196,7 +196,7 @@ namespace zalvetra.at.sp.ItemReceiver
 
                 // Sets the UI culture from the web's locale, so handlers format text for that
                 // site.
-                Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(web.CurrencyLocaleID);
+                Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(web.Locale.LCID);
 
                 Permissions.RunWithElevatedPrivileges(properties.SiteId, web.ID, properties.ListItem, delegate(SPWeb privilegedWeb, SPListItem privilegedListItem)
                 {
@@ -367,7 +367,8 @@ namespace zalvetra.at.sp.ItemReceiver
 
                 else if (field.Type == Microsoft.SharePoint.SPFieldType.Note && ((SPFieldMultiLineText)field).RichText)
                 {
-                    var currentValue = Conversion.SafeCast<string>(listItem[fieldName]);
+                    // An empty stored value is compared as empty text.
+                    var currentValue = Conversion.SafeCast<string>(listItem[fieldName]) ?? string.Empty;
 
                     if (string.IsNullOrEmpty(currentValue) && string.IsNullOrEmpty(Convert.ToString(value)))
                         return false;

@@ -51,7 +51,8 @@ namespace zalvetra.at.sp.Tools
                     // "<Where><And><Eq>A</Eq>B</And></Where>"; without reuseExistingWhere the old
                     // condition is replaced by B.
                     if (reuseExistingWhere) expstr = string.Format("<And>{0}{1}</And>", existingwhere.Replace("<Where>", "").Replace("</Where>", ""), expstr);
-                    query.Query = regex.Replace(query.Query, string.Format("<Where>{0}</Where>", expstr));
+                    // The new Where goes in through an evaluator, so "$" in values is taken literally.
+                    query.Query = regex.Replace(query.Query, m => string.Format("<Where>{0}</Where>", expstr));
                 }
                 else query.Query += string.Format("<Where>{0}</Where>", expression.ToString());
             }

@@ -136,12 +136,15 @@ namespace zalvetra.at.sp.Controls.Forms
         protected override void OnPreRender(EventArgs e)
         {
             base.OnPreRender(e);
-            // Prefill applies only to new items opened with a Source parameter, that is, when the
-            // user came from another list's page.
-            if (SPContext.Current.FormContext.FormMode == SPControlMode.New
+            // Prefill applies only when a new item's form opens (not on its postbacks) with a Source
+            // parameter, that is, when the user came from another list's page.
+            if (!Page.IsPostBack && SPContext.Current.FormContext.FormMode == SPControlMode.New
                 && Page.Request.QueryString.AllKeys.Contains("Source"))
             {
-                SPList sourceList = SPContext.Current.Web.GetList(Page.Request.QueryString["Source"]);
+                SPList sourceList = null;
+                // The list is looked up without the Source's query string; a Source that is no
+                // list's URL (e.g. "/" or a page) leaves sourceList null.
+                try { sourceList = SPContext.Current.Web.GetList(Page.Request.QueryString["Source"].Split('?')[0]); } catch (System.IO.FileNotFoundException) { }
                 // A lookup pointing back to the same list is never prefilled.
                 if (sourceList != null && sourceList.ID != SPContext.Current.List.ID)
                 {

@@ -26,7 +26,9 @@ namespace zalvetra.at.sp.Controls.Forms
             // response ends here.
             if (Request.QueryString.AllKeys.Contains("RootFolder") && Request.QueryString["RootFolder"] == "*")
             {
-                Response.Redirect(Request.Url.OriginalString.Replace("&RootFolder=*", ""), true);                
+                var query = System.Web.HttpUtility.ParseQueryString(Request.Url.Query);
+                query.Remove("RootFolder");
+                Response.Redirect(Request.Url.GetLeftPart(UriPartial.Path) + (query.Count > 0 ? "?" + query : ""), true);
             }
             base.OnInit(e);
         }
@@ -38,7 +40,7 @@ namespace zalvetra.at.sp.Controls.Forms
             this.Controls.Add(new zalvetra.at.Controls.SafeScriptManager());
             ScriptManager.RegisterClientScriptInclude(this, this.GetType(), "jQuery 1.3.2", this.Page.ResolveClientUrl("~/_layouts/scripts/jQuery/jquery-1.3.2.js"));
             ScriptManager.RegisterClientScriptInclude(this, this.GetType(), "jQuery Cookie Plugin", this.Page.ResolveClientUrl("~/_layouts/scripts/jQuery/jquery.cookie.js"));
-            ScriptManager.RegisterClientScriptBlock(this, this.GetType(), "TabsCssTheme", "<link rel=\"stylesheet\" href=\"~/_layouts/styles/AjaxTabsTechnoratiTheme.css\" type=\"text/css\" media=\"screen\" />", false);
+            ScriptManager.RegisterClientScriptBlock(this, this.GetType(), "TabsCssTheme", "<link rel=\"stylesheet\" href=\"" + this.Page.ResolveClientUrl("~/_layouts/styles/AjaxTabsTechnoratiTheme.css") + "\" type=\"text/css\" media=\"screen\" />", false);
             // The client handler saves the tab container's client state and stores the active
             // index in a cookie so a postback can restore it.
             ScriptManager.RegisterClientScriptBlock(this, this.GetType(), "zalvetra.at.sp.eb.Controls.TabBaseForm", @"var selectedTabChanged = function(sender, args) {
@@ -50,10 +52,10 @@ SetCookie(""" + ACTIVE_TAB_INDEX_COOKIENAME + @""", sender._activeTabIndex,"""")
             if (TabContainer.Tabs.Count > 0)
             {
                 // An explicit SelectedTab in the query string wins over the cookie; a value that
-                // does not parse becomes tab 0.
+                // does not parse or is no tab's index becomes tab 0.
                 if (Request.QueryString.AllKeys.Contains(SELECTED_TAB_QUERYSTRING))
                 {
-                    var index = int.TryParse(Request.QueryString[SELECTED_TAB_QUERYSTRING], out int value) ? value : 0;
+                    var index = int.TryParse(Request.QueryString[SELECTED_TAB_QUERYSTRING], out int value) && value >= 0 && value < TabContainer.Tabs.Count ? value : 0;
                     TabContainer.ActiveTabIndex = index;
                 }
                 else
@@ -84,7 +86,7 @@ SetCookie(""" + ACTIVE_TAB_INDEX_COOKIENAME + @""", sender._activeTabIndex,"""")
 
         /// <summary>
         /// Marks red the header of each tab holding a failed validator and strips the marking from
-        /// all other tabs.
+        /// all other tabs; a failed validator outside any tab marks none.
         /// </summary>
         protected override void OnInvalidSave()
         {
@@ -98,7 +100,7 @@ SetCookie(""" + ACTIVE_TAB_INDEX_COOKIENAME + @""", sender._activeTabIndex,"""")
                     cp.Remove(tabPanel);
                     // The prefix check stops the header being wrapped twice across repeated failed
                     // saves.
-                    if (!tabPanel.HeaderText.StartsWith("<span style='color:red;'>"))
+                    if (tabPanel != null && !tabPanel.HeaderText.StartsWith("<span style='color:red;'>"))
                         tabPanel.HeaderText = string.Format("<span style='color:red;'>{0}</span>", tabPanel.HeaderText);
                 }
             }

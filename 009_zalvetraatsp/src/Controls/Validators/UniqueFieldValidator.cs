@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
@@ -21,9 +22,9 @@ namespace zalvetra.at.sp.Controls.Validators
         public string FieldName { get; set; }
 
         /// <summary>
-        /// Rejects the value when any item in the current list already holds it in the queried
-        /// field; otherwise falls back to the base custom validation. The value is XML-escaped
-        /// before it goes into the CAML query.
+        /// Rejects the value when any other item in the current list (not the item being
+        /// edited) already holds it in the queried field; otherwise falls back to the base custom
+        /// validation. The value is XML-escaped before it goes into the CAML query.
         /// </summary>
         protected override bool OnServerValidate(string value)
         {
@@ -34,7 +35,7 @@ namespace zalvetra.at.sp.Controls.Validators
             // Runs against the list of the current SharePoint context, so it only works on pages
             // that have one.
             var item = SPContext.Current.List.GetItems(query);
-            if (item.Count > 0)
+            if (item.Cast<SPListItem>().Any(i => i.ID != SPContext.Current.ItemId))
                 return false;
 
             return base.OnServerValidate(value);
