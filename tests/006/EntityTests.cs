@@ -161,13 +161,14 @@ namespace Zalvetra.Tests.SharePoint
 			Assert.Equal(0, list.Items.Count);
 		}
 
-		/// <summary>Copies fill an unsaved item of the other list; Set reports whether the value changed.</summary>
+		/// <summary>Copies fill an unsaved item of the other list (fields only it has stay empty); Set reports whether the value changed.</summary>
 		[Fact]
 		public void CopyTo_fills_a_new_item_and_set_reports_changes()
 		{
 			var web = LibSite.NewWeb();
 			var source = web.NewList("Source", SPListTemplateType.Tasks);
 			var target = new ListRepository(web.NewList("Target", SPListTemplateType.Tasks));
+			target.List.Fields.Add("Extra", SPFieldType.Text, false);
 			var task = new ListRepository(source).Create<Task>();
 			task.Title = "Copy me";
 			task.TaskDueDate = new DateTime(2024, 2, 1);
@@ -184,6 +185,29 @@ namespace Zalvetra.Tests.SharePoint
 			Assert.False(again.IsModified);
 			again.TaskStatus = "Completed";
 			Assert.Equal(new[] { "TaskStatus" }, again.ModifiedFields);
+		}
+
+		/// <summary>Entity classes are resolved on several threads at once (as event receivers do), from an empty cache each round.</summary>
+		[Fact]
+		public void Mapper_resolves_classes_on_several_threads_at_once()
+		{
+			var item = LibSite.NewWeb().NewList("Parallel", SPListTemplateType.Tasks).AddItem("t", "Task");
+			var cache = typeof(ListItemMapper).GetField("_contentTypesToEntity", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+			for (var round = 0; round < 10; round++)
+			{
+				cache.SetValue(null, null);
+				var start = new System.Threading.Barrier(8);
+				var results = new object[8];
+				var threads = Enumerable.Range(0, 8).Select(i => new System.Threading.Thread(() =>
+				{
+					start.SignalAndWait();
+					try { results[i] = ListItemMapper.GetEntity(item, typeof(ReviewTask).Assembly).GetType(); }
+					catch (Exception ex) { results[i] = ex; }
+				})).ToList();
+				threads.ForEach(t => t.Start());
+				threads.ForEach(t => t.Join());
+				Assert.All(results, r => Assert.Equal(typeof(Task), r));
+			}
 		}
 
 		/// <summary>A lazy entity without a positive id throws instead of recursing forever.</summary>

@@ -131,6 +131,22 @@ namespace Zalvetra.Tests.SharePoint
 			Assert.Null(page.Item.ListItem["Customer"]);
 		}
 
+		/// <summary>A user field names no list id ("UserInfo"); the pre-fill passes over it.</summary>
+		[Fact]
+		public void Prefill_passes_over_user_fields()
+		{
+			var web = LibSite.NewWeb();
+			var customers = web.NewList("Customers", SPListTemplateType.GenericList);
+			var b = customers.AddItem("B");
+			var orders = web.NewList("Orders", SPListTemplateType.GenericList);
+			orders.Fields.AddFieldAsXml("<Field Type=\"User\" Name=\"Owner\" DisplayName=\"Owner\" List=\"UserInfo\" />");
+			orders.Fields.AddLookup("Customer", customers.ID, false);
+			HostPage page;
+
+			Run(web, orders, SPControlMode.New, 0, "Source=" + HttpUtility.UrlEncode(customers.DefaultViewUrl + "?SelectedID=" + b.ID), out page);
+			Assert.Equal(b.ID, new SPFieldLookupValue(Convert.ToString(page.Item.ListItem["Customer"])).LookupId);
+		}
+
 		/// <summary>The pre-fill runs only when the form opens, so a refused save keeps the picked item; a Source that is no list is skipped.</summary>
 		[Fact]
 		public void Prefill_only_on_opening_and_only_from_a_list()

@@ -127,6 +127,21 @@ namespace Zalvetra.Tests.SharePoint
 			Assert.Equal("deleted", RoutingReceiver.Log.Last());
 		}
 
+		/// <summary>Text posted to a rich-text field that is empty in storage counts as a change, and the update goes through.</summary>
+		[Fact]
+		public void Rich_text_posted_over_an_empty_field_is_a_change()
+		{
+			var list = ListWith(typeof(RoutingReceiver));
+			list.Fields.AddFieldAsXml("<Field Type=\"Note\" Name=\"Notes\" DisplayName=\"Notes\" RichText=\"TRUE\" />");
+			var item = list.AddItem("r", "Task");
+			RoutingReceiver.Log.Clear();
+
+			item["Notes"] = "<div>O'Brien called</div>";
+			item.Update();
+			Assert.Equal("<div>O'Brien called</div>", list.GetItemById(item.ID)["Notes"]);
+			Assert.Contains("last", RoutingReceiver.Log);
+		}
+
 		/// <summary>A LimitToContentType on a base receiver also limits its subclasses.</summary>
 		[Fact]
 		public void Content_type_limit_of_a_base_receiver_applies_to_subclasses()

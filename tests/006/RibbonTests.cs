@@ -100,6 +100,7 @@ namespace Zalvetra.Tests.SharePoint
 			Assert.Equal(new[] { "Test.Run:7" }, TestAction.Called);
 		}
 
+		/// <summary>The colour call comes only with a colour; title and text stay inside their script strings.</summary>
 		[Fact]
 		public void StatusBar_colour_is_set_only_for_a_colour_other_than_default()
 		{
@@ -109,6 +110,9 @@ namespace Zalvetra.Tests.SharePoint
 
 			html = Run("", page => RibbonScriptLoader.RenderStatusBar(page, "Note", "x", StatusBar.StatusBarColor.Default));
 			Assert.DoesNotContain("setStatusPriColor", html);
+
+			html = Run("", page => RibbonScriptLoader.RenderStatusBar(page, "O'Brien", "Saved for O'Brien", StatusBar.StatusBarColor.Default));
+			Assert.Contains("SP.UI.Status.addStatus('O\\u0027Brien', 'Saved for O\\u0027Brien', true);", html);
 		}
 	}
 }

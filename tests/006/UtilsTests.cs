@@ -21,7 +21,7 @@ namespace Zalvetra.Tests.SharePoint
 
 	public class UtilsTests
 	{
-		/// <summary>Job 10: keywords filled, parameters cut out, the nested component parsed, dates read; a bad date gives MinValue.</summary>
+		/// <summary>Job 10: keywords filled, parameters cut out, the nested component parsed, dates (also date-only) read, folded lines joined; a bad date gives MinValue.</summary>
 		[Fact]
 		public void Calendar_text_fills_keyword_properties()
 		{
@@ -34,6 +34,12 @@ namespace Zalvetra.Tests.SharePoint
 			Assert.Equal(new DateTime(2024, 1, 31, 9, 30, 0), Utilities.CreateDTFormat("20240131T093000Z"));
 			Assert.Equal(DateTime.MinValue, Utilities.CreateDTFormat("2024"));
 			Assert.Equal(DateTime.MinValue, Utilities.CreateDTFormat(""));
+
+			// An all-day date and a long value folded onto a second line.
+			meeting = new Meeting();
+			meeting.Init("DTSTART;VALUE=DATE:20240131\r\nSUMMARY:Planung der\r\n  Woche");
+			Assert.Equal(new DateTime(2024, 1, 31), meeting.Start);
+			Assert.Equal("Planung der Woche", meeting.Summary);
 		}
 
 		/// <summary>SafeCast: ISO and hex dates, bools, invariant numbers, lookup values; failures give the default.</summary>

@@ -1,4 +1,5 @@
 using Microsoft.SharePoint;
+using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Zalvetra.at.SharePoint.CustomActions;
 using System;
@@ -83,8 +84,8 @@ namespace Zalvetra.at.SharePoint.Controls
             base.CreateChildControls();
 
             // Postback handling runs during child control creation, before PreRender. A postback
-            // without __EVENTTARGET would make StartsWith throw on null.
-            if (this.Page.IsPostBack && Request["__EVENTTARGET"].StartsWith("RibbonAction") && Actions.Count() > 0)
+            // without __EVENTTARGET (e.g. a plain submit button) is no ribbon action.
+            if (this.Page.IsPostBack && (Request["__EVENTTARGET"] ?? string.Empty).StartsWith("RibbonAction") && Actions.Count() > 0)
             {
                 // Every action whose HandlesCommand accepts the argument runs, so several actions
                 // can react to one command.
@@ -243,16 +244,16 @@ namespace Zalvetra.at.SharePoint.Controls
         {
             ScriptLink.RegisterScriptAfterUI(page, "SP.js", false, true);
 
-            // Title and text are placed inside single-quoted JavaScript strings without escaping,
-            // so an apostrophe ends the string. The Default color adds no color call, and other
-            // colors are sent as the lower-cased enum name, for example Red becomes 'red'.
+            // Title and text are encoded for the single-quoted JavaScript strings they are placed
+            // in, so an apostrophe stays part of the text. The Default color adds no color call,
+            // and other colors are sent as the lower-cased enum name, for example Red becomes 'red'.
             var script = string.Format(@"
                 ExecuteOrDelayUntilScriptLoaded(addStatusBar, 'SP.js');
                 function addStatusBar(){{
                     var sid = SP.UI.Status.addStatus('{0}', '{1}', true);
                     {2}
                 }}
-            ", title, text,
+            ", SPHttpUtility.EcmaScriptStringLiteralEncode(title), SPHttpUtility.EcmaScriptStringLiteralEncode(text),
                 color != StatusBar.StatusBarColor.Default
                     ? string.Format("SP.UI.Status.setStatusPriColor(sid, '{0}');", Enum.GetName(typeof(StatusBar.StatusBarColor), color).ToLower())
                     : "");

@@ -531,21 +531,16 @@ namespace Zalvetra.at.SharePoint.Entities
 			SPWeb pWeb;
 			if (ListItem != null)
 			{
-				// The opened web is disposed when the using block ends, so the returned list
-				// belongs to a disposed web.
-				using (pWeb = ListItem.Web.Site.OpenWeb(lookupWebId))
-				{
-					return pWeb.Lists[new Guid(field.LookupList)];
-				}
+				// The opened web is not disposed here, since the returned list belongs to it and
+				// is used after this returns.
+				pWeb = ListItem.Web.Site.OpenWeb(lookupWebId);
+				return pWeb.Lists[new Guid(field.LookupList)];
 			}
-			// With no item, the site comes from the event properties, which must then be set.
-			using (SPSite pSite = new SPSite(_eventProperties.SiteId))
-			{
-				using (pWeb = pSite.OpenWeb(lookupWebId))
-				{
-					return pWeb.Lists[new Guid(field.LookupList)];
-				}
-			}
+			// With no item, the site comes from the event properties, which must then be set; site
+			// and web stay open for the returned list, too.
+			SPSite pSite = new SPSite(_eventProperties.SiteId);
+			pWeb = pSite.OpenWeb(lookupWebId);
+			return pWeb.Lists[new Guid(field.LookupList)];
 		}
 
 		#endregion
@@ -831,11 +826,12 @@ namespace Zalvetra.at.SharePoint.Entities
 		public TEntity CopyTo<TEntity>(IListRepository destination) where TEntity : IEntity
 		{
 			var copy = destination.Create<TEntity>(this.ContentTypeId);
-			// Only writable fields of the new item are copied; attachments are skipped because
-			// they cannot be copied as a field value. The copy is not saved here.
+			// Only writable fields of the new item that this item's list has too are copied;
+			// attachments are skipped because they cannot be copied as a field value. The copy is
+			// not saved here.
 			foreach (var field in copy.ListItem.Fields.Cast<SPField>().Where(f => !f.ReadOnlyField))
 			{
-				if (field.InternalName == "Attachments") continue;
+				if (field.InternalName == "Attachments" || !this.ListItem.Fields.ContainsField(field.InternalName)) continue;
 
 				copy.ListItem[field.InternalName] = this.ListItem[field.InternalName];
 			}

@@ -20,6 +20,8 @@ namespace Zalvetra.at.SharePoint.Entities
     /// </summary>
     private static Dictionary<Assembly, Dictionary<SPContentTypeId, Type>> _contentTypesToEntity;
 
+    private static readonly object _syncRoot = new object();
+
     /// <summary>
     /// The entity class needs a constructor taking (SPItemEventProperties, SPWeb); the web argument
     /// is passed on as given, even when null.
@@ -83,33 +85,38 @@ namespace Zalvetra.at.SharePoint.Entities
       {
         return null;
       }
-      if (_contentTypesToEntity == null || _contentTypesToEntity.Count == 0)
-        _contentTypesToEntity = new Dictionary<Assembly, Dictionary<SPContentTypeId, Type>>();
-      
-      if (!_contentTypesToEntity.ContainsKey(Assembly))
+      // One lock for building and reading the cache, since event receivers resolve entities
+      // on several threads at once.
+      lock (_syncRoot)
       {
-        var contentTypesEntitiesMapping = new Dictionary<SPContentTypeId, Type>();
-        var entityTypes = Assembly.GetTypes();
-        foreach (var type in entityTypes)
+        if (_contentTypesToEntity == null || _contentTypesToEntity.Count == 0)
+          _contentTypesToEntity = new Dictionary<Assembly, Dictionary<SPContentTypeId, Type>>();
+      
+        if (!_contentTypesToEntity.ContainsKey(Assembly))
         {
-          // One class may carry several ContentType attributes; a duplicate ID across classes
-          // makes Add throw.
-          type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList().ForEach((ca) => contentTypesEntitiesMapping.Add((ca as ContentTypeAttribute).Id, type));
-        }
+          var contentTypesEntitiesMapping = new Dictionary<SPContentTypeId, Type>();
+          var entityTypes = Assembly.GetTypes();
+          foreach (var type in entityTypes)
+          {
+            // One class may carry several ContentType attributes; a duplicate ID across classes
+            // makes Add throw.
+            type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList().ForEach((ca) => contentTypesEntitiesMapping.Add((ca as ContentTypeAttribute).Id, type));
+          }
 
-        // Built-in entities from this library are merged into every other assembly's map, so an
-        // entity assembly cannot reuse their IDs.
-        var defaultEntityTypes = Assembly == Assembly.GetAssembly(typeof(Entity)) ? new Type[0] : Assembly.GetAssembly(typeof(Entity)).GetTypes();
-        foreach (var type in defaultEntityTypes)
-        {
-          type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList().ForEach((ca) => contentTypesEntitiesMapping.Add((ca as ContentTypeAttribute).Id, type));
-        }
+          // Built-in entities from this library are merged into every other assembly's map, so an
+          // entity assembly cannot reuse their IDs.
+          var defaultEntityTypes = Assembly == Assembly.GetAssembly(typeof(Entity)) ? new Type[0] : Assembly.GetAssembly(typeof(Entity)).GetTypes();
+          foreach (var type in defaultEntityTypes)
+          {
+            type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList().ForEach((ca) => contentTypesEntitiesMapping.Add((ca as ContentTypeAttribute).Id, type));
+          }
 
-        _contentTypesToEntity.Add(Assembly, contentTypesEntitiesMapping);
+          _contentTypesToEntity.Add(Assembly, contentTypesEntitiesMapping);
+        }
+        // Resolves to the closest mapped ancestor, so a derived content type without its own class
+        // gets its parent's class, e.g. a child of 0x0108 maps to Task.
+        return _contentTypesToEntity[Assembly][guid.NearestParent(_contentTypesToEntity[Assembly].Keys)];
       }
-      // Resolves to the closest mapped ancestor, so a derived content type without its own class
-      // gets its parent's class, e.g. a child of 0x0108 maps to Task.
-      return _contentTypesToEntity[Assembly][guid.NearestParent(_contentTypesToEntity[Assembly].Keys)];
     }
 
     public static SPContentTypeId GetContentTypeId<TEntity>()

@@ -140,7 +140,9 @@ namespace Zalvetra.at.SharePoint.Forms
         // reference.
         if(sourceList != null && sourceList.ID != SPContext.Current.List.ID )
         {
-            var lookups = SPContext.Current.List.Fields.OfType<SPFieldLookup>().Where(f => !string.IsNullOrEmpty(f.LookupList) && new Guid(f.LookupList) == sourceList.ID);
+            // User fields and lookups to their own list name no list id ("UserInfo", "Self"), so
+            // they never match.
+            var lookups = SPContext.Current.List.Fields.OfType<SPFieldLookup>().Where(f => !string.IsNullOrEmpty(f.LookupList) && Guid.TryParse(f.LookupList, out var lookupListId) && lookupListId == sourceList.ID);
             // Only the first lookup field that points at the source list is filled; any others
             // stay empty.
             var lookup = lookups.Count() > 0 ? lookups.First() : null;

@@ -404,7 +404,8 @@ namespace Zalvetra.at.SharePoint.Receiver
                 // Rich text is compared as plain text, so markup-only edits are not reported.
                 if (f.Type == SPFieldType.Note && (f as SPFieldMultiLineText).RichText)
                 {
-                    var newValue = Conversion.SafeCast<string>(listItem[fieldName]);
+                    // An empty stored value reads as "", so it can be compared with a posted text.
+                    var newValue = Conversion.SafeCast<string>(listItem[fieldName]) ?? string.Empty;
 
                     if (string.IsNullOrEmpty(newValue) && string.IsNullOrEmpty(Convert.ToString(value)))
                     {

@@ -77,9 +77,9 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
                             val = icalendar.Substring(0, index);
                         }
                         // Only the first occurrence is kept; later ones are consumed without
-                        // effect.
+                        // effect. A folded line (line break plus one space or tab) is unfolded.
                         if (!res.ContainsKey(seperator))
-                            res.Add(seperator, val.Replace("\r\n", "").TrimStart(new char[] { ';', ':', '=' }).TrimEnd(new char[] { ';', ':', '=' }));
+                            res.Add(seperator, val.Replace("\r\n ", "").Replace("\r\n\t", "").Replace("\r\n", "").TrimStart(new char[] { ';', ':', '=' }).TrimEnd(new char[] { ';', ':', '=' }));
                     }
                 }
                 else
@@ -90,8 +90,8 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
 
         /// <summary>
         /// Turns compact iCalendar date-time text such as "20240131T093000Z" into
-        /// 2024-01-31T09:30:00 by inserting separators and cutting to 19 chars. Empty or bad input
-        /// returns DateTime.MinValue.
+        /// 2024-01-31T09:30:00 by inserting separators and cutting to 19 chars; a date-only value
+        /// such as "20240131" gives midnight. Empty or bad input returns DateTime.MinValue.
         /// </summary>
         public static DateTime CreateDTFormat(string DT)
         {
@@ -99,7 +99,9 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
             {
                 if (!string.IsNullOrEmpty(DT))
                 {
-                    DT = DT.Insert(4, "-").Insert(7, "-").Insert(13, ":").Insert(16, ":");
+                    DT = DT.Insert(4, "-").Insert(7, "-");
+                    if (DT.Length > 10)
+                        DT = DT.Insert(13, ":").Insert(16, ":");
                     if (DT.Length > 19)
                         DT = DT.Substring(0, 19);
                     return Convert.ToDateTime(DT);
@@ -157,7 +159,7 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
 
                     var genericType = typeof(List<>).MakeGenericType(new Type[] { type });
                     var list = Activator.CreateInstance(genericType);
-                    do
+                    while (!string.IsNullOrEmpty(v))
                     {
                         // Each part is cut at the next occurrence of the keyword, giving one
                         // component per occurrence.
@@ -168,7 +170,7 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
                         obj.Init(val);
                         (list as IList).Add(obj);
 
-                    } while (!string.IsNullOrEmpty(v));
+                    }
                     value = list;
                 }
                 else
