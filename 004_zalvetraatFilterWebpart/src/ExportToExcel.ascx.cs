@@ -69,8 +69,8 @@ namespace zalvetra.at.FilterWebpart
                     // Duplicate column titles get the internal name appended, for example
                     // "Title(LinkTitle)", because DataTable column names must be unique.
                     fields.ToList().ForEach(f => items.Columns.Add(new DataColumn(items.Columns.Contains(f.Value) ? f.Value + "(" + f.Key + ")" : f.Value)));
-                    // Rows come from wp.Query, so the URL sort and the row limit set above do not
-                    // affect this branch.
+                    // wp.Query is the same SPQuery object as query, so the URL sort and the row
+                    // limit set above apply to this branch too.
                     foreach (SPListItem i in wp.List.GetItems(wp.Query))
                     {
                         items.Rows.Add(
@@ -103,7 +103,7 @@ namespace zalvetra.at.FilterWebpart
 
                     //Press the button for export
                     ScriptManager.RegisterClientScriptBlock(this.Page, GetType(), "ExecuteExportAction", @"$(document).ready(function(){
-                    " + String.Format(@"EnsureSSImporter(); ExportList('{3}?CS=65001&Using=_layouts/query.iqy&List={0}&View={1}&RootFolder={2}&CacheControl=1');", HttpUtility.UrlEncode(view.ParentList.ID.ToString("B").ToUpper()), HttpUtility.UrlEncode(view.ID.ToString("B").ToUpper()), HttpUtility.UrlEncode(Page.Request.QueryString.AllKeys.Contains("RootFolder") ? Page.Request.QueryString["RootFolder"] : view.ParentList.RootFolder.ServerRelativeUrl), SPUrlUtility.CombineUrl(SPContext.Current.Web.ServerRelativeUrl, "/_vti_bin/owssvr.dll"))
+                    " + String.Format(@"EnsureSSImporter(); ExportList('{3}?CS=65001&Using=_layouts/query.iqy&List={0}&View={1}&RootFolder={2}&CacheControl=1');", HttpUtility.UrlEncode(view.ParentList.ID.ToString("B").ToUpper()), HttpUtility.UrlEncode(view.ID.ToString("B").ToUpper()), SPHttpUtility.EcmaScriptStringLiteralEncode(HttpUtility.UrlEncode(Page.Request.QueryString.AllKeys.Contains("RootFolder") ? Page.Request.QueryString["RootFolder"] : view.ParentList.RootFolder.ServerRelativeUrl)), SPUrlUtility.CombineUrl(SPContext.Current.Web.ServerRelativeUrl, "/_vti_bin/owssvr.dll"))
                     + @"
 });", true);
 
@@ -121,9 +121,9 @@ namespace zalvetra.at.FilterWebpart
             Page.Response.Clear();
             Page.Response.ContentType = "application/vnd.ms-excel";
             Page.Response.ContentEncoding = System.Text.Encoding.Default;
-            // The hh format gives a 12-hour clock, so a morning export and an evening export can
-            // get the same file name.
-            Page.Response.AddHeader("Content-Disposition", "attachment;filename=" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xls");
+            // The HH format gives a 24-hour clock, so a morning export and an evening export get
+            // different file names.
+            Page.Response.AddHeader("Content-Disposition", "attachment;filename=" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".xls");
             StringWriter stringWrite = new StringWriter();
             HtmlTextWriter htmlWrite = new HtmlTextWriter(stringWrite);
             dg.RenderControl(htmlWrite);

@@ -146,12 +146,13 @@ namespace zalvetra.at.FilterWebpart
 
                     if (!string.IsNullOrEmpty(query))
                     {
-                        fields = Regex.Matches(filteredQuery, "<FieldRef Name=\"(?<field>[^\\\"]*)").Cast<Match>().Select(ke => ke.Groups["field"].Value).ToArray();
-                        values = Regex.Matches(filteredQuery, "<Value Type=\"(?<type>[^\\\"]*)(.>|>)(?<value>[^\\<]*)").Cast<Match>().Select(va => va.Groups["value"].Value).ToArray();
+                        // One match per field reference, with the value that follows it ("" if none), so both arrays stay aligned.
+                        fields = Regex.Matches(filteredQuery, "<FieldRef Name=\"(?<field>[^\\\"]*)\"[^>]*>(\\s*<Value[^>]*>(?<value>[^\\<]*))?").Cast<Match>().Select(ke => ke.Groups["field"].Value).ToArray();
+                        values = Regex.Matches(filteredQuery, "<FieldRef Name=\"(?<field>[^\\\"]*)\"[^>]*>(\\s*<Value[^>]*>(?<value>[^\\<]*))?").Cast<Match>().Select(va => System.Net.WebUtility.HtmlDecode(va.Groups["value"].Value)).ToArray();
                     }
                     if (!string.IsNullOrEmpty(OrQuery))
                     {
-                        orvalue = Regex.Matches(OrQuery, "<Value Type=\"(?<type>[^\\\"]*)(.>|>)(?<value>[^\\<]*)").Cast<Match>().Select(va => va.Groups["value"].Value).FirstOrDefault();
+                        orvalue = Regex.Matches(OrQuery, "<Value Type=\"(?<type>[^\\\"]*)(.>|>)(?<value>[^\\<]*)").Cast<Match>().Select(va => System.Net.WebUtility.HtmlDecode(va.Groups["value"].Value)).FirstOrDefault();
                     }
 
 
@@ -454,7 +455,7 @@ namespace zalvetra.at.FilterWebpart
 
             Panel pnl = new Panel();
             pnl.DefaultButton = "SearchButton";
-            pnl.Attributes.Add("onkeypress", "if(event.key == 13) CodedoPostBackSearch('" + FilterFields.First().ControlID + "');");
+            pnl.Attributes.Add("onkeypress", "if(event.keyCode == 13) doPostBackSearch('" + FilterFields.First().ControlID + "');");
 
             td1.Controls.Add(pnl);
 
@@ -657,7 +658,7 @@ namespace zalvetra.at.FilterWebpart
                 queryString = queryString.Substring(0, startpos) + "{keyword}" + queryString.Substring(endpos);
                 string substr = Query.Query.Substring(startpos, endpos - startpos);
 
-                string keyword = Regex.Matches(substr, "<Value Type=\"(?<type>[^\\\"]*)(.>|>)(?<value>[^\\<]*)").Cast<Match>().Select(va => va.Groups["value"].Value).FirstOrDefault();
+                string keyword = Regex.Matches(substr, "<Value Type=\"(?<type>[^\\\"]*)(.>|>)(?<value>[^\\<]*)").Cast<Match>().Select(va => System.Net.WebUtility.HtmlDecode(va.Groups["value"].Value)).FirstOrDefault();
 
                 queryString = HttpUtility.UrlEncode(queryString) + "&keyword=" + HttpUtility.UrlEncode(keyword);
             }
@@ -675,7 +676,7 @@ namespace zalvetra.at.FilterWebpart
         var details = tbl.next();
         if(details.css('display') != 'none') openDetails = '1';
     }
-    window.open('" + SPHttpUtility.EcmaScriptStringLiteralEncode(Page.Request.RawUrl) + (Page.Request.RawUrl.Contains("?") ? "&" : "?") + "printview=1&ShowDetails=' + openDetails + '" + (queryString != "" ? "&Query=" + queryString : "") + "'); return false;\r\n}", true);
+    window.open('" + SPHttpUtility.EcmaScriptStringLiteralEncode(Page.Request.RawUrl) + (Page.Request.RawUrl.Contains("?") ? "&" : "?") + "printview=1&ShowDetails=' + openDetails + '" + (queryString != "" ? "&Query=" + SPHttpUtility.EcmaScriptStringLiteralEncode(queryString) : "") + "'); return false;\r\n}", true);
         }
 
         /// <summary>

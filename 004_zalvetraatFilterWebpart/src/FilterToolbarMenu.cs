@@ -82,12 +82,16 @@ namespace zalvetra.at.FilterWebpart
                         // characters, so "doUseFilter42" gives 42.
                         int filterid = Convert.ToInt32(arg.Substring(11));
                         SPListItem filteritem = PredefinedFilters.Cast<SPListItem>().FirstOrDefault(i => i.ID == filterid);
-                        // Titles are user-entered, so they are HTML-encoded before being shown as
-                        // the caption.
-                        this.Text = SPHttpUtility.HtmlEncode(filteritem.Title);
-                        filtercontrol.Query = new SPQuery() { Query = Convert.ToString(filteritem["Query"]) };
-                        // A filter with a User value is a private entry; shared entries have none.
-                        privateFilter = !string.IsNullOrEmpty(Convert.ToString(filteritem["User"]));
+                        // A filter deleted meanwhile (or not visible to the user) is not applied.
+                        if (filteritem != null)
+                        {
+                            // Titles are user-entered, so they are HTML-encoded before being shown as
+                            // the caption.
+                            this.Text = SPHttpUtility.HtmlEncode(filteritem.Title);
+                            filtercontrol.Query = new SPQuery() { Query = Convert.ToString(filteritem["Query"]) };
+                            // A filter with a User value is a private entry; shared entries have none.
+                            privateFilter = !string.IsNullOrEmpty(Convert.ToString(filteritem["User"]));
+                        }
                     }
                 }
             }
@@ -180,8 +184,9 @@ namespace zalvetra.at.FilterWebpart
                    , "Filter1", " Save ", " Cancel "));
             
             // Opens the default view of the storage list, where stored filters are listed.
-            AddMenuItem("doManageFilters", "Manage filters", "/_layouts/images/COPYROLE.gif", "Manage my filters",
-                FilterStorage.DefaultViewUrl, "");
+            if (FilterStorage != null)
+                AddMenuItem("doManageFilters", "Manage filters", "/_layouts/images/COPYROLE.gif", "Manage my filters",
+                    FilterStorage.DefaultViewUrl, "");
 
             base.AddMenuItems();
         }

@@ -523,9 +523,9 @@ namespace zalvetra.at.FilterWebpart
 				select n).FirstOrDefault<XmlNode>();
 				if (xmlNode3 != null)
 				{
-					// When both elements exist, GroupBy replaces OrderBy, and only that one is
-					// kept next to the new filter.
-					text = xmlNode3.OuterXml;
+					// When both elements exist, both are kept next to the new filter, GroupBy
+					// first.
+					text = xmlNode3.OuterXml + text;
 				}
 				listviewXml.FirstChild.RemoveChild(xmlNode);
 			}

@@ -183,6 +183,10 @@ namespace Zalvetra.Tests.FilterWebpart
 
 			site.Post("", "__EVENTTARGET", ResetButton, "__EVENTARGUMENT", "ResetClick");
 			Assert.Equal(new[] { "Apple pie", "Apple tart", "Banana" }, Rows(site.Html, "Apple pie", "Apple tart", "Banana"));
+
+			// text that is no date in a date box sets no bound
+			site.Post("", "__EVENTTARGET", SearchButton, "__EVENTARGUMENT", "SearchClick", "FilterTextField", "Suchbegriff eingeben", "MinValueDate", "next week");
+			Assert.Equal(new[] { "Apple pie", "Apple tart", "Banana" }, Rows(site.Html, "Apple pie", "Apple tart", "Banana"));
 		}
 
 		[Fact]
@@ -228,6 +232,15 @@ namespace Zalvetra.Tests.FilterWebpart
 			site.Run("printview=1&Query=" + HttpUtility.UrlEncode(query), null);
 			Assert.Equal(new[] { "Apple pie", "Banana" }, Rows(site.Html, "Apple pie", "Apple tart", "Banana"));
 			Assert.Contains("$(\"FORM\").children().css(\"display\", \"none\")", site.Html);
+
+			// a date value with one more attribute, and a search term with an apostrophe, come back to their fields
+			site.AddItem("Baker's bread", "Open", new DateTime(2024, 5, 1), false);
+			var titles = new[] { "Apple pie", "Apple tart", "Banana", HttpUtility.HtmlEncode("Baker's bread") };
+			query = "<Where><And><Geq><FieldRef Name=\"Due\"/><Value Type=\"DateTime\" IncludeTimeValue=\"FALSE\">2024-02-01T00:00:00Z</Value></Geq><Eq><FieldRef Name=\"Status\"/><Value Type=\"Text\">Open</Value></Eq></And></Where>";
+			site.Run("printview=1&Query=" + HttpUtility.UrlEncode(query), null);
+			Assert.Equal(new[] { titles[3] }, Rows(site.Html, titles));
+			site.Run("printview=1&Query=" + HttpUtility.UrlEncode("<Where>{keyword}</Where>") + "&keyword=" + HttpUtility.UrlEncode("Baker's"), null);
+			Assert.Equal(new[] { titles[3] }, Rows(site.Html, titles));
 		}
 
 		[Fact]
@@ -251,6 +264,18 @@ namespace Zalvetra.Tests.FilterWebpart
 			Assert.Equal(new[] { "Apple pie", "Banana" }, Rows(site.Html, "Apple pie", "Apple tart", "Banana"));
 			Assert.Equal("Open", site.Part.Filter.FilterFields[1].Value);
 			Assert.Equal("Open ones", site.Part.Filter.ToolbarMenu.Text);
+
+			// a filter deleted meanwhile is not applied
+			site.Post("", "__EVENTTARGET", SearchButton, "__EVENTARGUMENT", "doUseFilter" + (saved.ID + 1));
+			Assert.Equal("Predefined filters:", site.Part.Filter.ToolbarMenu.Text);
+		}
+
+		[Fact]
+		public void Filter_menu_without_storage_list_renders()
+		{
+			var site = new Site { Configure = p => p.Init += (s, e) => p.Controls.Add(new FilterToolbarMenu()) };
+			site.Run("", null);
+			Assert.Contains("Save filter as", site.Html);
 		}
 
 		[Fact]

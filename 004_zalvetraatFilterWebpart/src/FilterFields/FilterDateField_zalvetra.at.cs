@@ -76,11 +76,11 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 				if (Page != null && Page.IsPostBack)
 				{
 					// On postback the posted text is read directly, because the controls'
-					// SelectedDate isn't loaded yet; text that isn't a valid date throws a
-					// FormatException.
+					// SelectedDate isn't loaded yet; text that isn't a valid date is passed over.
 					string s = Context.Request.Form[dtMin.UniqueID + "$MinValueDate"];
-					if (!string.IsNullOrEmpty(s))
-						return Convert.ToDateTime(s);
+					DateTime d;
+					if (!string.IsNullOrEmpty(s) && DateTime.TryParse(s, out d))
+						return d;
 				}
 				// An empty picker (whose SelectedDate reads as now) falls back to the earliest
 				// allowed date.
@@ -99,8 +99,9 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 				if (Page != null && Page.IsPostBack)
 				{
 					string s = Context.Request.Form[dtMax.UniqueID + "$MaxValueDate"];
-					if (!string.IsNullOrEmpty(s))
-						return Convert.ToDateTime(s);
+					DateTime d;
+					if (!string.IsNullOrEmpty(s) && DateTime.TryParse(s, out d))
+						return d;
 				}
 				// Same rule as MinValue, with the latest allowed date as the fallback.
 				return dtMax.SelectedDate < DefaultMaxValue && !dtMax.IsDateEmpty ? dtMax.SelectedDate : DefaultMaxValue;
