@@ -147,8 +147,9 @@ namespace zalvetra.at.FilterWebpart
                     if (!string.IsNullOrEmpty(query))
                     {
                         // One match per field reference, with the value that follows it ("" if none), so both arrays stay aligned.
-                        fields = Regex.Matches(filteredQuery, "<FieldRef Name=\"(?<field>[^\\\"]*)\"[^>]*>(\\s*<Value[^>]*>(?<value>[^\\<]*))?").Cast<Match>().Select(ke => ke.Groups["field"].Value).ToArray();
-                        values = Regex.Matches(filteredQuery, "<FieldRef Name=\"(?<field>[^\\\"]*)\"[^>]*>(\\s*<Value[^>]*>(?<value>[^\\<]*))?").Cast<Match>().Select(va => System.Net.WebUtility.HtmlDecode(va.Groups["value"].Value)).ToArray();
+                        var fieldRefs = Regex.Matches(filteredQuery, "<FieldRef Name=\"(?<field>[^\\\"]*)\"[^>]*>(\\s*<Value[^>]*>(?<value>[^\\<]*))?").Cast<Match>().ToArray();
+                        fields = fieldRefs.Select(ke => ke.Groups["field"].Value).ToArray();
+                        values = fieldRefs.Select(va => System.Net.WebUtility.HtmlDecode(va.Groups["value"].Value)).ToArray();
                     }
                     if (!string.IsNullOrEmpty(OrQuery))
                     {
