@@ -25,7 +25,7 @@ namespace Zalvetra.Example
 			Copy(Path.Combine(repo, "example", "site"), appDir);
 
 			// what SharePoint deploys from a solution: Layouts/** → /_layouts, ControlTemplates/** → /_controltemplates
-			var projects = Directory.GetDirectories(repo).Where(d => Regex.IsMatch(Path.GetFileName(d), @"^\d{3}_")).OrderBy(d => d).ToArray();
+			var projects = Directory.GetDirectories(repo).Where(d => Regex.IsMatch(Path.GetFileName(d), @"^[Zz]alvetra\.at\.")).OrderBy(d => d).ToArray();
 			foreach (var project in projects)
 				foreach (var dir in Directory.GetDirectories(project, "*", SearchOption.AllDirectories))
 				{

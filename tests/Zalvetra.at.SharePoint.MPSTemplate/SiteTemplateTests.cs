@@ -15,8 +15,8 @@ namespace Zalvetra.Tests.MPSTemplate
 		public void New_site_from_template_gets_the_web_template_of_its_provisioning_data()
 		{
 			var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-			while (!Directory.Exists(Path.Combine(dir.FullName, "003_ZalvetraatSharePointMPSTemplate"))) dir = dir.Parent;
-			SPFarm.Local.AddDefinitionFolder(Path.Combine(dir.FullName, "003_ZalvetraatSharePointMPSTemplate", "TEMPLATE"));
+			while (!File.Exists(Path.Combine(dir.FullName, "Zalvetra.sln"))) dir = dir.Parent;
+			SPFarm.Local.AddDefinitionFolder(Path.Combine(dir.FullName, "Zalvetra.at.SharePoint.MPSTemplate", "TEMPLATE"));
 			SPWebService.ContentService.Features.Add(new Guid("aa7ed434-ecab-493d-88e8-0cdc74ac8818"), true); // the stapler (Farm)
 			var app = new SPWebApplication(SPFarm.Local, "http://127.0.0.1:" + new Random().Next(20000, 60000));
 			var site = app.Sites.Add("/", "owner", "owner@127.0.0.1");

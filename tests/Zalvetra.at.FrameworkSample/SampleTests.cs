@@ -18,8 +18,8 @@ namespace Zalvetra.Tests.FrameworkSample
 		static SPWeb SampleWeb()
 		{
 			var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-			while (!Directory.Exists(Path.Combine(dir.FullName, "005_ZalvetraatFrameworkSample"))) dir = dir.Parent;
-			SPFarm.Local.AddDefinitionFolder(Path.Combine(dir.FullName, "005_ZalvetraatFrameworkSample", "Features"));
+			while (!File.Exists(Path.Combine(dir.FullName, "Zalvetra.sln"))) dir = dir.Parent;
+			SPFarm.Local.AddDefinitionFolder(Path.Combine(dir.FullName, "Zalvetra.at.FrameworkSample", "Features"));
 			var app = new SPWebApplication(SPFarm.Local, "http://127.0.0.1:" + new Random().Next(20000, 60000));
 			var site = app.Sites.Add("/", "owner", "owner@127.0.0.1");
 			site.Features.Add(new Guid("bbb1928e-5944-4ded-bb22-75d069f65424"));

@@ -25,8 +25,8 @@ namespace Zalvetra.Tests.Fields
 		public LookupPickerTests()
 		{
 			var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-			while (!Directory.Exists(Path.Combine(dir.FullName, "007_ZalvetraatSharePointFields"))) dir = dir.Parent;
-			SPFarm.Local.AddDefinitionFolder(Path.Combine(dir.FullName, "007_ZalvetraatSharePointFields", "TEMPLATE"));
+			while (!File.Exists(Path.Combine(dir.FullName, "Zalvetra.sln"))) dir = dir.Parent;
+			SPFarm.Local.AddDefinitionFolder(Path.Combine(dir.FullName, "Zalvetra.at.SharePoint.Fields", "TEMPLATE"));
 			var app = new SPWebApplication(SPFarm.Local, "http://127.0.0.1:" + new Random().Next(20000, 60000));
 			web = app.Sites.Add("/", "owner", "owner@127.0.0.1").RootWeb;
 			customers = web.Lists[web.Lists.Add("Customers", "", SPListTemplateType.GenericList)];
