@@ -20,7 +20,7 @@ namespace Zalvetra.at.SharePoint.Utils {
 		public static SPQuery Select(this SPQuery query, params string[] fields) {
 			// ViewFields is replaced rather than appended, so repeated calls keep only the last
 			// set of fields.
-			query.ViewFields = (GetFieldRefCollection(fields));
+			query.ViewFields = GetFieldRefCollection(fields);
 			return query;
 		}
 

@@ -76,12 +76,12 @@ namespace Zalvetra.at.SharePoint.Utils {
 		/// </summary>
 		/// <returns></returns>
 		protected string GetCamlValue() {
-			if (Value is DateTime) {
-				return Microsoft.SharePoint.Utilities.SPUtility.CreateISO8601DateTimeFromSystemDateTime(Value as DateTime? ?? default(DateTime)).ToString();
+			if (Value is DateTime date) {
+				return Microsoft.SharePoint.Utilities.SPUtility.CreateISO8601DateTimeFromSystemDateTime(date);
 			}
-			if (Value is bool) {
+			if (Value is bool boolValue) {
 				// CAML expects booleans as 1 or 0 rather than True or False, so true becomes "1".
-				return (Value as bool? != null) && (Value as bool? ?? default(bool)) ? "1" : "0";
+				return boolValue ? "1" : "0";
 			}
 			// Escaping turns characters such as < and & into entities so a text value cannot break
 			// the surrounding XML.
