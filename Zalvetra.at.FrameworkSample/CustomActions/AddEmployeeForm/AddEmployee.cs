@@ -32,12 +32,12 @@ namespace Zalvetra.at.FrameworkSample.CustomActions.AddEmployeeForm
         {
             // The return address carries the selected department id so the caller can reselect it;
             // it is URL-encoded because it sits inside another query string.
-            string url = HttpUtility.UrlEncode(page.Request.QueryString["Source"] + "?SelectedID=" + SPContext.Current.ItemId);
+            string source = HttpUtility.UrlEncode(page.Request.QueryString["Source"] + "?SelectedID=" + SPContext.Current.ItemId);
             // The list form URL is relative to the web root, hence the two levels up from the
             // current page.
-            string source = string.Format("../../{0}?Source={1}&IsDlg=1",
-                new ListRepository("Lists/Employees", SPContext.Current.Web).List.Forms[PAGETYPE.PAGE_NEWFORM].Url, url);
-            page.Response.Redirect(source, true);
+            string newFormUrl = string.Format("../../{0}?Source={1}&IsDlg=1",
+                new ListRepository("Lists/Employees", SPContext.Current.Web).List.Forms[PAGETYPE.PAGE_NEWFORM].Url, source);
+            page.Response.Redirect(newFormUrl, true);
         }
     }
 }
