@@ -87,14 +87,14 @@ namespace Zalvetra.at.SharePoint.Fields {
             }
         }
 
-        private static void FillColumnList(SPList spList, ListItemCollection list) {
+        private static void FillColumnList(SPList spList, ListItemCollection items) {
             foreach (var field in GetDisplayColumns(spList)) {
                 // AuthoringInfo is appended to help tell apart columns that share a title; the
                 // stored value is the internal name.
                 var displayText = field.Title + " " + field.AuthoringInfo;
                 var li = new ListItem(displayText);
                 li.Value = field.InternalName;
-                list.Add(li);
+                items.Add(li);
             }
         }
         /// <summary>

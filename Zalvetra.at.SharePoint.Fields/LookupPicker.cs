@@ -174,8 +174,8 @@ namespace Zalvetra.at.SharePoint.Fields {
         protected IQueryBuilderExpression GetCaml(string text) {
             // Matches when the text is contained in the main column or in any extra search column.
             QueryBuilderConnective expression = QueryBuilder.Or(QueryBuilder.Contains(PickerData.LookupField, text));
-            foreach (string sl in PickerData.AdditionalSearchFields) {
-                expression.Add(QueryBuilder.Contains(sl, text));
+            foreach (string searchField in PickerData.AdditionalSearchFields) {
+                expression.Add(QueryBuilder.Contains(searchField, text));
             }
 
             SPContentType[] contentTypes = PickerData.GetContentTypes(List);

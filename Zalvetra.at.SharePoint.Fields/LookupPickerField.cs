@@ -326,12 +326,12 @@ namespace Zalvetra.at.SharePoint.Fields {
             // Return dialog value if defined
             if (String.IsNullOrEmpty(sValue) && !String.IsNullOrEmpty(this.GetFieldValueAsText(value))) {
 
-                string webAbsoluteUrl;
+                string html;
                 SPFieldLookupValueCollection valueCollection;
 
                 // Output multi lookup picker value if selected
                 if (AllowMultipleValues) {
-                    webAbsoluteUrl = string.Empty;
+                    html = string.Empty;
 
                     try {
                         valueCollection = new SPFieldLookupValueCollection(value.ToString());
@@ -342,7 +342,7 @@ namespace Zalvetra.at.SharePoint.Fields {
                         // The display form URL is cached on this field instance. An empty string
                         // means access was denied, so later calls return empty without retrying.
                         if (m_dispFormUrl == null) {
-                            using (SPSecurity.SuppressAccessDeniedRedirectInScope suppressEvents = new SPSecurity.SuppressAccessDeniedRedirectInScope()) {
+                            using (SPSecurity.SuppressAccessDeniedRedirectInScope suppressRedirect = new SPSecurity.SuppressAccessDeniedRedirectInScope()) {
                                 try {
                                     using (SPWeb web = ParentList.ParentWeb.Site.OpenWeb(this.LookupWebId)) {
                                         SPList list = web.Lists[this.LookupListId];
@@ -395,13 +395,13 @@ namespace Zalvetra.at.SharePoint.Fields {
                             sb.Append("</a>");
                         }
 
-                        webAbsoluteUrl = sb.ToString();
+                        html = sb.ToString();
 
                     } catch (ArgumentException)	{
                     }
 
                     // An ArgumentException while parsing the value leaves this as an empty string.
-                    return webAbsoluteUrl;
+                    return html;
                 } else {                    
 
                     // Single values are returned as HTML-encoded invariant-culture text without a link.

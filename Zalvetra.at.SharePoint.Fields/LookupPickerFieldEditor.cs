@@ -77,9 +77,9 @@ namespace Zalvetra.at.SharePoint.Fields {
                         string[] additionalSearchColumnsFields = _lookupPickerField.AdditionalSearchFields;
                         string[] additionalDisplayColumnsFields = _lookupPickerField.AdditionalDisplayFields;
 
-                        ListItem ddlMainDisplayField = MainDisplayColumnField.Items.FindByValue(mainDisplayField);
-                        if (ddlMainDisplayField != null) {
-                            ddlMainDisplayField.Selected = true;
+                        ListItem mainDisplayItem = MainDisplayColumnField.Items.FindByValue(mainDisplayField);
+                        if (mainDisplayItem != null) {
+                            mainDisplayItem.Selected = true;
                         }
 
                         if (additionalSearchColumnsFields != null && additionalSearchColumnsFields.Length > 0) {
