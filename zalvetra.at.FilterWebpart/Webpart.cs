@@ -33,18 +33,8 @@ namespace zalvetra.at.FilterWebpart
 		private SPContext _viewcontext;
 		private SPQuery _query;
 
-		private int _numberOfColumns
-		{
-			get;
-			set;
-		} = 3;
-
-
-		private bool _enablePartialRendering
-		{
-			get;
-			set;
-		} = true;
+		private int _numberOfColumns = 3;
+		private bool _enablePartialRendering = true;
 
 
 		[WebDescription("Enter the title of the list."), Category("Filter"), Personalizable(true), WebBrowsable, WebDisplayName("List: Enter the title of the list.")]
