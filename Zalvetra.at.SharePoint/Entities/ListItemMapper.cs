@@ -78,10 +78,10 @@ namespace Zalvetra.at.SharePoint.Entities
       return GetEntityType(cTypeId, entityAssembly);
     }
 
-    private static Type GetEntityType(SPContentTypeId guid, Assembly Assembly)
+    private static Type GetEntityType(SPContentTypeId cTypeId, Assembly entityAssembly)
     {
       // An empty ID maps to no type, so the caller's CreateInstance receives null.
-      if (guid == SPContentTypeId.Empty)
+      if (cTypeId == SPContentTypeId.Empty)
       {
         return null;
       }
@@ -92,10 +92,10 @@ namespace Zalvetra.at.SharePoint.Entities
         if (_contentTypesToEntity == null || _contentTypesToEntity.Count == 0)
           _contentTypesToEntity = new Dictionary<Assembly, Dictionary<SPContentTypeId, Type>>();
       
-        if (!_contentTypesToEntity.ContainsKey(Assembly))
+        if (!_contentTypesToEntity.ContainsKey(entityAssembly))
         {
           var contentTypesEntitiesMapping = new Dictionary<SPContentTypeId, Type>();
-          var entityTypes = Assembly.GetTypes();
+          var entityTypes = entityAssembly.GetTypes();
           foreach (var type in entityTypes)
           {
             // One class may carry several ContentType attributes; a duplicate ID across classes
@@ -105,17 +105,17 @@ namespace Zalvetra.at.SharePoint.Entities
 
           // Built-in entities from this library are merged into every other assembly's map, so an
           // entity assembly cannot reuse their IDs.
-          var defaultEntityTypes = Assembly == Assembly.GetAssembly(typeof(Entity)) ? new Type[0] : Assembly.GetAssembly(typeof(Entity)).GetTypes();
+          var defaultEntityTypes = entityAssembly == Assembly.GetAssembly(typeof(Entity)) ? new Type[0] : Assembly.GetAssembly(typeof(Entity)).GetTypes();
           foreach (var type in defaultEntityTypes)
           {
             type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList().ForEach((ca) => contentTypesEntitiesMapping.Add((ca as ContentTypeAttribute).Id, type));
           }
 
-          _contentTypesToEntity.Add(Assembly, contentTypesEntitiesMapping);
+          _contentTypesToEntity.Add(entityAssembly, contentTypesEntitiesMapping);
         }
         // Resolves to the closest mapped ancestor, so a derived content type without its own class
         // gets its parent's class, e.g. a child of 0x0108 maps to Task.
-        return _contentTypesToEntity[Assembly][guid.NearestParent(_contentTypesToEntity[Assembly].Keys)];
+        return _contentTypesToEntity[entityAssembly][cTypeId.NearestParent(_contentTypesToEntity[entityAssembly].Keys)];
       }
     }
 

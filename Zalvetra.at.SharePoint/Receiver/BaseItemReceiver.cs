@@ -85,7 +85,7 @@ namespace Zalvetra.at.SharePoint.Receiver
         /// </summary>
         protected virtual void ProcessEvent(SPItemEventProperties properties)
         {
-            using (var privilegedWeb = properties.OpenWeb())
+            using (var eventWeb = properties.OpenWeb())
             {
 
                 // The id comes from AfterProperties first, since it holds the incoming value. It
@@ -112,11 +112,11 @@ namespace Zalvetra.at.SharePoint.Receiver
                 // type.
                 if (!string.IsNullOrEmpty(contentType))
                 {
-                    var ct = privilegedWeb.Lists[properties.ListId].ContentTypes.GetContentType(contentTypeId);
+                    var ct = eventWeb.Lists[properties.ListId].ContentTypes.GetContentType(contentTypeId);
 
-                    if (ct == null || (contentType != ct.Name && privilegedWeb.Lists[properties.ListId].ContentTypes[contentType] != null))
+                    if (ct == null || (contentType != ct.Name && eventWeb.Lists[properties.ListId].ContentTypes[contentType] != null))
                     {
-                        ct = !string.IsNullOrEmpty(contentType) ? privilegedWeb.Lists[properties.ListId].ContentTypes[contentType] : privilegedWeb.Lists[properties.ListId].ContentTypes[0];
+                        ct = !string.IsNullOrEmpty(contentType) ? eventWeb.Lists[properties.ListId].ContentTypes[contentType] : eventWeb.Lists[properties.ListId].ContentTypes[0];
 
                         if (ct != null)
                         {
@@ -130,7 +130,7 @@ namespace Zalvetra.at.SharePoint.Receiver
                 bool doPrivilegedUpdate = false;
                 bool enableEvents = false;
                 var entityAssembly = Assembly.GetAssembly(GetType());
-                var entity = properties.GetEntity(privilegedWeb, entityAssembly);
+                var entity = properties.GetEntity(eventWeb, entityAssembly);
                 // The attribute is looked up with inheritance, so a base class's limit also
                 // applies to subclasses.
                 var limitToContentTypes = GetType().GetCustomAttributes(typeof (LimitToContentTypeAttribute), true).Cast<LimitToContentTypeAttribute>();
@@ -208,9 +208,9 @@ namespace Zalvetra.at.SharePoint.Receiver
                 }
 
                 // Sets the UI culture for the handlers from the web's currency locale id.
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo(privilegedWeb.CurrencyLocaleID);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo(eventWeb.CurrencyLocaleID);
 
-                Permissions.RunWithElevatedPrivileges(properties.SiteId, privilegedWeb.ID, properties.ListItem,
+                Permissions.RunWithElevatedPrivileges(properties.SiteId, eventWeb.ID, properties.ListItem,
                                                       (elevatedWeb, privilegedListItem) =>
                                                           {
                                                               // Checked-out items yield no privileged entity
@@ -228,7 +228,7 @@ namespace Zalvetra.at.SharePoint.Receiver
                                                                           // elevated entity, which is null for checked-out
                                                                           // items. The others get the entity loaded through
                                                                           // the event's own web.
-                                                                          var args = new ItemEventArgs(itemEvent.Privileged ? privilegedEntity : entity, changedFields, itemEvent.Privileged ? elevatedWeb : privilegedWeb, properties);
+                                                                          var args = new ItemEventArgs(itemEvent.Privileged ? privilegedEntity : entity, changedFields, itemEvent.Privileged ? elevatedWeb : eventWeb, properties);
 
                                                                           try
                                                                           {
@@ -405,20 +405,20 @@ namespace Zalvetra.at.SharePoint.Receiver
                 if (f.Type == SPFieldType.Note && (f as SPFieldMultiLineText).RichText)
                 {
                     // An empty stored value reads as "", so it can be compared with a posted text.
-                    var newValue = Conversion.SafeCast<string>(listItem[fieldName]) ?? string.Empty;
+                    var storedValue = Conversion.SafeCast<string>(listItem[fieldName]) ?? string.Empty;
 
-                    if (string.IsNullOrEmpty(newValue) && string.IsNullOrEmpty(Convert.ToString(value)))
+                    if (string.IsNullOrEmpty(storedValue) && string.IsNullOrEmpty(Convert.ToString(value)))
                     {
                         return false;
                     }
 
-                    newValue = SPHttpUtility.ConvertSimpleHtmlToText(newValue, newValue.Length);
+                    storedValue = SPHttpUtility.ConvertSimpleHtmlToText(storedValue, storedValue.Length);
                     
-                    var savedValue = Convert.ToString(value);
+                    var postedValue = Convert.ToString(value);
 
-                    savedValue = SPHttpUtility.ConvertSimpleHtmlToText(savedValue, savedValue.Length);
+                    postedValue = SPHttpUtility.ConvertSimpleHtmlToText(postedValue, postedValue.Length);
 
-                    return newValue != savedValue;
+                    return storedValue != postedValue;
                 }
 
                 #region normal string
