@@ -32,14 +32,14 @@ namespace zalvetra.at.sp.Controls
         /// <param name="message"></param>
         /// <param name="title"></param>
         /// <param name="callback"></param>
-        /// <param name="OKButtonText"></param>
-        /// <param name="CancelButtonText"></param>
+        /// <param name="okButtonText"></param>
+        /// <param name="cancelButtonText"></param>
         /// <returns></returns>
-        public static string OpenPopUpScript(PopUpType type, string message, string title = "", string callback = "", string value = "", string OKButtonText = "OK", string CancelButtonText = "Cancel")
+        public static string OpenPopUpScript(PopUpType type, string message, string title = "", string callback = "", string value = "", string okButtonText = "OK", string cancelButtonText = "Cancel")
         {
             // Builds e.g. "jConfirm('msg','title',cb);"; only Prompt passes a default value, and
             // the callback is appended as raw script, not encoded.
-            return "$.alerts.okButton = '" + EncodeJsString(OKButtonText) + "'; $.alerts.cancelButton = '" + EncodeJsString(CancelButtonText) + "'; j" + type.ToString() + "('" + EncodeJsString(message) + "'," + (type == PopUpType.Prompt ? "'" + EncodeJsString(value) + "'," : "") + "'" + EncodeJsString(title) + "'" + (!String.IsNullOrEmpty(callback) ? "," + callback : "") + ");";
+            return "$.alerts.okButton = '" + EncodeJsString(okButtonText) + "'; $.alerts.cancelButton = '" + EncodeJsString(cancelButtonText) + "'; j" + type.ToString() + "('" + EncodeJsString(message) + "'," + (type == PopUpType.Prompt ? "'" + EncodeJsString(value) + "'," : "") + "'" + EncodeJsString(title) + "'" + (!String.IsNullOrEmpty(callback) ? "," + callback : "") + ");";
         }
 
         private static string EncodeJsString(string text)
@@ -66,15 +66,15 @@ namespace zalvetra.at.sp.Controls
         /// <param name="message"></param>
         /// <param name="title"></param>
         /// <param name="callback"></param>
-        /// <param name="OKButtonText"></param>
-        /// <param name="CancelButtonText"></param>
-        public static void OpenPopUpOnLoad(Page page, JAlerts.PopUpType type, string message, string title = "", string callback = "", string value = "", string OKButtonText = "OK", string CancelButtonText = "Cancel")
+        /// <param name="okButtonText"></param>
+        /// <param name="cancelButtonText"></param>
+        public static void OpenPopUpOnLoad(Page page, PopUpType type, string message, string title = "", string callback = "", string value = "", string okButtonText = "OK", string cancelButtonText = "Cancel")
         {
             RegisterScripts(page);
 
             // The block key is built from type and title, so two popups of the same type and title
             // register only once per page.
-            page.ClientScript.RegisterClientScriptBlock(typeof(JAlerts), "OpenPopUp_" + type.ToString() + title.Replace(" ", "_"), "$(document).ready(function(){ " + OpenPopUpScript(type, message, title, callback, value, OKButtonText, CancelButtonText) + " });", true);
+            page.ClientScript.RegisterClientScriptBlock(typeof(JAlerts), "OpenPopUp_" + type.ToString() + title.Replace(" ", "_"), "$(document).ready(function(){ " + OpenPopUpScript(type, message, title, callback, value, okButtonText, cancelButtonText) + " });", true);
         }
 
 

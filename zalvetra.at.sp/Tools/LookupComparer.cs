@@ -13,15 +13,15 @@ namespace zalvetra.at.sp.Tools
         /// Only LookupId is compared; values with the same ID but different display text count as
         /// equal, for example in Distinct.
         /// </summary>
-        public bool Equals(SPFieldLookupValue Value1, SPFieldLookupValue Value2)
+        public bool Equals(SPFieldLookupValue value1, SPFieldLookupValue value2)
         {
-            return (Value1.LookupId == Value2.LookupId);
+            return value1.LookupId == value2.LookupId;
         }
 
-        public int GetHashCode(SPFieldLookupValue Value)
+        public int GetHashCode(SPFieldLookupValue value)
         {
             // Hashes the same key Equals uses, so set and dictionary behaviour stays consistent.
-            return Value.LookupId.GetHashCode();
+            return value.LookupId.GetHashCode();
         }
     }
 }
