@@ -34,8 +34,8 @@ namespace zalvetra.at.sp.Controls.Validators
             };
             // Runs against the list of the current SharePoint context, so it only works on pages
             // that have one.
-            var item = SPContext.Current.List.GetItems(query);
-            if (item.Cast<SPListItem>().Any(i => i.ID != SPContext.Current.ItemId))
+            var items = SPContext.Current.List.GetItems(query);
+            if (items.Cast<SPListItem>().Any(i => i.ID != SPContext.Current.ItemId))
                 return false;
 
             return base.OnServerValidate(value);
