@@ -106,13 +106,13 @@ namespace Zalvetra.at.SharePoint.Fields {
                 if (field.Hidden) continue;
                 switch (field.Type) {
                     case SPFieldType.Calculated:
-                        var calculatedField = ((SPFieldCalculated)field);
+                        var calculatedField = (SPFieldCalculated)field;
                         if (calculatedField.OutputType == SPFieldType.Text) {
                             yield return field;
                         }
                         break;
                     case SPFieldType.Computed:
-                        var computedField = ((SPFieldComputed)field);
+                        var computedField = (SPFieldComputed)field;
                         if (computedField.EnableLookup) {
                             yield return field;
                         }

@@ -191,15 +191,15 @@ namespace Zalvetra.at.SharePoint.Fields {
         protected LookupPickerData(SerializationInfo info, StreamingContext context) {
             // The key names here must match those written in GetObjectData, or deserialization
             // fails. "IDField" is the key for _idFieldName.
-            _webID = (Guid)(info.GetValue("WebID", typeof(Guid)));
-            _listID = (Guid)(info.GetValue("ListID", typeof(Guid)));
+            _webID = (Guid)info.GetValue("WebID", typeof(Guid));
+            _listID = (Guid)info.GetValue("ListID", typeof(Guid));
             _lookupField = info.GetString("LookupField");
-            _additionalSearchFields = (string[])(info.GetValue("AdditionalSearchFields", typeof(string[])));
-            _additionalDisplayFields = (string[])(info.GetValue("AdditionalDisplayFields", typeof(string[])));
+            _additionalSearchFields = (string[])info.GetValue("AdditionalSearchFields", typeof(string[]));
+            _additionalDisplayFields = (string[])info.GetValue("AdditionalDisplayFields", typeof(string[]));
             _idFieldName = info.GetString("IDField");
             _allowMultiValue = info.GetBoolean("AllowMultiValue");
             _allowShowAll = info.GetBoolean("AllowShowAll");
-            _contentTypes = (string[])(info.GetValue("ContentTypes", typeof(string[])));
+            _contentTypes = (string[])info.GetValue("ContentTypes", typeof(string[]));
             _searchScope = info.GetString("SearchScope");
         }
 

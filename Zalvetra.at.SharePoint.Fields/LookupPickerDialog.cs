@@ -97,7 +97,7 @@ namespace Zalvetra.at.SharePoint.Fields
         /// </summary>
         protected override void OnPreRender(EventArgs e)
         {
-            TableResultControl resultControl = ((TableResultControl)ResultControl);
+            TableResultControl resultControl = (TableResultControl)ResultControl;
             //Show Name
             ArrayList columnDisplayNames = resultControl.ColumnDisplayNames;
             //List internal Name

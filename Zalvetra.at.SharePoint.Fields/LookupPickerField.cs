@@ -405,7 +405,7 @@ namespace Zalvetra.at.SharePoint.Fields {
                 } else {                    
 
                     // Single values are returned as HTML-encoded invariant-culture text without a link.
-                    string sValueAsString = ((value is string) ? (string)value : Convert.ToString(value, CultureInfo.InvariantCulture));
+                    string sValueAsString = value is string ? (string)value : Convert.ToString(value, CultureInfo.InvariantCulture);
                     return SPHttpUtility.HtmlEncode(sValueAsString);
                 }
             } else {
