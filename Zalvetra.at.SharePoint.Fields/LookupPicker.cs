@@ -167,8 +167,7 @@ namespace Zalvetra.at.SharePoint.Fields {
                 q.ViewAttributes = string.Format("Scope=\"{0}\"", PickerData.SearchScope);
             }
             
-            SPListItemCollection col = List.GetItems(q);
-            return col;
+            return List.GetItems(q);
         }
 
         protected IQueryBuilderExpression GetCaml(string text) {
