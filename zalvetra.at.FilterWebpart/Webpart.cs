@@ -148,7 +148,7 @@ namespace zalvetra.at.FilterWebpart
 					// lists share a title.
 					_list = (from l in SPContext.Current.Web.Lists.Cast<SPList>()
 					where l.Title.ToLower() == ListTitle.ToLower()
-					select l).FirstOrDefault<SPList>();
+					select l).FirstOrDefault();
 				}
 				return _list;
 			}
@@ -165,7 +165,7 @@ namespace zalvetra.at.FilterWebpart
 					// the list.
 					_view = (from v in List.Views.Cast<SPView>()
 					where v.Title.ToLower() == ViewTitle.ToLower()
-					select v).FirstOrDefault<SPView>();
+					select v).FirstOrDefault();
 				}
 				return _view;
 			}
@@ -205,7 +205,7 @@ namespace zalvetra.at.FilterWebpart
 					_query = fc.Query;
 					_query.ViewFields = "";
 					(from vf in View.ViewFields.Cast<string>()
-					select vf).ToList<string>().ForEach(delegate(string vf)
+					select vf).ToList().ForEach(delegate(string vf)
 					{
 						SPQuery query = this._query;
 						query.ViewFields = query.ViewFields + "<FieldRef Name=\"" + vf + "\" />";
@@ -306,7 +306,7 @@ namespace zalvetra.at.FilterWebpart
 												';'
 											})
 											where !string.IsNullOrEmpty(s)
-											select s).ToArray<string>();
+											select s).ToArray();
 										}
 										else
 										{
@@ -320,15 +320,15 @@ namespace zalvetra.at.FilterWebpart
 										{
 											SPField sPField = (from fi in List.Fields.Cast<SPField>()
 											where fi.InternalName.ToLower() == fields.ToLower()
-											select fi).FirstOrDefault<SPField>();
+											select fi).FirstOrDefault();
 											if (sPField != null)
 											{
 												t.Title = sPField.Title;
 											}
 										}
-										else if (t.SearchFields.Count<string>() > 0)
+										else if (t.SearchFields.Count() > 0)
 										{
-											t.Title = t.SearchFields.First<string>();
+											t.Title = t.SearchFields.First();
 										}
 										fc.AddAdditionalFilterField(t);
 									}
@@ -415,7 +415,7 @@ namespace zalvetra.at.FilterWebpart
 				{
 					string newUrl = Page.Request.Path;
 					(from key in Page.Request.QueryString.AllKeys
-					select key).ToList<string>().ForEach(delegate(string key)
+					select key).ToList().ForEach(delegate(string key)
 					{
 						// Paging keys are dropped, so a new search starts at the first page; for
 						// example "?Paged=TRUE&PageFirstRow=31&x=1" becomes "?x=1".
@@ -497,20 +497,20 @@ namespace zalvetra.at.FilterWebpart
 		private XmlDocument ChangeQuery(XmlDocument listviewXml)
 		{
 			XmlNode xmlNode = (from XmlElement e in listviewXml.GetElementsByTagName("Query")
-			select e).FirstOrDefault<XmlElement>();
+			select e).FirstOrDefault();
 			string text = string.Empty;
 			if (xmlNode != null)
 			{
 				XmlNode xmlNode2 = (from XmlNode n in xmlNode.ChildNodes.Cast<XmlNode>()
 				where n.Name.ToLower() == "orderby"
-				select n).FirstOrDefault<XmlNode>();
+				select n).FirstOrDefault();
 				if (xmlNode2 != null)
 				{
 					text = xmlNode2.OuterXml;
 				}
 				XmlNode xmlNode3 = (from XmlNode n in xmlNode.ChildNodes.Cast<XmlNode>()
 				where n.Name.ToLower() == "groupby"
-				select n).FirstOrDefault<XmlNode>();
+				select n).FirstOrDefault();
 				if (xmlNode3 != null)
 				{
 					// When both elements exist, both are kept next to the new filter, GroupBy
@@ -525,7 +525,7 @@ namespace zalvetra.at.FilterWebpart
 			if (Page.Request.QueryString["printview"] == "1")
 			{
 				XmlNode xmlNode4 = (from XmlElement e in listviewXml.GetElementsByTagName("RowLimit")
-				select e).FirstOrDefault<XmlElement>();
+				select e).FirstOrDefault();
 				if (xmlNode4 != null)
 				{
 					listviewXml.FirstChild.RemoveChild(xmlNode4);

@@ -105,8 +105,8 @@ namespace zalvetra.at.FilterWebpart.FilterFields
             if (field.Type == SPFieldType.Lookup || field.Type == SPFieldType.User || field.TypeAsString == "LookupPicker")
                 return QueryBuilder.EqLookup(field.InternalName, GetTypedValue<int>());
             if (field.Type == SPFieldType.Boolean)
-                return QueryBuilder.Eq<bool>(field.InternalName, GetTypedValue<bool>());
-            return QueryBuilder.Eq<string>(field.InternalName, TypedValue);
+                return QueryBuilder.Eq(field.InternalName, GetTypedValue<bool>());
+            return QueryBuilder.Eq(field.InternalName, TypedValue);
         }
 
         protected override void OnInit(EventArgs e)

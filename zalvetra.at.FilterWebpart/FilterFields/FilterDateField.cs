@@ -147,8 +147,8 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 					{
 						return QueryBuilder.And(new IQueryBuilderExpression[]
 						{
-							QueryBuilder.Geq<DateTime>(field.InternalName, MinValue),
-							QueryBuilder.Leq<DateTime>(field.InternalName, MaxValue)
+							QueryBuilder.Geq(field.InternalName, MinValue),
+							QueryBuilder.Leq(field.InternalName, MaxValue)
 						});
 					}
 				}
