@@ -70,11 +70,11 @@ namespace zalvetra.at.sp.Entities
                         return null;
                     // The parent folder is the item URL without its last segment;
                     // "Lists/Tasks/F1/5_.000" gives "Lists/Tasks/F1".
-                    SPFolder Folder = _web.GetFolder(ListItem.Url.Substring(0, ListItem.Url.LastIndexOf("/")));
-                    if (!Folder.Exists)
+                    SPFolder folder = _web.GetFolder(ListItem.Url.Substring(0, ListItem.Url.LastIndexOf("/")));
+                    if (!folder.Exists)
                         return null;
                     // Only a found parent is cached; a null result is computed again on each read.
-                    _parentItem = Folder.Item;
+                    _parentItem = folder.Item;
                 }
                 return _parentItem;
             }
@@ -196,7 +196,7 @@ namespace zalvetra.at.sp.Entities
         }
         private IRepository _repository;
 
-        private SPWeb _web { get; set; }
+        private SPWeb _web;
 
         protected SPWeb Web
         {
@@ -417,7 +417,7 @@ namespace zalvetra.at.sp.Entities
             // non-MinValue date is a change.
             if (IsSynchronous && EventProperties.AfterProperties[fieldName] != null)
             {
-                if (String.IsNullOrEmpty(Convert.ToString((EventProperties.AfterProperties[fieldName]))))
+                if (String.IsNullOrEmpty(Convert.ToString(EventProperties.AfterProperties[fieldName])))
                     changed = (value != DateTime.MinValue);
                 else
                     changed = (value != SPUtility.CreateDateTimeFromISO8601DateTimeString(Convert.ToString(EventProperties.AfterProperties[fieldName])));
@@ -565,12 +565,12 @@ namespace zalvetra.at.sp.Entities
 
             // The repository result is stored as is; if it is a lazy sequence it may be evaluated
             // again on each later read from the cache.
-            var entity = Repository.Get(listUrl, _web).GetEntities<TEntity>(QueryBuilder.Where(new SPQuery(), QueryBuilder.EqLookup(lookupField, this.ID)));
+            var entities = Repository.Get(listUrl, _web).GetEntities<TEntity>(QueryBuilder.Where(new SPQuery(), QueryBuilder.EqLookup(lookupField, this.ID)));
 
             // Rebuild cache
-            _multiLookupCache.Add(String.Format(BaseEntity.INVERSE_LOOKUP_KEY, listUrl, lookupField), entity.Cast<IEntity>());
+            _multiLookupCache.Add(String.Format(BaseEntity.INVERSE_LOOKUP_KEY, listUrl, lookupField), entities.Cast<IEntity>());
 
-            return entity;
+            return entities;
         }
 
         /// <summary>
@@ -581,7 +581,7 @@ namespace zalvetra.at.sp.Entities
         protected IEnumerable<int> GetMultiLookupIds(string fieldName)
         {
             // An empty or null field string yields an empty sequence of ids.
-            return new SPFieldLookupValueCollection(Get<string>(fieldName)).Select<SPFieldLookupValue, int>(lv => lv.LookupId);
+            return new SPFieldLookupValueCollection(Get<string>(fieldName)).Select(lv => lv.LookupId);
         }
 
         /// <summary>
@@ -664,7 +664,7 @@ namespace zalvetra.at.sp.Entities
                 if (addUserToWebDelegate == null)
                 {
                     addUserToWebDelegate =
-                        delegate(SPWeb pWeb, SPListItem Item)
+                        delegate(SPWeb pWeb, SPListItem item)
                             {
                                 pWeb.AllowUnsafeUpdates = true;
                                 pWeb.EnsureUser(fieldValue.LookupValue);
@@ -806,23 +806,23 @@ namespace zalvetra.at.sp.Entities
         #endregion
 
         #region Private methods
-        private SPListItem GetLookupItem(string fieldName, int Id)
+        private SPListItem GetLookupItem(string fieldName, int id)
         {
             SPFieldCollection fields;
 
             if (ListItem != null)
             {
                 fields = ListItem.Fields;
-                return GetLookupItem(fields.GetFieldByInternalName(fieldName) as SPFieldLookup, Id);
+                return GetLookupItem(fields.GetFieldByInternalName(fieldName) as SPFieldLookup, id);
             }
             else
             {
                 fields = _web.Lists[EventProperties.ListId].Fields;
-                return GetLookupItem(fields.GetFieldByInternalName(fieldName) as SPFieldLookup, Id);
+                return GetLookupItem(fields.GetFieldByInternalName(fieldName) as SPFieldLookup, id);
             }
         }
 
-        private SPListItem GetLookupItem(SPFieldLookup field, int Id)
+        private SPListItem GetLookupItem(SPFieldLookup field, int id)
         {
             if (field == null)
                 throw new ArgumentException("Field is not a lookup field", "fieldIntName");
@@ -834,20 +834,20 @@ namespace zalvetra.at.sp.Entities
             // using it: that site closes it when it is disposed itself.
             if (lookupWeb == _web.ID)
             {
-                return GetLookupItem(_web, field.LookupList, Id);
+                return GetLookupItem(_web, field.LookupList, id);
             }
             else
             {
                 if (ListItem != null)
                 {
                     var lookupListWeb = ListItem.Web.Site.OpenWeb(lookupWeb);
-                    return GetLookupItem(lookupListWeb, field.LookupList, Id);
+                    return GetLookupItem(lookupListWeb, field.LookupList, id);
                 }
                 else
                 {
                     // Without a list item the web is opened from the site of the entity's web.
                     var lookupListWeb = _web.Site.OpenWeb(lookupWeb);
-                    return GetLookupItem(lookupListWeb, field.LookupList, Id);
+                    return GetLookupItem(lookupListWeb, field.LookupList, id);
                 }
             }
         }
@@ -855,19 +855,19 @@ namespace zalvetra.at.sp.Entities
         /// <summary>
         /// LookupList holds the target list id as a GUID string.
         /// </summary>
-        private SPListItem GetLookupItem(SPWeb lookupListWeb, string LookupListID, int Id)
+        private SPListItem GetLookupItem(SPWeb lookupListWeb, string lookupListId, int id)
         {
-            return lookupListWeb.Lists[new Guid(LookupListID)].GetItemById(Id);
+            return lookupListWeb.Lists[new Guid(lookupListId)].GetItemById(id);
         }
 
-        protected IEnumerable<TEntity> GetLookupItems<TEntity>(string fieldName, IEnumerable<int> Ids) where TEntity : IEntity, new()
+        protected IEnumerable<TEntity> GetLookupItems<TEntity>(string fieldName, IEnumerable<int> ids) where TEntity : IEntity, new()
         {
             SPFieldCollection fields;
 
             if (ListItem != null)
             {
                 fields = ListItem.Fields;
-                return GetLookupItems<TEntity>(fields.GetFieldByInternalName(fieldName) as SPFieldLookup, Ids);
+                return GetLookupItems<TEntity>(fields.GetFieldByInternalName(fieldName) as SPFieldLookup, ids);
             }
             else
             {
@@ -876,12 +876,12 @@ namespace zalvetra.at.sp.Entities
                 using (var web = EventProperties.OpenWeb())
                 {
                     fields = web.Lists[EventProperties.ListId].Fields;
-                    return GetLookupItems<TEntity>(fields.GetFieldByInternalName(fieldName) as SPFieldLookup, Ids);
+                    return GetLookupItems<TEntity>(fields.GetFieldByInternalName(fieldName) as SPFieldLookup, ids);
                 }
             }
         }
 
-        protected IEnumerable<TEntity> GetLookupItems<TEntity>(SPFieldLookup field, IEnumerable<int> Ids) where TEntity : IEntity, new()
+        protected IEnumerable<TEntity> GetLookupItems<TEntity>(SPFieldLookup field, IEnumerable<int> ids) where TEntity : IEntity, new()
         {
             if (field == null)
                 throw new ArgumentException("Field is not a lookup field", "fieldIntName");
@@ -894,22 +894,22 @@ namespace zalvetra.at.sp.Entities
             if (ListItem != null)
             {
                 var lookupListWeb = ListItem.Web.Site.OpenWeb(lookupWeb);
-                return GetLookupItems<TEntity>(lookupListWeb, field.LookupList, Ids);
+                return GetLookupItems<TEntity>(lookupListWeb, field.LookupList, ids);
             }
             else
             {
                 var lookupListWeb = _web.Site.OpenWeb(lookupWeb);
-                return GetLookupItems<TEntity>(lookupListWeb, field.LookupList, Ids);
+                return GetLookupItems<TEntity>(lookupListWeb, field.LookupList, ids);
             }
         }
 
-        private IEnumerable<TEntity> GetLookupItems<TEntity>(SPWeb lookupListWeb, string LookupListID, IEnumerable<int> Ids) where TEntity : IEntity, new()
+        private IEnumerable<TEntity> GetLookupItems<TEntity>(SPWeb lookupListWeb, string lookupListId, IEnumerable<int> ids) where TEntity : IEntity, new()
         {
             List<TEntity> lookups = new List<TEntity>();
-            var list = lookupListWeb.Lists[new Guid(LookupListID)];
+            var list = lookupListWeb.Lists[new Guid(lookupListId)];
             // Entities are built in the order of the ids given; an id with no item makes
             // GetItemById throw, so the whole call fails.
-            foreach (int id in Ids)
+            foreach (int id in ids)
             {
                 lookups.Add(GetEntity<TEntity>(list.GetItemById(id)));
             }
@@ -970,9 +970,9 @@ namespace zalvetra.at.sp.Entities
             return (TEntity)Activator.CreateInstance(typeof(TEntity), new object[] { web, eventProperties });
         }
 
-        public static IEntity GetEntity(SPListItem listItem, Assembly Assembly)
+        public static IEntity GetEntity(SPListItem listItem, Assembly assembly)
         {
-            return (IEntity)Activator.CreateInstance(GetEntityType(listItem.ContentType.Id, Assembly), new object[] { listItem });
+            return (IEntity)Activator.CreateInstance(GetEntityType(listItem.ContentType.Id, assembly), new object[] { listItem });
         }
 
         public static IEntity GetEntity(SPWeb web, SPItemEventProperties eventProperties)
@@ -996,19 +996,19 @@ namespace zalvetra.at.sp.Entities
                 ctypeid = web.Lists[eventProperties.ListId].ContentTypes[0].Id;
             }
 
-            Assembly Assembly;
+            Assembly assembly;
             try
             {
                 // ReceiverData must hold the assembly name of the receiver that maps content types
                 // to entity classes.
-                Assembly = Assembly.Load(new AssemblyName(eventProperties.ReceiverData));
+                assembly = Assembly.Load(new AssemblyName(eventProperties.ReceiverData));
             }
             catch (Exception e)
             {
                 throw new ArgumentException(Resources.ErrorMissingAssemblyInReceiverData, e);
             }
 
-            return (IEntity)Activator.CreateInstance(GetEntityType(ctypeid, Assembly), new object[] { web, eventProperties });
+            return (IEntity)Activator.CreateInstance(GetEntityType(ctypeid, assembly), new object[] { web, eventProperties });
         }
 
         internal static IEntity GetEntity(SPWeb web, SPItemEventProperties eventProperties, SPListItem listItem)
@@ -1030,23 +1030,23 @@ namespace zalvetra.at.sp.Entities
                 ctypeid = web.Lists[eventProperties.ListId].ContentTypes[0].Id;
             }
 
-            Assembly Assembly;
+            Assembly assembly;
             try
             {
-                Assembly = Assembly.Load(new AssemblyName(eventProperties.ReceiverData));
+                assembly = Assembly.Load(new AssemblyName(eventProperties.ReceiverData));
             }
             catch
             {
                 throw new ArgumentException(Resources.ErrorMissingAssemblyInReceiverData);
             }
-            return (IEntity)Activator.CreateInstance(GetEntityType(ctypeid, Assembly), new object[] { web, eventProperties, listItem });
+            return (IEntity)Activator.CreateInstance(GetEntityType(ctypeid, assembly), new object[] { web, eventProperties, listItem });
         }
 
         // Provides a mapping between all entities and their content types
-        protected static Type GetEntityType(SPContentTypeId guid, Assembly Assembly)
+        protected static Type GetEntityType(SPContentTypeId contentTypeId, Assembly assembly)
         {
             // An empty content type id maps to no type, so Activator fails for the caller.
-            if (guid == SPContentTypeId.Empty)
+            if (contentTypeId == SPContentTypeId.Empty)
             {
                 return null;
             }
@@ -1061,13 +1061,13 @@ namespace zalvetra.at.sp.Entities
                     _contentTypesToEntity = new Dictionary<Assembly, Dictionary<SPContentTypeId, Type>>();
                 }
 
-                if (!_contentTypesToEntity.ContainsKey(Assembly))
+                if (!_contentTypesToEntity.ContainsKey(assembly))
                 {
                     Dictionary<SPContentTypeId, Type> contentTypesEntitiesMapping = new Dictionary<SPContentTypeId, Type>();
-                    foreach (Type type in Assembly.GetTypes())
+                    foreach (Type type in assembly.GetTypes())
                     {
-                        List<object> t = type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList();
-                        t.ForEach(
+                        List<object> attributes = type.GetCustomAttributes(typeof(ContentTypeAttribute), false).ToList();
+                        attributes.ForEach(
                             ca => {
                                 // Two classes declaring the same content type id make Add throw, and
                                 // the assembly is then not cached.
@@ -1077,16 +1077,16 @@ namespace zalvetra.at.sp.Entities
 
                     }
 
-                    _contentTypesToEntity.Add(Assembly, contentTypesEntitiesMapping);
+                    _contentTypesToEntity.Add(assembly, contentTypesEntitiesMapping);
                 }
 
                 // The first mapped id that is a parent of the given one wins; dictionary order is not
                 // defined, so overlapping ids may map either way.
-                foreach (SPContentTypeId cTypeId in _contentTypesToEntity[Assembly].Keys)
+                foreach (SPContentTypeId cTypeId in _contentTypesToEntity[assembly].Keys)
                 {
-                    if (cTypeId.IsParentOf(guid))
+                    if (cTypeId.IsParentOf(contentTypeId))
                     {
-                        return _contentTypesToEntity[Assembly][cTypeId];
+                        return _contentTypesToEntity[assembly][cTypeId];
                     }
                 }
             }
@@ -1102,10 +1102,10 @@ namespace zalvetra.at.sp.Entities
         {
             // The entity class must declare a public static field named CTypeId; otherwise Empty
             // is returned.
-            var CTypeIdField = typeof(TEntity).GetField("CTypeId");
-            if (CTypeIdField != null)
+            var cTypeIdField = typeof(TEntity).GetField("CTypeId");
+            if (cTypeIdField != null)
             {
-                return (SPContentTypeId)CTypeIdField.GetValue(null);
+                return (SPContentTypeId)cTypeIdField.GetValue(null);
             }
             else return SPContentTypeId.Empty;
         }
