@@ -38,15 +38,15 @@ namespace zalvetra.at.sp
         public static IEntity GetEntity(this SPListItem listItem)
         {
             var method = System.Reflection.MethodInfo.GetCurrentMethod();
-            var calling_assembly = Assembly.GetCallingAssembly();
+            var callingAssembly = Assembly.GetCallingAssembly();
 
-            if (calling_assembly == Assembly.GetAssembly(typeof(SharePointExtensions)))
+            if (callingAssembly == Assembly.GetAssembly(typeof(SharePointExtensions)))
             {
-                throw new InvalidOperationException(String.Format(Resources.ErrorDoNotInvokeMethod, method.Name, calling_assembly.FullName));
+                throw new InvalidOperationException(String.Format(Resources.ErrorDoNotInvokeMethod, method.Name, callingAssembly.FullName));
             }
             else
             {
-                return BaseEntity.GetEntity(listItem, calling_assembly);
+                return BaseEntity.GetEntity(listItem, callingAssembly);
             }
         }
 
