@@ -26,9 +26,7 @@ namespace zalvetra.at.sp
 		
 		public static IEnumerable<object> GetAll(this SPListItem listItem)
         {
-            var v = from SPField f in listItem.Fields select (object)listItem[f.Id];
-			
-			return v;
+            return from SPField f in listItem.Fields select listItem[f.Id];
         }
 
         /// <summary>
