@@ -92,8 +92,8 @@ namespace Zalvetra.at.SharePoint.Controls
                 {
                     return (TControl)c;
                 }
-                var c1 = GetControl<TControl>(c);
-                if (c1 != null) return c1;
+                var match = GetControl<TControl>(c);
+                if (match != null) return match;
             }
 
             return default(TControl);

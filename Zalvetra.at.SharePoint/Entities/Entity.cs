@@ -528,19 +528,19 @@ namespace Zalvetra.at.SharePoint.Entities
 			// Lookups into the same web use the current web without opening a new one.
 			if (lookupWebId == _web.ID) return _web.Lists[new Guid(field.LookupList)];
 
-			SPWeb pWeb;
+			SPWeb lookupWeb;
 			if (ListItem != null)
 			{
 				// The opened web is not disposed here, since the returned list belongs to it and
 				// is used after this returns.
-				pWeb = ListItem.Web.Site.OpenWeb(lookupWebId);
-				return pWeb.Lists[new Guid(field.LookupList)];
+				lookupWeb = ListItem.Web.Site.OpenWeb(lookupWebId);
+				return lookupWeb.Lists[new Guid(field.LookupList)];
 			}
 			// With no item, the site comes from the event properties, which must then be set; site
 			// and web stay open for the returned list, too.
-			SPSite pSite = new SPSite(_eventProperties.SiteId);
-			pWeb = pSite.OpenWeb(lookupWebId);
-			return pWeb.Lists[new Guid(field.LookupList)];
+			SPSite lookupSite = new SPSite(_eventProperties.SiteId);
+			lookupWeb = lookupSite.OpenWeb(lookupWebId);
+			return lookupWeb.Lists[new Guid(field.LookupList)];
 		}
 
 		#endregion

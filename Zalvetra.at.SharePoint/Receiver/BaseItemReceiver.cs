@@ -360,10 +360,10 @@ namespace Zalvetra.at.SharePoint.Receiver
 
                     if (!bool.TryParse(Convert.ToString(value), out bln))
                     {
-                        int int32 = 0;
+                        int number = 0;
 
-                        if (Int32.TryParse(Convert.ToString(value), out int32))
-                            bln = (int32 == 1 ? true : false);
+                        if (Int32.TryParse(Convert.ToString(value), out number))
+                            bln = (number == 1 ? true : false);
                     }
 
                     return bln != Convert.ToBoolean(listItem[fieldName]);

@@ -117,9 +117,9 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
         /// </summary>
         public static TimeZoneInfo GetCurrentTimeZone()
         {
-            foreach (TimeZoneInfo TZI in TimeZoneInfo.GetSystemTimeZones())
-                if (TZI.StandardName == TimeZone.CurrentTimeZone.StandardName)
-                    return TZI;
+            foreach (TimeZoneInfo timeZone in TimeZoneInfo.GetSystemTimeZones())
+                if (timeZone.StandardName == TimeZone.CurrentTimeZone.StandardName)
+                    return timeZone;
             return null;
         }
 
@@ -140,17 +140,17 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
             foreach (var property in ValueProperties)
             {
                 var keyWord = (from ca in property.GetCustomAttributes(typeof(CalendarKeyWordAttribute), true) select (ca as CalendarKeyWordAttribute).KeyWord).Single();
-                var pO = results[keyWord];
+                var rawValue = results[keyWord];
 
                 //hier wird die Value rein gelegt
-                string v = Convert.ToString(pO);
-                object value = pO;
+                string v = Convert.ToString(rawValue);
+                object value = rawValue;
                 if (property.PropertyType.IsSubclassOf(typeof(CalendarComponent)))
                 {
 
-                    var t = (CalendarComponent)Activator.CreateInstance(property.PropertyType);
-                    t.Init(v);
-                    value = t;
+                    var component = (CalendarComponent)Activator.CreateInstance(property.PropertyType);
+                    component.Init(v);
+                    value = component;
                 }
                 else if (property.PropertyType.IsGenericType && property.PropertyType.GetGenericArguments().Any(gt => gt.IsSubclassOf(typeof(CalendarComponent))))
                 {
@@ -166,9 +166,9 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
                         string val = v.IndexOf(keyWord) < 0 ? v : v.Remove(v.IndexOf(keyWord));
                         v = v.IndexOf(keyWord) < 0 ? string.Empty : v.Substring(v.IndexOf(keyWord) + keyWord.Count());
 
-                        var obj = (CalendarComponent)Activator.CreateInstance(type);
-                        obj.Init(val);
-                        (list as IList).Add(obj);
+                        var component = (CalendarComponent)Activator.CreateInstance(type);
+                        component.Init(val);
+                        (list as IList).Add(component);
 
                     }
                     value = list;
