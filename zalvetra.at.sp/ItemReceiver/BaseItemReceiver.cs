@@ -103,21 +103,21 @@ namespace zalvetra.at.sp.ItemReceiver
 
             using (var web = properties.OpenWeb())
             {
-                var ContentType = Convert.ToString(properties.AfterProperties["ContentType"]);
-                var ContentTypeId = Convert.ToString(properties.AfterProperties["ContentTypeId"]);
+                var contentType = Convert.ToString(properties.AfterProperties["ContentType"]);
+                var contentTypeId = Convert.ToString(properties.AfterProperties["ContentTypeId"]);
 
                 // When the posted content type name and id disagree, the id is rewritten to match
                 // the list's content type of that name. This keeps the entity built below on the
                 // content type the name points to.
-                if (!string.IsNullOrEmpty(ContentType) && !string.IsNullOrEmpty(ContentTypeId))
+                if (!string.IsNullOrEmpty(contentType) && !string.IsNullOrEmpty(contentTypeId))
                 {
-                    var ct = SharePointExtensions.GetContentType(web.Lists[properties.ListId].ContentTypes, new SPContentTypeId(ContentTypeId));
+                    var ct = SharePointExtensions.GetContentType(web.Lists[properties.ListId].ContentTypes, new SPContentTypeId(contentTypeId));
 
-                    if (ct == null || (ContentType != ct.Name && web.Lists[properties.ListId].ContentTypes[ContentType] != null))
+                    if (ct == null || (contentType != ct.Name && web.Lists[properties.ListId].ContentTypes[contentType] != null))
                     {
                         // ContentType is known to be non-empty here, so the fallback to the first
                         // content type is never taken.
-                        ct = !string.IsNullOrEmpty(ContentType) ? web.Lists[properties.ListId].ContentTypes[ContentType] : web.Lists[properties.ListId].ContentTypes[0];
+                        ct = !string.IsNullOrEmpty(contentType) ? web.Lists[properties.ListId].ContentTypes[contentType] : web.Lists[properties.ListId].ContentTypes[0];
 
                         if (ct != null)
                             properties.AfterProperties["ContentTypeId"] = ct.Id.ToString();
@@ -399,11 +399,11 @@ namespace zalvetra.at.sp.ItemReceiver
             }
         }
 
-        private bool IsValidLookupValue(string Value)
+        private bool IsValidLookupValue(string value)
         {
             try
             {
-                var test = new SPFieldLookupValue(Value);
+                var test = new SPFieldLookupValue(value);
 
                 return true;
             }
