@@ -202,7 +202,7 @@ namespace zalvetra.at.sp.ItemReceiver
                 {
                     // No privileged entity is built while the item is checked out. Privileged
                     // handlers then get null, and the privileged update is skipped.
-                    var privilegedEntity = (SharePointExtensions.IsCheckedOut(properties.ListItem)) ? null : Entities.BaseEntity.GetEntity(privilegedWeb, properties, privilegedListItem);
+                    var privilegedEntity = SharePointExtensions.IsCheckedOut(properties.ListItem) ? null : Entities.BaseEntity.GetEntity(privilegedWeb, properties, privilegedListItem);
                     
                     if (ItemEvents.ContainsKey(properties.EventType))
                     {
@@ -210,7 +210,7 @@ namespace zalvetra.at.sp.ItemReceiver
                         {
                             logger.TraceToDeveloper(string.Format("... found event handler {0}", eventConfig.ToString()), "ItemEventProcessing");
 
-                            var itemEventArgs = new ItemEventArgs(eventConfig.Privileged ? privilegedEntity : entity, changedFields, (eventConfig.Privileged) ? privilegedWeb : web, properties);
+                            var itemEventArgs = new ItemEventArgs(eventConfig.Privileged ? privilegedEntity : entity, changedFields, eventConfig.Privileged ? privilegedWeb : web, properties);
 
                             //Exception Handling
                             try
