@@ -225,7 +225,7 @@ namespace zalvetra.at.sp.FeatureReceiver
         /// XML schema because there is no typed Add method for it. Unlike the plain lookup,
         /// Required is applied on every call.
         /// </summary>
-        public static zalvetra.at.sp.Fields.LookupPickerField AddLookupPickerField(SPList list, string internalName, string displayName, string description, SPWeb lookupWeb, SPList lookupList, string lookupField, SPContentTypeId[] contentTypesToAddLookup, bool required, bool hidden, bool readOnly, bool allowMultiple, bool showInNew, bool showInEdit, bool showInDisplay, string[] additionalSearchFields, string[] additionalDisplayFields, bool allowShowAll, string[] showContentTypes, SPViewScope scope, bool showNewLink, string NewLinkText)
+        public static zalvetra.at.sp.Fields.LookupPickerField AddLookupPickerField(SPList list, string internalName, string displayName, string description, SPWeb lookupWeb, SPList lookupList, string lookupField, SPContentTypeId[] contentTypesToAddLookup, bool required, bool hidden, bool readOnly, bool allowMultiple, bool showInNew, bool showInEdit, bool showInDisplay, string[] additionalSearchFields, string[] additionalDisplayFields, bool allowShowAll, string[] showContentTypes, SPViewScope scope, bool showNewLink, string newLinkText)
         {
             zalvetra.at.sp.Fields.LookupPickerField lookup;
             
@@ -268,7 +268,7 @@ namespace zalvetra.at.sp.FeatureReceiver
             lookup.SearchScope = Convert.ToString(scope);
             lookup.ShowNewLink = showNewLink;
             // A null link text is stored as an empty string.
-            lookup.NewLinkText = NewLinkText == null ? string.Empty : NewLinkText;
+            lookup.NewLinkText = newLinkText == null ? string.Empty : newLinkText;
 
             lookup.Update(true);
 
@@ -312,69 +312,69 @@ namespace zalvetra.at.sp.FeatureReceiver
         /// Adds the feature only when no feature with that definition id is already active, so
         /// repeated activation does not throw.
         /// </summary>
-        public static void ActivateFeature(SPWeb Web, Guid FeatureID)
+        public static void ActivateFeature(SPWeb web, Guid featureId)
         {
-            SPFeature Feature = Web.Features.Cast<SPFeature>().FirstOrDefault(f => f.DefinitionId == FeatureID);
-            if (Feature == null)
-                Web.Features.Add(FeatureID);
-        }
-
-        public static void ActivateFeature(SPSite Site, Guid FeatureID)
-        {
-            SPFeature Feature = Site.Features.Cast<SPFeature>().FirstOrDefault(f => f.DefinitionId == FeatureID);
-            if (Feature == null)
-                Site.Features.Add(FeatureID);
-        }
-
-        public static void ActivateFeature(SPWebApplication webApp, Guid FeatureID)
-        {
-            SPFeature feature = webApp.Features.Cast<SPFeature>().FirstOrDefault(f => f.DefinitionId == FeatureID);
+            SPFeature feature = web.Features.Cast<SPFeature>().FirstOrDefault(f => f.DefinitionId == featureId);
             if (feature == null)
-                webApp.Features.Add(FeatureID);
+                web.Features.Add(featureId);
+        }
+
+        public static void ActivateFeature(SPSite site, Guid featureId)
+        {
+            SPFeature feature = site.Features.Cast<SPFeature>().FirstOrDefault(f => f.DefinitionId == featureId);
+            if (feature == null)
+                site.Features.Add(featureId);
+        }
+
+        public static void ActivateFeature(SPWebApplication webApp, Guid featureId)
+        {
+            SPFeature feature = webApp.Features.Cast<SPFeature>().FirstOrDefault(f => f.DefinitionId == featureId);
+            if (feature == null)
+                webApp.Features.Add(featureId);
         }
 
         #endregion
 
         #region Deactivate methods
 
-        public static void DeactivateFeature(SPSite site, Guid FeatureID)
+        public static void DeactivateFeature(SPSite site, Guid featureId)
         {
             // Removal is attempted only when a matching feature with a loaded definition exists. A
             // feature whose Definition is null is counted as not activated and is left in place.
-            if (IsFeatueActivated(site, FeatureID))
-                site.Features.Remove(FeatureID);
+            if (IsFeatueActivated(site, featureId))
+                site.Features.Remove(featureId);
         }
 
-        public static void DeactivateFeature(SPWeb web, Guid FeatureID)
+        public static void DeactivateFeature(SPWeb web, Guid featureId)
         {
-            if (IsFeatueActivated(web, FeatureID))
-                web.Features.Remove(FeatureID);
+            if (IsFeatueActivated(web, featureId))
+                web.Features.Remove(featureId);
         }
 
-        public static void DeactivateFeature(SPWebApplication webApp, Guid FeatureID)
+        public static void DeactivateFeature(SPWebApplication webApp, Guid featureId)
         {
-            if (IsFeatueActivated(webApp, FeatureID))
-                webApp.Features.Remove(FeatureID);
+            if (IsFeatueActivated(webApp, featureId))
+                webApp.Features.Remove(featureId);
         }
 
         #endregion
 
         #region Check methods
 
-        public static bool IsFeatueActivated(SPSite site, Guid FeatureID)
+        public static bool IsFeatueActivated(SPSite site, Guid featureId)
         {
             // Features whose Definition is null are ignored by this check.
-            return site.Features.Cast<SPFeature>().Any(f => f.Definition != null && f.DefinitionId == FeatureID);
+            return site.Features.Cast<SPFeature>().Any(f => f.Definition != null && f.DefinitionId == featureId);
         }
 
-        public static bool IsFeatueActivated(SPWeb web, Guid FeatureID)
+        public static bool IsFeatueActivated(SPWeb web, Guid featureId)
         {
-            return web.Features.Cast<SPFeature>().Any(f => f.Definition != null && f.DefinitionId == FeatureID);
+            return web.Features.Cast<SPFeature>().Any(f => f.Definition != null && f.DefinitionId == featureId);
         }
 
-        public static bool IsFeatueActivated(SPWebApplication webApp, Guid FeatureID)
+        public static bool IsFeatueActivated(SPWebApplication webApp, Guid featureId)
         {
-            return webApp.Features.Cast<SPFeature>().Any(f => f.Definition != null && f.DefinitionId == FeatureID);
+            return webApp.Features.Cast<SPFeature>().Any(f => f.Definition != null && f.DefinitionId == featureId);
         }
 
         #endregion
@@ -384,13 +384,13 @@ namespace zalvetra.at.sp.FeatureReceiver
         /// <summary>
         /// Webfeature deaktivieren und dann wieder aktivieren, anscheinend notwendig bei neuerer Version
         /// </summary>
-        public static void ReactivateFeature(SPWeb Web, Guid FeatureID)
+        public static void ReactivateFeature(SPWeb web, Guid featureId)
         {
 
             try
             {
-                DeactivateFeature(Web, FeatureID);
-                ActivateFeature(Web, FeatureID);
+                DeactivateFeature(web, featureId);
+                ActivateFeature(web, featureId);
             }
             catch (Exception ex)
             {
@@ -406,13 +406,13 @@ namespace zalvetra.at.sp.FeatureReceiver
         /// Same as the web overload, at site-collection scope: errors are logged and swallowed, and
         /// the feature may be left deactivated.
         /// </summary>
-        public static void ReactivateFeature(SPSite site, Guid FeatureID)
+        public static void ReactivateFeature(SPSite site, Guid featureId)
         {
 
             try
             {
-                DeactivateFeature(site, FeatureID);
-                ActivateFeature(site, FeatureID);
+                DeactivateFeature(site, featureId);
+                ActivateFeature(site, featureId);
             }
             catch (Exception ex)
             {
@@ -460,9 +460,9 @@ namespace zalvetra.at.sp.FeatureReceiver
         #endregion
         #region static bool Contains*
 
-        public bool ContainsField(SPList List, string InternalName)
+        public bool ContainsField(SPList list, string internalName)
         {
-            return List.Fields.Cast<SPField>().Any(f => f.InternalName == InternalName);
+            return list.Fields.Cast<SPField>().Any(f => f.InternalName == internalName);
         }
 
         #endregion
