@@ -207,8 +207,7 @@ namespace zalvetra.at.FilterWebpart
 					(from vf in View.ViewFields.Cast<string>()
 					select vf).ToList().ForEach(delegate(string vf)
 					{
-						SPQuery query = this._query;
-						query.ViewFields = query.ViewFields + "<FieldRef Name=\"" + vf + "\" />";
+						_query.ViewFields += "<FieldRef Name=\"" + vf + "\" />";
 					});
 					// The filter's CAML is written Base64 of UTF-16 bytes into a hidden input,
 					// which keeps markup characters out of the attribute value; an absent query
@@ -264,25 +263,25 @@ namespace zalvetra.at.FilterWebpart
 				Assembly executingAssembly = Assembly.GetExecutingAssembly();
 				// Entries are separated by ";#"; a single ";" separates field names within one
 				// entry, and empty entries are skipped.
-				string[] array = Regex.Split(FilterFields, ";#");
-				foreach (string text in array)
+				string[] entries = Regex.Split(FilterFields, ";#");
+				foreach (string entry in entries)
 				{
 					try
 					{
-						if (!string.IsNullOrEmpty(text))
+						if (!string.IsNullOrEmpty(entry))
 						{
 							// Tries the form with "|Title=" first; if that fails, the plain form
 							// takes every character up to "]" as the field list.
-							Match match = Regex.Match(text, "(?<filtertype>[^\\[]*)\\[fields=(?<fields>[^\\|]*)\\|Title=(?<title>[^\\]]*)");
+							Match match = Regex.Match(entry, "(?<filtertype>[^\\[]*)\\[fields=(?<fields>[^\\|]*)\\|Title=(?<title>[^\\]]*)");
 							if (!match.Success)
 							{
-								match = Regex.Match(text, "(?<filtertype>[^\\[]*)\\[fields=(?<fields>[^\\]]*)");
+								match = Regex.Match(entry, "(?<filtertype>[^\\[]*)\\[fields=(?<fields>[^\\]]*)");
 							}
 							if (match.Success)
 							{
 								string filtertype = match.Groups["filtertype"].Value;
 								string fields = match.Groups["fields"].Value;
-								string text2 = match.Groups["title"]?.Value;
+								string title = match.Groups["title"]?.Value;
 								if (!string.IsNullOrEmpty(filtertype) && !string.IsNullOrEmpty(fields))
 								{
 									// The filter type name is looked up case-insensitively in this
@@ -291,17 +290,17 @@ namespace zalvetra.at.FilterWebpart
 									Type type = executingAssembly.GetType(executingAssembly.GetName().Name + ".FilterFields." + filtertype, false, true);
 									if (type != null && type.IsSubclassOf(typeof(FilterFields.FilterField)))
 									{
-										FilterFields.FilterField t = (FilterFields.FilterField)Activator.CreateInstance(type);
+										FilterFields.FilterField filterField = (FilterFields.FilterField)Activator.CreateInstance(type);
 										// "*" searches all fields, a ";"-separated list searches
 										// several fields, and a single name searches one field.
 										if (fields == "*")
 										{
-											t.SearchAllFields = true;
-											t.ExcludeFields = new string[0];
+											filterField.SearchAllFields = true;
+											filterField.ExcludeFields = new string[0];
 										}
 										else if (fields.Contains(";"))
 										{
-											t.SearchFields = (from s in fields.Split(new char[]
+											filterField.SearchFields = (from s in fields.Split(new char[]
 											{
 												';'
 											})
@@ -310,27 +309,27 @@ namespace zalvetra.at.FilterWebpart
 										}
 										else
 										{
-											t.SearchField = fields;
+											filterField.SearchField = fields;
 										}
-										if (!string.IsNullOrEmpty(text2))
+										if (!string.IsNullOrEmpty(title))
 										{
-											t.Title = text2;
+											filterField.Title = title;
 										}
 										else if (fields != "*" && !fields.Contains(";"))
 										{
-											SPField sPField = (from fi in List.Fields.Cast<SPField>()
+											SPField field = (from fi in List.Fields.Cast<SPField>()
 											where fi.InternalName.ToLower() == fields.ToLower()
 											select fi).FirstOrDefault();
-											if (sPField != null)
+											if (field != null)
 											{
-												t.Title = sPField.Title;
+												filterField.Title = field.Title;
 											}
 										}
-										else if (t.SearchFields.Count() > 0)
+										else if (filterField.SearchFields.Count() > 0)
 										{
-											t.Title = t.SearchFields.First();
+											filterField.Title = filterField.SearchFields.First();
 										}
-										fc.AddAdditionalFilterField(t);
+										fc.AddAdditionalFilterField(filterField);
 									}
 								}
 							}
@@ -449,7 +448,7 @@ namespace zalvetra.at.FilterWebpart
 					Controls.Add(updatePanel);
 					// On a paged URL the script first reposts to the URL without paging keys
 					// before doing the async postback.
-					Page.ClientScript.RegisterClientScriptBlock(GetType(), "DoAsynchPostBack", "<script type='text/javascript'>\r\nfunction doAsynchPostBackSearch(senderID)\r\n{\r\n" + ((Page.Request.QueryString.AllKeys.Contains("PageFirstRow")) ? ("SubmitFormPost('" + SPHttpUtility.EcmaScriptStringLiteralEncode(newUrl) + "');") : "") + "\r\n    if(typeof(senderID) == 'undefined') senderID = '';\r\n    __doPostBack('" + lbHiddenPBSearch.ClientID + "',senderID);\r\n}\r\nfunction doAsynchPostBackReset(senderID)\r\n{\r\n    if(typeof(senderID) == 'undefined') senderID = '';\r\n    __doPostBack('" + lbHiddenPBReset.ClientID + "',senderID);\r\n}\r\n</script>");
+					Page.ClientScript.RegisterClientScriptBlock(GetType(), "DoAsynchPostBack", "<script type='text/javascript'>\r\nfunction doAsynchPostBackSearch(senderID)\r\n{\r\n" + (Page.Request.QueryString.AllKeys.Contains("PageFirstRow") ? ("SubmitFormPost('" + SPHttpUtility.EcmaScriptStringLiteralEncode(newUrl) + "');") : "") + "\r\n    if(typeof(senderID) == 'undefined') senderID = '';\r\n    __doPostBack('" + lbHiddenPBSearch.ClientID + "',senderID);\r\n}\r\nfunction doAsynchPostBackReset(senderID)\r\n{\r\n    if(typeof(senderID) == 'undefined') senderID = '';\r\n    __doPostBack('" + lbHiddenPBReset.ClientID + "',senderID);\r\n}\r\n</script>");
 				}
 				else
 				{
@@ -496,44 +495,44 @@ namespace zalvetra.at.FilterWebpart
 
 		private XmlDocument ChangeQuery(XmlDocument listviewXml)
 		{
-			XmlNode xmlNode = (from XmlElement e in listviewXml.GetElementsByTagName("Query")
+			XmlNode queryNode = (from XmlElement e in listviewXml.GetElementsByTagName("Query")
 			select e).FirstOrDefault();
-			string text = string.Empty;
-			if (xmlNode != null)
+			string orderAndGroupBy = string.Empty;
+			if (queryNode != null)
 			{
-				XmlNode xmlNode2 = (from XmlNode n in xmlNode.ChildNodes.Cast<XmlNode>()
+				XmlNode orderByNode = (from XmlNode n in queryNode.ChildNodes.Cast<XmlNode>()
 				where n.Name.ToLower() == "orderby"
 				select n).FirstOrDefault();
-				if (xmlNode2 != null)
+				if (orderByNode != null)
 				{
-					text = xmlNode2.OuterXml;
+					orderAndGroupBy = orderByNode.OuterXml;
 				}
-				XmlNode xmlNode3 = (from XmlNode n in xmlNode.ChildNodes.Cast<XmlNode>()
+				XmlNode groupByNode = (from XmlNode n in queryNode.ChildNodes.Cast<XmlNode>()
 				where n.Name.ToLower() == "groupby"
 				select n).FirstOrDefault();
-				if (xmlNode3 != null)
+				if (groupByNode != null)
 				{
 					// When both elements exist, both are kept next to the new filter, GroupBy
 					// first.
-					text = xmlNode3.OuterXml + text;
+					orderAndGroupBy = groupByNode.OuterXml + orderAndGroupBy;
 				}
-				listviewXml.FirstChild.RemoveChild(xmlNode);
+				listviewXml.FirstChild.RemoveChild(queryNode);
 			}
-			xmlNode = listviewXml.CreateNode(XmlNodeType.Element, "Query", "");
-			xmlNode.InnerXml = ((Query != null && Query.Query != null) ? Query.Query : "") + text;
-			listviewXml.FirstChild.AppendChild(xmlNode);
+			queryNode = listviewXml.CreateNode(XmlNodeType.Element, "Query", "");
+			queryNode.InnerXml = ((Query != null && Query.Query != null) ? Query.Query : "") + orderAndGroupBy;
+			listviewXml.FirstChild.AppendChild(queryNode);
 			if (Page.Request.QueryString["printview"] == "1")
 			{
-				XmlNode xmlNode4 = (from XmlElement e in listviewXml.GetElementsByTagName("RowLimit")
+				XmlNode rowLimitNode = (from XmlElement e in listviewXml.GetElementsByTagName("RowLimit")
 				select e).FirstOrDefault();
-				if (xmlNode4 != null)
+				if (rowLimitNode != null)
 				{
-					listviewXml.FirstChild.RemoveChild(xmlNode4);
-					xmlNode4 = listviewXml.CreateNode(XmlNodeType.Element, "RowLimit", "");
+					listviewXml.FirstChild.RemoveChild(rowLimitNode);
+					rowLimitNode = listviewXml.CreateNode(XmlNodeType.Element, "RowLimit", "");
 					// Print view lifts the row limit so that every matching row prints, but only
 					// if the view already has a RowLimit.
-					xmlNode4.InnerText = (int.MaxValue).ToString();
-					listviewXml.FirstChild.AppendChild(xmlNode4);
+					rowLimitNode.InnerText = int.MaxValue.ToString();
+					listviewXml.FirstChild.AppendChild(rowLimitNode);
 				}
 			}
 			return listviewXml;
