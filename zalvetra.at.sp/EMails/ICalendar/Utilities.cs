@@ -11,25 +11,25 @@ namespace zalvetra.at.sp.EMails.ICalendar
         /// <summary>
         /// Splits the string by seperators like "BEGIN:", "DTSTART:", "DTEND:". The seperators must be indeed in the source.
         /// </summary>
-        /// <param name="ICalendarString">ICalendarString</param>
-        /// <param name="Seperators">Array of sequencing string (seperators)</param>
+        /// <param name="iCalendarString">ICalendarString</param>
+        /// <param name="seperators">Array of sequencing string (seperators)</param>
         /// <returns>Dictionary[sequence, value]</returns>
-        public static Dictionary<string, string> Split(string ICalendarString, string[] Seperators)
+        public static Dictionary<string, string> Split(string iCalendarString, string[] seperators)
         {
             // Create the return value: the ICalendarString as Dictionary
-            Dictionary<string, string> Return = new Dictionary<string, string>();
+            Dictionary<string, string> result = new Dictionary<string, string>();
 
             // prevents that there are seperators only once in the ICalendarString
-            foreach (var seperator in Seperators)
+            foreach (var seperator in seperators)
             {
-                if (!ICalendarString.Contains(seperator))
+                if (!iCalendarString.Contains(seperator))
                 {
-                    Return.Add(seperator, string.Empty);
+                    result.Add(seperator, string.Empty);
                     continue;
                 }
 
                 // substring of the ICalendarString
-                string _value = ICalendarString;
+                string _value = iCalendarString;
 
 
                 while (_value.Contains(seperator))
@@ -37,7 +37,7 @@ namespace zalvetra.at.sp.EMails.ICalendar
                     // checks if there are multiple seperator-effekts as: "DTEND:" and "DTEND;TZID:"
                     bool hasMultipleSeperatorEffect = false;
 
-                    foreach (var _otherSeperator in from _otherSeperator in Seperators
+                    foreach (var _otherSeperator in from _otherSeperator in seperators
                                                     where _otherSeperator != seperator && _otherSeperator.Contains(seperator)
                                                     select _otherSeperator)
                     {
@@ -62,7 +62,7 @@ namespace zalvetra.at.sp.EMails.ICalendar
 
                         // The value ends at the earliest occurrence of any separator, or runs to
                         // the end of the text when none follows.
-                        foreach (var sep in Seperators)
+                        foreach (var sep in seperators)
                             if (_value.IndexOf(sep) > -1)
                                 if (nextSeperatorPos == int.MaxValue || _value.IndexOf(sep) < nextSeperatorPos)
                                     nextSeperatorPos = _value.IndexOf(sep);
@@ -81,15 +81,15 @@ namespace zalvetra.at.sp.EMails.ICalendar
 
 
                         // Add substring to output-dictionary
-                        if (Return.ContainsKey(seperator))
-                            Return[seperator] = Return[seperator] + seperator + substring;
+                        if (result.ContainsKey(seperator))
+                            result[seperator] = result[seperator] + seperator + substring;
                         else
-                            Return.Add(seperator, substring);
+                            result.Add(seperator, substring);
                     }
                 }
             }
 
-            return Return;
+            return result;
         }
 
 
@@ -98,26 +98,26 @@ namespace zalvetra.at.sp.EMails.ICalendar
         /// <summary>
         /// Creates a modified DateTime as proper "DateTime"-Format string.
         /// </summary>
-        /// <param name="DT">DateTime: yyyyMMddTHHmmssZ or yyyyMMdd</param>
+        /// <param name="text">DateTime: yyyyMMddTHHmmssZ or yyyyMMdd</param>
         /// <returns>Proper DateTime, if wrong format return: DateTime.MinValue</returns>
-        public static DateTime CreateDTFormat(string DT)
+        public static DateTime CreateDTFormat(string text)
         {
             try
             {
-                if (!string.IsNullOrEmpty(DT))
+                if (!string.IsNullOrEmpty(text))
                 {
                     // Turns "20240101T101500Z" into "2024-01-01T10:15:00". Only the first 19
                     // characters are kept, which drops the Z, so the result is not marked as UTC.
                     // A date-only value becomes "2024-01-01".
-                    DT = DT.Insert(4, "-").Insert(7, "-");
+                    text = text.Insert(4, "-").Insert(7, "-");
 
-                    if (DT.Length > 10)
-                        DT = DT.Insert(13, ":").Insert(16, ":");
+                    if (text.Length > 10)
+                        text = text.Insert(13, ":").Insert(16, ":");
 
-                    if (DT.Length > 19)
-                        DT = DT.Substring(0, 19);
+                    if (text.Length > 19)
+                        text = text.Substring(0, 19);
 
-                    return Convert.ToDateTime(DT);
+                    return Convert.ToDateTime(text);
                 }
             }
             catch
@@ -151,18 +151,18 @@ namespace zalvetra.at.sp.EMails.ICalendar
         /// <summary>
         /// Extracts the single ICalendar properties, located in an object as "ICalendarKeyWord" attributes.
         /// </summary>
-        /// <param name="Object">ICalendar-Object.</param>
-        /// <param name="ICalendarString">ICalendarString.</param>
-        public static void SetProperties(object Object, string ICalendarString)
+        /// <param name="target">ICalendar-Object.</param>
+        /// <param name="iCalendarString">ICalendarString.</param>
+        public static void SetProperties(object target, string iCalendarString)
         {
             // get a list of all Properties with at least one ICalendarKeyWord-Attribute. Note: Sometime the same ICalendarKeyWords are used in sub-objects as in the parent object, e.g. "DTSTART:" and "DTEND:" in Event and Scheduling objects.
-            var properties = from p in Object.GetType().GetProperties()
+            var properties = from p in target.GetType().GetProperties()
                              where p.GetCustomAttributes(typeof(ICalendarKeyWord), true).Count() > 0
                              select p;
 
             // split the ICalendarString by the ICalendarKeyWord-Attributes
             string[] icalKeyWords = (from p in properties select (from object ca in p.GetCustomAttributes(typeof(ICalendarKeyWord), true) select (ca as ICalendarKeyWord).KeyWord).Single()).ToArray();
-            Dictionary<string, string> splittedICalendar = Split(ICalendarString, icalKeyWords);
+            Dictionary<string, string> splittedICalendar = Split(iCalendarString, icalKeyWords);
 
             // assign the value of the property. Parse it for certain data-types DateTime, ...
             foreach (var p in properties)
@@ -192,7 +192,7 @@ namespace zalvetra.at.sp.EMails.ICalendar
 
 
                 // set property new value
-                p.SetValue(Object, value, null);
+                p.SetValue(target, value, null);
             }
         }
 
