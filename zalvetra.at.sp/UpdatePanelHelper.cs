@@ -75,13 +75,13 @@ namespace zalvetra.at.sp
             }
         }
 
-        public static void EnsureRichTextField(TextBox tb, ScriptManager manager, SPRichTextMode mode, SPWeb web, bool OnAsynchPostBackOnly = true)
+        public static void EnsureRichTextField(TextBox tb, ScriptManager manager, SPRichTextMode mode, SPWeb web, bool onAsynchPostBackOnly = true)
         {
             RegisterCreateRichEdit(manager, mode, web);
-            // Either a full postback with OnAsynchPostBackOnly false, or an async postback raised
+            // Either a full postback with onAsynchPostBackOnly false, or an async postback raised
             // from inside the same UpdatePanel; any other async postback leaves the existing
             // editor alone.
-            if ((!manager.IsInAsyncPostBack && !OnAsynchPostBackOnly) || (manager.IsInAsyncPostBack && IsPostBackInSameUpdatePanel(tb, manager)))
+            if ((!manager.IsInAsyncPostBack && !onAsynchPostBackOnly) || (manager.IsInAsyncPostBack && IsPostBackInSameUpdatePanel(tb, manager)))
             {
                 ScriptManager.RegisterStartupScript(manager.Page, typeof(UpdatePanelHelper), "ConvertToRT" + tb.ClientID, "CreateRichEdit(\"" + SPHttpUtility.EcmaScriptStringLiteralEncode(tb.ClientID) + "\");", true);
                 // Copies the editor iframe contents back into the textarea before submit, or the
@@ -90,16 +90,16 @@ namespace zalvetra.at.sp
             }
         }
 
-        public static void EnsureRichTextField(RichTextField tb, ScriptManager manager, SPRichTextMode mode, SPWeb web, bool OnAsynchPostBackOnly = true)
+        public static void EnsureRichTextField(RichTextField rtf, ScriptManager manager, SPRichTextMode mode, SPWeb web, bool onAsynchPostBackOnly = true)
         {
             RegisterCreateRichEdit(manager, mode, web);
-            if ((!manager.IsInAsyncPostBack && !OnAsynchPostBackOnly) || (manager.IsInAsyncPostBack && IsPostBackInSameUpdatePanel(tb, manager)))
+            if ((!manager.IsInAsyncPostBack && !onAsynchPostBackOnly) || (manager.IsInAsyncPostBack && IsPostBackInSameUpdatePanel(rtf, manager)))
             {
                 // Targets the inner textarea, whose ClientID is the field's ClientID plus
                 // "_ctl00_TextField", and the key carries the same suffix so it matches the
                 // TextBox overload's key for that textarea.
-                ScriptManager.RegisterStartupScript(manager.Page, typeof(UpdatePanelHelper), "ConvertToRT" + tb.ClientID + "_ctl00_TextField", "CreateRichEdit(\"" + SPHttpUtility.EcmaScriptStringLiteralEncode(tb.ClientID + "_ctl00_TextField") + "\");", true);
-                ScriptManager.RegisterOnSubmitStatement(manager.Page, typeof(UpdatePanelHelper), "RichTextOnSubmitClientScript" + tb.UniqueID + "$ctl00$TextField", "if (browseris.ie5up && browseris.win32) RTE_TransferIFrameContentsToTextArea('" + SPHttpUtility.EcmaScriptStringLiteralEncode(tb.ClientID + "_ctl00_TextField") + "');");
+                ScriptManager.RegisterStartupScript(manager.Page, typeof(UpdatePanelHelper), "ConvertToRT" + rtf.ClientID + "_ctl00_TextField", "CreateRichEdit(\"" + SPHttpUtility.EcmaScriptStringLiteralEncode(rtf.ClientID + "_ctl00_TextField") + "\");", true);
+                ScriptManager.RegisterOnSubmitStatement(manager.Page, typeof(UpdatePanelHelper), "RichTextOnSubmitClientScript" + rtf.UniqueID + "$ctl00$TextField", "if (browseris.ie5up && browseris.win32) RTE_TransferIFrameContentsToTextArea('" + SPHttpUtility.EcmaScriptStringLiteralEncode(rtf.ClientID + "_ctl00_TextField") + "');");
             }
         }
 
