@@ -212,12 +212,12 @@ namespace zalvetra.at.sp.Controls.Forms
             // row is excluded; otherwise it would always collide with itself.
             if (ListFieldIterator.ListItem.ID > 0)
             {
-                neqExpr = QueryBuilder.Neq<int>("ID", ListFieldIterator.ListItem.ID);
+                neqExpr = QueryBuilder.Neq("ID", ListFieldIterator.ListItem.ID);
             }
             // The query uses the UniqueField property, not internalName, so callers that pass a
             // different name still query UniqueField.
             SPQuery query = new SPQuery().Where(QueryBuilder.And(
-                QueryBuilder.Eq<string>(UniqueField, Convert.ToString(ListFieldIterator.ListItem[UniqueField])),
+                QueryBuilder.Eq(UniqueField, Convert.ToString(ListFieldIterator.ListItem[UniqueField])),
                 neqExpr));
             // One matching row is enough to prove the value is a duplicate.
             query.RowLimit = 1;

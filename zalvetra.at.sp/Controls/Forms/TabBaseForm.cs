@@ -121,7 +121,7 @@ SetCookie(""" + ACTIVE_TAB_INDEX_COOKIENAME + @""", sender._activeTabIndex,"""")
         {
             if (control == null) return null;
             if (control is TabPanel) return (TabPanel)control;
-            return GetTabPanel((Control)control.NamingContainer);
+            return GetTabPanel(control.NamingContainer);
         }
     }
 }
