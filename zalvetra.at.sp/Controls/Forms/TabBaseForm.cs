@@ -91,13 +91,13 @@ SetCookie(""" + ACTIVE_TAB_INDEX_COOKIENAME + @""", sender._activeTabIndex,"""")
         protected override void OnInvalidSave()
         {
             //paint red color to TabHeaderText with invalid controls within tab
-            var cp = new List<TabPanel>(TabContainer.Tabs.Cast<TabPanel>());
+            var validPanels = new List<TabPanel>(TabContainer.Tabs.Cast<TabPanel>());
             foreach (var v in this.Page.Validators.OfType<IValidator>())
             {
                 if (!v.IsValid)
                 {
                     var tabPanel = GetTabPanel(v as Control);
-                    cp.Remove(tabPanel);
+                    validPanels.Remove(tabPanel);
                     // The prefix check stops the header being wrapped twice across repeated failed
                     // saves.
                     if (tabPanel != null && !tabPanel.HeaderText.StartsWith("<span style='color:red;'>"))
@@ -106,7 +106,7 @@ SetCookie(""" + ACTIVE_TAB_INDEX_COOKIENAME + @""", sender._activeTabIndex,"""")
             }
 
             //remove red painting from TabHeaderText where TabPanel doesn't contain invalid controls
-            foreach (var panel in cp)
+            foreach (var panel in validPanels)
             {
                 // Removes every span tag in the header, not only the one added here.
                 panel.HeaderText = panel.HeaderText.Replace("<span style='color:red;'>", string.Empty).Replace("</span>", string.Empty);
