@@ -307,7 +307,7 @@ namespace zalvetra.at.sp.Controls
 			}
 		}
 
-		private void FillColumnList(SPList spList, ListItemCollection list)
+		private void FillColumnList(SPList spList, ListItemCollection items)
 		{
 			foreach (SPField field in GetDisplayColumns(spList))
 			{
@@ -317,7 +317,7 @@ namespace zalvetra.at.sp.Controls
 				ListItem li = new ListItem(desc);
 				li.Value = field.InternalName;
 
-				list.Add(li);
+				items.Add(li);
 			}
 		}
 
