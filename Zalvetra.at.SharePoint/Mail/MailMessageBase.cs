@@ -48,17 +48,17 @@ namespace Zalvetra.at.SharePoint.Mail
             set { _defaultMailDomain = value; }
         }
 
-        public virtual void Send(SPList List)
+        public virtual void Send(SPList list)
         {
             // A list without an email alias has no address of its own to send from, so this throws
             // instead of falling back to the default sender.
-            if (string.IsNullOrEmpty(List.EmailAlias))
+            if (string.IsNullOrEmpty(list.EmailAlias))
             {
                 throw new SPException(Zalvetra_SharePoint.ErrorNoMailOnList);
             }
             else
             {
-                Message.From = new MailAddress(List.EmailAlias + "@" + DefaultMailDomain);
+                Message.From = new MailAddress(list.EmailAlias + "@" + DefaultMailDomain);
                 Send();
             }
         }

@@ -447,11 +447,11 @@ namespace Zalvetra.at.SharePoint.Receiver
         /// Only reports whether the string parses as a lookup value. Any exception from the parse
         /// means invalid.
         /// </summary>
-        private bool IsValidLookupValue(string Value)
+        private bool IsValidLookupValue(string value)
         {
             try
             {
-                var t = new SPFieldLookupValue(Value);
+                var t = new SPFieldLookupValue(value);
 
                 return true;
             }

@@ -15,7 +15,7 @@ namespace Zalvetra.at.SharePoint.Repositories {
     /// parent and objectType allow creating items inside folders or creating folders themselves.
     /// </summary>
     TEntity Create<TEntity>(SPContentTypeId cTypeId, SPListItem parent, SPFileSystemObjectType objectType) where TEntity : IEntity;
-    TEntity Create<TEntity>(SPContentTypeId cTypeId, SPListItem parent, SPFileSystemObjectType objectType, string FileLeafRef) where TEntity : IEntity;
+    TEntity Create<TEntity>(SPContentTypeId cTypeId, SPListItem parent, SPFileSystemObjectType objectType, string fileLeafRef) where TEntity : IEntity;
     IEnumerable<TEntity> GetEntities<TEntity>(SPQuery query);
     IEnumerable<TEntity> GetEntities<TEntity>(SPContentTypeId cTypeId);
     IEnumerable<TEntity> GetEntities<TEntity>(SPViewScope scope);

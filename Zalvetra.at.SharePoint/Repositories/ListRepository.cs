@@ -98,16 +98,16 @@ namespace Zalvetra.at.SharePoint.Repositories
             return Create<TEntity>(cTypeId, parent, objectType, null);
         }
 
-        public TEntity Create<TEntity>(SPContentTypeId cTypeId, SPListItem parent, SPFileSystemObjectType objectType, string FileLeafRef)
+        public TEntity Create<TEntity>(SPContentTypeId cTypeId, SPListItem parent, SPFileSystemObjectType objectType, string fileLeafRef)
             where TEntity : IEntity
         {
             Validation.ArgumentNotNull(cTypeId, "cTypeId");
 
             // Without a leaf name the list picks the name; with one, illegal url characters are
             // stripped first. With no parent the item goes in the root folder.
-            var item = string.IsNullOrEmpty(FileLeafRef)
+            var item = string.IsNullOrEmpty(fileLeafRef)
                 ? List.Items.Add(parent == null ? List.RootFolder.ServerRelativeUrl : parent.Folder.ServerRelativeUrl, objectType)
-                : List.Items.Add(parent == null ? List.RootFolder.ServerRelativeUrl : parent.Folder.ServerRelativeUrl, objectType, Tools.RemoveIllegalUrlCharacters(FileLeafRef));
+                : List.Items.Add(parent == null ? List.RootFolder.ServerRelativeUrl : parent.Folder.ServerRelativeUrl, objectType, Tools.RemoveIllegalUrlCharacters(fileLeafRef));
 
             // BestMatch maps a site content type id to its list child, so the list content type is
             // what gets stored. The item is not updated here; callers must save it.

@@ -12,19 +12,19 @@ namespace Zalvetra.at.SharePoint.Utils
         ///<summary>
         /// Compares the two given objects
         /// </summary>
-        public bool Equals(SPFieldLookupValue Value1, SPFieldLookupValue Value2)
+        public bool Equals(SPFieldLookupValue value1, SPFieldLookupValue value2)
         {
             // Only LookupId is compared, so two values with the same id but different display text
             // are equal.
-            return Value1.LookupId == Value2.LookupId; 
+            return value1.LookupId == value2.LookupId; 
         }
         ///<summary>
         /// Returns the hashcode of the given object.
         /// </summary>
-        public int GetHashCode(SPFieldLookupValue Value)
+        public int GetHashCode(SPFieldLookupValue value)
         {   
             // Hashes the same id Equals compares, keeping the two consistent.
-            return Value.LookupId.GetHashCode();
+            return value.LookupId.GetHashCode();
         }
     }
 }

@@ -11,9 +11,9 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
         /// <summary>
         /// Properties are set only when Init runs; the constructor leaves them at their defaults.
         /// </summary>
-        public void Init(string ICalendarString)
+        public void Init(string iCalendarString)
         {
-            Utilities.SetProperties(this, ICalendarString);
+            Utilities.SetProperties(this, iCalendarString);
         }
     }
 }

@@ -10,10 +10,10 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
 
         }
 
-        public Organizer(string MailTo, string Name)
+        public Organizer(string mailTo, string name)
         {
-            CN = Name;
-            EMail = MailTo;
+            CN = name;
+            EMail = mailTo;
         }
 
 

@@ -40,22 +40,22 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
         /// Maps each separator to the text after its first valid occurrence up to the nearest other
         /// separator. Absent separators map to an empty string.
         /// </summary>
-        public static Dictionary<string, string> Split(string ICalendarString, string[] Seperators)
+        public static Dictionary<string, string> Split(string iCalendarString, string[] seperators)
         {
             Dictionary<string, string> res = new Dictionary<string, string>();
 
-            foreach (string seperator in Seperators)
-                if (ICalendarString.Contains(seperator))
+            foreach (string seperator in seperators)
+                if (iCalendarString.Contains(seperator))
                 {
 
-                    string icalendar = ICalendarString;
+                    string icalendar = iCalendarString;
 
                     while (icalendar.Contains(seperator))
                     {
                         bool skip = false;
                         // Skips a match that is really part of a longer separator containing this
                         // one, so e.g. "CN" is not taken from inside a longer keyword.
-                        foreach (string s in Seperators.Where((a) => a != seperator && a.Contains(seperator)))
+                        foreach (string s in seperators.Where((a) => a != seperator && a.Contains(seperator)))
                             if (icalendar.IndexOf(s) > 0 && icalendar.IndexOf(s) < icalendar.IndexOf(seperator))
                                 skip = true;
 
@@ -64,7 +64,7 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
 
                         int index = int.MaxValue;
 
-                        foreach (string s in Seperators)
+                        foreach (string s in seperators)
                         {
                             if (s != seperator && icalendar.IndexOf(s) > -1 && ((index == int.MaxValue) || (icalendar.IndexOf(s) < index)))
                             {
@@ -93,18 +93,18 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
         /// 2024-01-31T09:30:00 by inserting separators and cutting to 19 chars; a date-only value
         /// such as "20240131" gives midnight. Empty or bad input returns DateTime.MinValue.
         /// </summary>
-        public static DateTime CreateDTFormat(string DT)
+        public static DateTime CreateDTFormat(string text)
         {
             try
             {
-                if (!string.IsNullOrEmpty(DT))
+                if (!string.IsNullOrEmpty(text))
                 {
-                    DT = DT.Insert(4, "-").Insert(7, "-");
-                    if (DT.Length > 10)
-                        DT = DT.Insert(13, ":").Insert(16, ":");
-                    if (DT.Length > 19)
-                        DT = DT.Substring(0, 19);
-                    return Convert.ToDateTime(DT);
+                    text = text.Insert(4, "-").Insert(7, "-");
+                    if (text.Length > 10)
+                        text = text.Insert(13, ":").Insert(16, ":");
+                    if (text.Length > 19)
+                        text = text.Substring(0, 19);
+                    return Convert.ToDateTime(text);
                 }
             }
             catch
@@ -128,16 +128,16 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
         /// by Init, lists are split on repeated keywords, DateTimes go through CreateDTFormat, and
         /// everything else is stored as a string.
         /// </summary>
-        public static void SetProperties(object Object, string ICalendarString)
+        public static void SetProperties(object target, string iCalendarString)
         {
-            var ValueProperties = from p in Object.GetType().GetProperties()
+            var valueProperties = from p in target.GetType().GetProperties()
                                   where p.GetCustomAttributes(typeof(CalendarKeyWordAttribute), true).Count() > 0
                                   select p;
             // Each marked property must carry exactly one keyword, or Single throws.
-            var keyWords = ValueProperties.Select(p => (from ca in p.GetCustomAttributes(typeof(CalendarKeyWordAttribute), true) select (ca as CalendarKeyWordAttribute).KeyWord).Single()).ToArray();
-            var results = Split(ICalendarString, keyWords);
+            var keyWords = valueProperties.Select(p => (from ca in p.GetCustomAttributes(typeof(CalendarKeyWordAttribute), true) select (ca as CalendarKeyWordAttribute).KeyWord).Single()).ToArray();
+            var results = Split(iCalendarString, keyWords);
 
-            foreach (var property in ValueProperties)
+            foreach (var property in valueProperties)
             {
                 var keyWord = (from ca in property.GetCustomAttributes(typeof(CalendarKeyWordAttribute), true) select (ca as CalendarKeyWordAttribute).KeyWord).Single();
                 var rawValue = results[keyWord];
@@ -196,7 +196,7 @@ namespace Zalvetra.at.SharePoint.Mail.ICalendar
                         value = v;
 
                 }
-                property.SetValue(Object, value, null);
+                property.SetValue(target, value, null);
 
             }
         }
