@@ -50,8 +50,6 @@ namespace zalvetra.at.sp.Controls
 			ListItem selectedWeb = null;
 			if (_lookupPickerField != null)
 			{
-				Guid selectedWebId = _lookupPickerField.LookupWebId;
-
 				selectedWeb = WebField.Items.FindByValue(_lookupPickerField.LookupWebId.ToString());
 				
 			}
@@ -136,7 +134,7 @@ namespace zalvetra.at.sp.Controls
 
 					AllowMultiValue.Checked = _lookupPickerField != null? _lookupPickerField.AllowMultipleValues:false;
 
-					AllowShowAll.Checked = (_lookupPickerField != null ? _lookupPickerField.AllowShowAll : false);
+					AllowShowAll.Checked = _lookupPickerField != null ? _lookupPickerField.AllowShowAll : false;
 
 					ListItem scope = SearchScope.Items.FindByValue(_lookupPickerField.SearchScope);
 					if(scope != null)
