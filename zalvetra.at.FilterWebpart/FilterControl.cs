@@ -610,7 +610,7 @@ namespace zalvetra.at.FilterWebpart
                     var field = FilterFields.FirstOrDefault(f => f is FilterTextField);
                     if (field != null)
                     {
-                        query = query.Replace("{keyword}", ((FilterTextField)field).GetQuery(keyword).ToString());
+                        query = query.Replace("{keyword}", field.GetQuery(keyword).ToString());
                     }
                 }
                 Query = new SPQuery() { Query = query };

@@ -150,9 +150,8 @@ namespace zalvetra.at.FilterWebpart
         {
             if (FilterStorage != null && PredefinedFilters != null && PredefinedFilters.Count > 0)
             {
-                var predefinedFiltersEnumerator = PredefinedFilters;
                 // Tracks the User value of the previous item; a change starts a new group.
-                String tempUser =Convert.ToString(predefinedFiltersEnumerator[0]["User"]);
+                String tempUser =Convert.ToString(PredefinedFilters[0]["User"]);
                 int i = 0;
                 foreach (SPListItem item in PredefinedFilters)
                 {   

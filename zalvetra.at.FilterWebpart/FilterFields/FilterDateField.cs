@@ -138,8 +138,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 		{
 			if (field != null)
 			{
-				SPFieldType fieldType = field.Type;
-				if (fieldType == SPFieldType.DateTime)
+				if (field.Type == SPFieldType.DateTime)
 				{
 					// Returns no filter when both pickers are empty; in every other case both
 					// bounds are applied, defaulting to the control limits.
@@ -187,9 +186,9 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 			if (Page != null && Page.IsPostBack && FilterContainer.Event != zalvetra.at.FilterWebpart.FilterControl.EventEnum.Reset)
 			{
 				if (!string.IsNullOrEmpty(Convert.ToString(MinValue)) && MinValue != DefaultMinValue)
-					dtMin.SelectedDate = Convert.ToDateTime(MinValue);
+					dtMin.SelectedDate = MinValue;
 				if (!string.IsNullOrEmpty(Convert.ToString(MaxValue)) && MaxValue != DefaultMaxValue)
-					dtMax.SelectedDate = Convert.ToDateTime(MaxValue);
+					dtMax.SelectedDate = MaxValue;
 			}
 			else if (FilterContainer.Event == zalvetra.at.FilterWebpart.FilterControl.EventEnum.Reset)
 			{
