@@ -131,9 +131,9 @@ namespace zalvetra.at.sp.Tools
             return new QueryBuilderValueOperator<int>("Eq", fieldRef, value, true);
         }
 
-        public static IQueryBuilderExpression Eq(string fieldRef, DateTime value, bool IncludeTimeValue)
+        public static IQueryBuilderExpression Eq(string fieldRef, DateTime value, bool includeTimeValue)
         {
-            return new QueryBuilderDateTimeValueOperator("Eq", fieldRef, value, IncludeTimeValue);
+            return new QueryBuilderDateTimeValueOperator("Eq", fieldRef, value, includeTimeValue);
         }
 
         public static IQueryBuilderExpression Neq<T>(string fieldRef, T value)
@@ -145,9 +145,9 @@ namespace zalvetra.at.sp.Tools
         {
             return new QueryBuilderValueOperator<int>("Neq", fieldRef, value, true);
         }
-        public static IQueryBuilderExpression Neq(string fieldRef, DateTime value, bool IncludeTimeValue)
+        public static IQueryBuilderExpression Neq(string fieldRef, DateTime value, bool includeTimeValue)
         {
-            return new QueryBuilderDateTimeValueOperator("Neq", fieldRef, value, IncludeTimeValue);
+            return new QueryBuilderDateTimeValueOperator("Neq", fieldRef, value, includeTimeValue);
         }
 
         public static IQueryBuilderExpression BeginsWith(string fieldRef, string value)
@@ -168,9 +168,9 @@ namespace zalvetra.at.sp.Tools
             return new QueryBuilderValueOperator<T>("Geq", fieldRef, value);
         }
 
-        public static IQueryBuilderExpression Geq(string fieldRef, DateTime value, bool IncludeTimeValue)
+        public static IQueryBuilderExpression Geq(string fieldRef, DateTime value, bool includeTimeValue)
         {
-            return new QueryBuilderDateTimeValueOperator("Geq", fieldRef, value, IncludeTimeValue);
+            return new QueryBuilderDateTimeValueOperator("Geq", fieldRef, value, includeTimeValue);
         }
 
         public static IQueryBuilderExpression Gt<T>(string fieldRef, T value)
@@ -178,9 +178,9 @@ namespace zalvetra.at.sp.Tools
             return new QueryBuilderValueOperator<T>("Gt", fieldRef, value);
         }
 
-        public static IQueryBuilderExpression Gt(string fieldRef, DateTime value, bool IncludeTimeValue)
+        public static IQueryBuilderExpression Gt(string fieldRef, DateTime value, bool includeTimeValue)
         {
-            return new QueryBuilderDateTimeValueOperator("Gt", fieldRef, value, IncludeTimeValue);
+            return new QueryBuilderDateTimeValueOperator("Gt", fieldRef, value, includeTimeValue);
         }
 
         public static IQueryBuilderExpression Leq<T>(string fieldRef, T value)
@@ -188,9 +188,9 @@ namespace zalvetra.at.sp.Tools
             return new QueryBuilderValueOperator<T>("Leq", fieldRef, value);
         }
 
-        public static IQueryBuilderExpression Leq(string fieldRef, DateTime value, bool IncludeTimeValue)
+        public static IQueryBuilderExpression Leq(string fieldRef, DateTime value, bool includeTimeValue)
         {
-            return new QueryBuilderDateTimeValueOperator("Leq", fieldRef, value, IncludeTimeValue);
+            return new QueryBuilderDateTimeValueOperator("Leq", fieldRef, value, includeTimeValue);
         }
 
         public static IQueryBuilderExpression Lt<T>(string fieldRef, T value)
@@ -198,9 +198,9 @@ namespace zalvetra.at.sp.Tools
             return new QueryBuilderValueOperator<T>("Lt", fieldRef, value);
         }
 
-        public static IQueryBuilderExpression Lt(string fieldRef, DateTime value, bool IncludeTimeValue)
+        public static IQueryBuilderExpression Lt(string fieldRef, DateTime value, bool includeTimeValue)
         {
-            return new QueryBuilderDateTimeValueOperator("Lt", fieldRef, value, IncludeTimeValue);
+            return new QueryBuilderDateTimeValueOperator("Lt", fieldRef, value, includeTimeValue);
         }
 
         public static IQueryBuilderExpression IsNotNull(string fieldRef)
