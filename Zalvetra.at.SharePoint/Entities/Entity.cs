@@ -657,7 +657,7 @@ namespace Zalvetra.at.SharePoint.Entities
 			if (fieldValue.LookupId == -1 && !String.IsNullOrEmpty(fieldValue.LookupValue))
 			{
 				//user does not exist in site collection
-				Permissions.RunWithElevatedPrivileges(web.Site.ID, web.ID, (SPListItem) null,
+				Permissions.RunWithElevatedPrivileges(web.Site.ID, web.ID, null,
 					(SPWeb pWeb, SPListItem pItem) =>
 					{
 						pWeb.AllowUnsafeUpdates = true;

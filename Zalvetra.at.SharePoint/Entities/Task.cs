@@ -35,7 +35,7 @@ namespace Zalvetra.at.SharePoint.Entities
     public double PercentComplete
     {
       get { return this.Get<double>(PERCENT_COMPLETE); }
-      set { this.Set<double>(PERCENT_COMPLETE, value); }
+      set { this.Set(PERCENT_COMPLETE, value); }
     }
 
     public DateTime StartDate
@@ -47,7 +47,7 @@ namespace Zalvetra.at.SharePoint.Entities
     public string TaskStatus
     {
       get { return this.Get<string>(TASK_STATUS); }
-      set { this.Set<string>(TASK_STATUS, value); }
+      set { this.Set(TASK_STATUS, value); }
     }
 
     public DateTime TaskDueDate
@@ -59,13 +59,13 @@ namespace Zalvetra.at.SharePoint.Entities
     public string Priority
     {
       get { return this.Get<string>(PRIORITY); }
-      set { this.Set<string>(PRIORITY, value); }
+      set { this.Set(PRIORITY, value); }
     }
 
     public string Body
     {
       get { return this.Get<string>(BODY); }
-      set { this.Set<string>(BODY, value); }
+      set { this.Set(BODY, value); }
     }
 
     /// <summary>

@@ -72,7 +72,7 @@ namespace Zalvetra.at.SharePoint.Forms
       // Forces the resource literals to LCID 1033 for every request, whatever the user's culture.
       Literals.Culture = CultureInfo.GetCultureInfo(1033);
 
-      var result = Literals.ResourceManager.GetResourceSet(Literals.Culture, false, false);
+      Literals.ResourceManager.GetResourceSet(Literals.Culture, false, false);
 
       base.OnLoad(e);
 
@@ -244,7 +244,7 @@ namespace Zalvetra.at.SharePoint.Forms
       while (current != null)
       {
         if (current.GetType().FullName == typeof(T).FullName)
-          return (T)(object)current;
+          return (T)current;
         current = current.Parent;
       }
       return default(T);

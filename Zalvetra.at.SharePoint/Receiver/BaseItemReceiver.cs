@@ -156,7 +156,7 @@ namespace Zalvetra.at.SharePoint.Receiver
 
                         changedFields = properties.AfterProperties.Cast<DictionaryEntry>()
                                                   .OrderBy(ap => ap.Key.ToString())
-                                                  .ToDictionary(ap => ap.Key.ToString(), ap => ap.Value as object)
+                                                  .ToDictionary(ap => ap.Key.ToString(), ap => ap.Value)
                                                   .Where(ap => IsChanged(ap.Key, ap.Value, properties.ListItem))
                                                   .ToDictionary(ap => ap.Key,
                                                                 ap => (properties.ListItem != null &&
@@ -175,7 +175,7 @@ namespace Zalvetra.at.SharePoint.Receiver
                         // no previous value to report.
                         changedFields = properties.AfterProperties.Cast<DictionaryEntry>()
                                                   .OrderBy(ap => ap.Key.ToString())
-                                                  .ToDictionary(ap => ap.Key.ToString(), ap => ap.Value as object)
+                                                  .ToDictionary(ap => ap.Key.ToString(), ap => ap.Value)
                                                   .ToDictionary(ap => ap.Key,
                                                                 ap => (object)null);
                     
@@ -196,7 +196,7 @@ namespace Zalvetra.at.SharePoint.Receiver
                         // stored value.
                         changedFields = properties.AfterProperties.Cast<DictionaryEntry>()
                                                   .OrderBy(ap => ap.Key.ToString())
-                                                  .ToDictionary(ap => ap.Key.ToString(), ap => ap.Value as object)
+                                                  .ToDictionary(ap => ap.Key.ToString(), ap => ap.Value)
                                                   .ToDictionary(ap => ap.Key,
                                                                 ap => (properties.ListItem != null &&
                                                                          properties.ListItem.Fields.Cast<SPField>()
@@ -451,7 +451,7 @@ namespace Zalvetra.at.SharePoint.Receiver
         {
             try
             {
-                var t = new SPFieldLookupValue(value);
+                new SPFieldLookupValue(value);
 
                 return true;
             }
