@@ -75,11 +75,11 @@ namespace zalvetra.at.FilterWebpart.FilterFields
 
                 // Matches on value or on visible text. For lookups this lets a display name select
                 // an option whose value is the ID.
-                ListItem firstOrDefault = dd.Items.Cast<ListItem>().FirstOrDefault(i => i.Value == Convert.ToString(value) || ! string.IsNullOrEmpty(i.Text) &&  i.Text == Convert.ToString(value));
-                if (firstOrDefault != null)
+                ListItem matchingItem = dd.Items.Cast<ListItem>().FirstOrDefault(i => i.Value == Convert.ToString(value) || ! string.IsNullOrEmpty(i.Text) &&  i.Text == Convert.ToString(value));
+                if (matchingItem != null)
                 {
-                    dd.SelectedValue = firstOrDefault.Value;
-                    _value = firstOrDefault.Value;
+                    dd.SelectedValue = matchingItem.Value;
+                    _value = matchingItem.Value;
                 }
             }
         }

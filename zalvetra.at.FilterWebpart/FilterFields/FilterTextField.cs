@@ -149,7 +149,7 @@ namespace zalvetra.at.FilterWebpart.FilterFields
             }
             // Runs after the postback restore so that on first load or on Reset the placeholder
             // prompt replaces any typed term.
-            if ((!this.Page.IsPostBack || (FilterContainer.Event == zalvetra.at.FilterWebpart.FilterControl.EventEnum.Reset)))
+            if (!this.Page.IsPostBack || FilterContainer.Event == zalvetra.at.FilterWebpart.FilterControl.EventEnum.Reset)
                  tb.Text = Convert.ToString(DefaultValue);  
         }
     }
