@@ -36,9 +36,9 @@ namespace Zalvetra.at.SharePoint.Utils
                         // Hex strings such as "0x01d2...|..." are read as ticks after removing
                         // "0x" and "|"; adding 1600 years moves the tick base from year 1 to year
                         // 1601.
-                        var unixDate = new DateTime(long.Parse(value.ToString().Replace("0x", "").Replace("|", ""), NumberStyles.HexNumber));
-                        unixDate = unixDate.AddYears(1600);
-                        return (T)(object)unixDate.ToLocalTime(); 
+                        var fileTimeDate = new DateTime(long.Parse(value.ToString().Replace("0x", "").Replace("|", ""), NumberStyles.HexNumber));
+                        fileTimeDate = fileTimeDate.AddYears(1600);
+                        return (T)(object)fileTimeDate.ToLocalTime(); 
                     }
                 }
 
