@@ -183,8 +183,8 @@ namespace Zalvetra.at.SharePoint.Utils {
 		/// <param name="fieldRef"></param>
 		/// <param name="value">Must be of type System.DateTime value (ISO 8601 DateTime object)</param>
 		/// <returns></returns>
-		public static IQueryBuilderExpression Eq(string fieldRef, DateTime value, bool IncludeTimeValue) {
-			return new QueryBuilderDateTimeValueOperator("Eq", fieldRef, value, IncludeTimeValue);
+		public static IQueryBuilderExpression Eq(string fieldRef, DateTime value, bool includeTimeValue) {
+			return new QueryBuilderDateTimeValueOperator("Eq", fieldRef, value, includeTimeValue);
 		}
 
 		public static IQueryBuilderExpression Neq<T>(string fieldRef, T value) {
@@ -201,8 +201,8 @@ namespace Zalvetra.at.SharePoint.Utils {
 		/// <param name="fieldRef"></param>
 		/// <param name="value">Must be of type System.DateTime value (ISO 8601 DateTime object)</param>
 		/// <returns></returns>
-		public static IQueryBuilderExpression Neq(string fieldRef, DateTime value, bool IncludeTimeValue) {
-			return new QueryBuilderDateTimeValueOperator("Neq", fieldRef, value, IncludeTimeValue);
+		public static IQueryBuilderExpression Neq(string fieldRef, DateTime value, bool includeTimeValue) {
+			return new QueryBuilderDateTimeValueOperator("Neq", fieldRef, value, includeTimeValue);
 		}
 
 		/// <summary>
@@ -234,24 +234,24 @@ namespace Zalvetra.at.SharePoint.Utils {
 			return new QueryBuilderValueOperator<T>("Geq", fieldRef, value);
 		}
 
-		public static IQueryBuilderExpression Geq(string fieldRef, DateTime value, bool IncludeTimeValue) {
-			return new QueryBuilderDateTimeValueOperator("Geq", fieldRef, value, IncludeTimeValue);
+		public static IQueryBuilderExpression Geq(string fieldRef, DateTime value, bool includeTimeValue) {
+			return new QueryBuilderDateTimeValueOperator("Geq", fieldRef, value, includeTimeValue);
 		}
 
 		public static IQueryBuilderExpression Gt<T>(string fieldRef, T value) {
 			return new QueryBuilderValueOperator<T>("Gt", fieldRef, value);
 		}
 
-		public static IQueryBuilderExpression Gt(string fieldRef, DateTime value, bool IncludeTimeValue) {
-			return new QueryBuilderDateTimeValueOperator("Gt", fieldRef, value, IncludeTimeValue);
+		public static IQueryBuilderExpression Gt(string fieldRef, DateTime value, bool includeTimeValue) {
+			return new QueryBuilderDateTimeValueOperator("Gt", fieldRef, value, includeTimeValue);
 		}
 
 		public static IQueryBuilderExpression Leq<T>(string fieldRef, T value) {
 			return new QueryBuilderValueOperator<T>("Leq", fieldRef, value);
 		}
 
-		public static IQueryBuilderExpression Leq(string fieldRef, DateTime value, bool IncludeTimeValue) {
-			return new QueryBuilderDateTimeValueOperator("Leq", fieldRef, value, IncludeTimeValue);
+		public static IQueryBuilderExpression Leq(string fieldRef, DateTime value, bool includeTimeValue) {
+			return new QueryBuilderDateTimeValueOperator("Leq", fieldRef, value, includeTimeValue);
 		}
 
 		public static IQueryBuilderExpression Lt<T>(string fieldRef, T value) {
@@ -267,8 +267,8 @@ namespace Zalvetra.at.SharePoint.Utils {
 		/// <remarks>
 		/// A field with the default value acts as if it were null, so those rows are not included in results.
 		/// </remarks>
-		public static IQueryBuilderExpression Lt(string fieldRef, DateTime value, bool IncludeTimeValue) {
-			return new QueryBuilderDateTimeValueOperator("Lt", fieldRef, value, IncludeTimeValue);
+		public static IQueryBuilderExpression Lt(string fieldRef, DateTime value, bool includeTimeValue) {
+			return new QueryBuilderDateTimeValueOperator("Lt", fieldRef, value, includeTimeValue);
 		}
 
 		#endregion
